@@ -1,0 +1,39 @@
+using Pribero.Collections;
+using Pribero.Protocols.DI1120;
+
+namespace Pribero.Devices.DI1120
+{
+    /*
+     * The MaximumSample implements IAcquisitionModeType.
+     */
+    public class MaximumSample : IMaximumSample, Dynamic.IAcquisitionModeType
+    {
+        public MaximumSample()
+        {
+            // The allowed sample count is taken from the protocol's decimation factor range.
+            SupportedSamplesRange = new ReadOnlyRange<int>(Protocol.DecimationFactorRange);
+            // Starts at the smallest allowed count, and values set later are not range-checked.
+            Samples = SupportedSamplesRange.Minimum;
+        }
+
+        #region IAcquisitionModeType
+        public int Samples { get; set; }
+        
+        public IReadOnlyRange<int> SupportedSamplesRange { get; protected set; }
+        #endregion
+        
+        #region IAcquisitionModeType, Dynamic
+        IReadOnlyRange<int> Dynamic.IAcquisitionModeType.SupportedSamplesRange
+        {
+            get { return DynamicSupportedSamplesRange; }
+        }
+        #endregion
+        
+        #region overridable methods    
+        protected IReadOnlyRange<int> DynamicSupportedSamplesRange
+        {
+            get { return SupportedSamplesRange; }
+        }
+        #endregion
+    }
+}
