@@ -1,6 +1,6 @@
 using System;
 
-namespace Pribero
+namespace Pribero.Exceptions
 {
    /// <summary>
    /// This exception is thrown when we encounter an errno.

@@ -74,7 +74,7 @@ namespace Pribero.Protocols.DI2008
             mDecimationFactor = 1;
             // A fresh object starts with a single analog channel 0 entry at Bipolar50000.
             ScanListReset();
-            ScanListAppendChannel(ChannelType.Analog, 0, AnalogRange.Bipolar50000);
+            ScanListAppendChannel(ChannelType1.Analog, 0, AnalogRange1.Bipolar50000);
         }
     
         public Protocol(IStreamableConnection connection)
@@ -375,14 +375,14 @@ namespace Pribero.Protocols.DI2008
             mCounterChannelEnabled = false;
         }
     
-        public void ScanListAppendChannel(ChannelType type)
+        public void ScanListAppendChannel(ChannelType1 type)
         {
             if (IsAcquiring)
                 throw new InvalidOperationException("Invalid device state.");
 
             switch (type)
             {
-                case ChannelType.Digital:
+                case ChannelType1.Digital:
                     // See if a digital channel was already added.
                     for (int idx = 0; idx < mScanList.Count; ++idx)
                     {
@@ -393,7 +393,7 @@ namespace Pribero.Protocols.DI2008
 
                     mScanList.Add(8);
                     break;
-                case ChannelType.Counter:
+                case ChannelType1.Counter:
                     // See if a counter channel was already added.
                     if (mCounterChannelEnabled)
                         throw new InvalidOperationException("Duplicate channels.");
@@ -406,9 +406,9 @@ namespace Pribero.Protocols.DI2008
             }
         }
     
-        public void ScanListAppendChannel(ChannelType type, int channelNumber, AnalogRange gain)
+        public void ScanListAppendChannel(ChannelType1 type, int channelNumber, AnalogRange1 gain)
         {
-            if (type != ChannelType.Analog)
+            if (type != ChannelType1.Analog)
                 throw new ArgumentException("invalid channel type", "type");
 
             if (!AnalogChannelsRange.ContainsValue(channelNumber))
@@ -434,45 +434,45 @@ namespace Pribero.Protocols.DI2008
 
             switch (gain)
             {
-                case AnalogRange.Bipolar50000:
+                case AnalogRange1.Bipolar50000:
                     entry |= 0x800;
-                    goto case AnalogRange.Bipolar500;
-                case AnalogRange.Bipolar25000:
+                    goto case AnalogRange1.Bipolar500;
+                case AnalogRange1.Bipolar25000:
                     entry |= 0x800;
                     entry |= 0x100;
-                    goto case AnalogRange.Bipolar500;
-                case AnalogRange.Bipolar10000:
+                    goto case AnalogRange1.Bipolar500;
+                case AnalogRange1.Bipolar10000:
                     entry |= 0x800;
                     entry |= 0x200;
-                    goto case AnalogRange.Bipolar500;
-                case AnalogRange.Bipolar5000:
+                    goto case AnalogRange1.Bipolar500;
+                case AnalogRange1.Bipolar5000:
                     entry |= 0x800;
                     entry |= 0x0300;
-                    goto case AnalogRange.Bipolar500;
-                case AnalogRange.Bipolar2500:
+                    goto case AnalogRange1.Bipolar500;
+                case AnalogRange1.Bipolar2500:
                     entry |= 0x800;
                     entry |= 0x0400;
-                    goto case AnalogRange.Bipolar500;
-                case AnalogRange.Bipolar1000:
+                    goto case AnalogRange1.Bipolar500;
+                case AnalogRange1.Bipolar1000:
                     entry |= 0x800;
                     entry |= 0x0500;
-                    goto case AnalogRange.Bipolar500;
-                case AnalogRange.Bipolar250:
+                    goto case AnalogRange1.Bipolar500;
+                case AnalogRange1.Bipolar250:
                     entry |= 0x100;
-                    goto case AnalogRange.Bipolar500;
-                case AnalogRange.Bipolar100:
+                    goto case AnalogRange1.Bipolar500;
+                case AnalogRange1.Bipolar100:
                     entry |= 0x200;
-                    goto case AnalogRange.Bipolar500;
-                case AnalogRange.Bipolar50:
+                    goto case AnalogRange1.Bipolar500;
+                case AnalogRange1.Bipolar50:
                     entry |= 0x0300;
-                    goto case AnalogRange.Bipolar500;
-                case AnalogRange.Bipolar25:
+                    goto case AnalogRange1.Bipolar500;
+                case AnalogRange1.Bipolar25:
                     entry |= 0x0400;
-                    goto case AnalogRange.Bipolar500;
-                case AnalogRange.Bipolar10:
+                    goto case AnalogRange1.Bipolar500;
+                case AnalogRange1.Bipolar10:
                     entry |= 0x0500;
-                    goto case AnalogRange.Bipolar500;
-                case AnalogRange.Bipolar500:
+                    goto case AnalogRange1.Bipolar500;
+                case AnalogRange1.Bipolar500:
                     mScanList.Add(entry);
                     break;
                 default:
@@ -480,9 +480,9 @@ namespace Pribero.Protocols.DI2008
             }
         }
     
-        public void ScanListAppendChannel(ChannelType type, int channelNumber, ThermocoupleRange tcType)
+        public void ScanListAppendChannel(ChannelType1 type, int channelNumber, ThermocoupleRange1 tcType)
         {
-            if (type != ChannelType.Thermocouple)
+            if (type != ChannelType1.Thermocouple)
                 throw new ArgumentException("invalid channel type", "type");
 
             if (!ThermocoupleChannelsRange.ContainsValue(channelNumber))
@@ -504,28 +504,28 @@ namespace Pribero.Protocols.DI2008
 
             switch (tcType)
             {
-                case ThermocoupleRange.E:
+                case ThermocoupleRange1.E:
                     entry |= 0x100;
-                    goto case ThermocoupleRange.B;
-                case ThermocoupleRange.J:
+                    goto case ThermocoupleRange1.B;
+                case ThermocoupleRange1.J:
                     entry |= 0x200;
-                    goto case ThermocoupleRange.B;
-                case ThermocoupleRange.K:
+                    goto case ThermocoupleRange1.B;
+                case ThermocoupleRange1.K:
                     entry |= 0x300;
-                    goto case ThermocoupleRange.B;
-                case ThermocoupleRange.N:
+                    goto case ThermocoupleRange1.B;
+                case ThermocoupleRange1.N:
                     entry |= 0x400;
-                    goto case ThermocoupleRange.B;
-                case ThermocoupleRange.R:
+                    goto case ThermocoupleRange1.B;
+                case ThermocoupleRange1.R:
                     entry |= 0x500;
-                    goto case ThermocoupleRange.B;
-                case ThermocoupleRange.S:
+                    goto case ThermocoupleRange1.B;
+                case ThermocoupleRange1.S:
                     entry |= 0x600;
-                    goto case ThermocoupleRange.B;
-                case ThermocoupleRange.T:
+                    goto case ThermocoupleRange1.B;
+                case ThermocoupleRange1.T:
                     entry |= 0x700;
-                    goto case ThermocoupleRange.B;
-                case ThermocoupleRange.B:
+                    goto case ThermocoupleRange1.B;
+                case ThermocoupleRange1.B:
                     mScanList.Add(entry);
                     break;
                 default:
@@ -533,9 +533,9 @@ namespace Pribero.Protocols.DI2008
             }
         }
     
-        public void ScanListAppendChannel(ChannelType type, RateRange rate)
+        public void ScanListAppendChannel(ChannelType1 type, RateRange1 rate)
         {
-            if (type != ChannelType.Rate)
+            if (type != ChannelType1.Rate)
                 throw new ArgumentException("invalid channel type", "type");
 
             // See if a rate channel was already added.
@@ -548,40 +548,40 @@ namespace Pribero.Protocols.DI2008
 
             switch (rate)
             {
-                case RateRange.Rate50000:
+                case RateRange1.Rate50000:
                     entry |= 0x100;
                     break;
-                case RateRange.Rate20000:
+                case RateRange1.Rate20000:
                     entry |= 0x200;
                     break;
-                case RateRange.Rate10000:
+                case RateRange1.Rate10000:
                     entry |= 0x300;
                     break;
-                case RateRange.Rate5000:
+                case RateRange1.Rate5000:
                     entry |= 0x0400;
                     break;
-                case RateRange.Rate2000:
+                case RateRange1.Rate2000:
                     entry |= 0x0500;
                     break;
-                case RateRange.Rate1000:
+                case RateRange1.Rate1000:
                     entry |= 0x600;
                     break;
-                case RateRange.Rate500:
+                case RateRange1.Rate500:
                     entry |= 0x0700;
                     break;
-                case RateRange.Rate200:
+                case RateRange1.Rate200:
                     entry |= 0x0800;
                     break;
-                case RateRange.Rate100:
+                case RateRange1.Rate100:
                     entry |= 0x0900;
                     break;
-                case RateRange.Rate50:
+                case RateRange1.Rate50:
                     entry |= 0x0A00;
                     break;
-                case RateRange.Rate20:
+                case RateRange1.Rate20:
                     entry |= 0x0B00;
                     break;
-                case RateRange.Rate10:
+                case RateRange1.Rate10:
                     entry |= 0x0C00;
                     break;
                 default:
@@ -653,12 +653,12 @@ namespace Pribero.Protocols.DI2008
             mScanRate = rate;
         }
     
-        public async Task SetFilterAsync(int analogChannel, FilterMode mode)
+        public async Task SetFilterAsync(int analogChannel, FilterMode2 mode)
         {
             await SetFilterAsync(analogChannel, mode, CancellationToken.None).ConfigureAwait(false);
         }
 
-        public async Task SetFilterAsync(int analogChannel, FilterMode mode, CancellationToken cancellationToken)
+        public async Task SetFilterAsync(int analogChannel, FilterMode2 mode, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
             
@@ -669,16 +669,16 @@ namespace Pribero.Protocols.DI2008
 
             switch (mode)
             {
-                case FilterMode.LastPoint:
+                case FilterMode2.LastPoint:
                     cmd += "0";
                     break;
-                case FilterMode.Average:
+                case FilterMode2.Average:
                     cmd += "1";
                     break;
-                case FilterMode.Maximum:
+                case FilterMode2.Maximum:
                     cmd += "2";
                     break;
-                case FilterMode.Minimum:
+                case FilterMode2.Minimum:
                     cmd += "3";
                     break;
                 default:
@@ -813,12 +813,12 @@ namespace Pribero.Protocols.DI2008
             await SendCommandWithReply(cmd, cancellationToken).ConfigureAwait(false);
         }
     
-        public async Task SetLedColorAsync(LedColor color)
+        public async Task SetLedColorAsync(LedColor1 color)
         {
             await SetLedColorAsync(color, CancellationToken.None).ConfigureAwait(false);
         }
 
-        public async Task SetLedColorAsync(LedColor color, CancellationToken cancellationToken)
+        public async Task SetLedColorAsync(LedColor1 color, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
             
@@ -828,28 +828,28 @@ namespace Pribero.Protocols.DI2008
             // White 7 is all three.
             switch (color)
             {
-                case LedColor.Black:
+                case LedColor1.Black:
                     cmd += "0";
                     break;
-                case LedColor.Blue:
+                case LedColor1.Blue:
                     cmd += "1";
                     break;
-                case LedColor.Green:
+                case LedColor1.Green:
                     cmd += "2";
                     break;
-                case LedColor.Cyan:
+                case LedColor1.Cyan:
                     cmd += "3";
                     break;
-                case LedColor.Red:
+                case LedColor1.Red:
                     cmd += "4";
                     break;
-                case LedColor.Magenta:
+                case LedColor1.Magenta:
                     cmd += "5";
                     break;
-                case LedColor.Yellow:
+                case LedColor1.Yellow:
                     cmd += "6";
                     break;
-                case LedColor.White:
+                case LedColor1.White:
                     cmd += "7";
                     break;
                 default:
@@ -1126,12 +1126,12 @@ namespace Pribero.Protocols.DI2008
             return count;
         }
     
-        public async Task<int[]> SyncGetAsync(SyncGetDetail detail)
+        public async Task<int[]> SyncGetAsync(SyncGetDetail1 detail)
         {
             return await SyncGetAsync(detail, CancellationToken.None).ConfigureAwait(false);
         }
 
-        public async Task<int[]> SyncGetAsync(SyncGetDetail detail, CancellationToken cancellationToken)
+        public async Task<int[]> SyncGetAsync(SyncGetDetail1 detail, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
             
@@ -1144,19 +1144,19 @@ namespace Pribero.Protocols.DI2008
             string cmd = "syncget ";
             switch (detail)
             {
-                case SyncGetDetail.PreferredTimingConstant:
+                case SyncGetDetail1.PreferredTimingConstant:
                     cmd += "0";
                     break;
-                case SyncGetDetail.ForcedResync:
+                case SyncGetDetail1.ForcedResync:
                     cmd += "1";
                     break;
-                case SyncGetDetail.TimeParameter:
+                case SyncGetDetail1.TimeParameter:
                     cmd += "2";
                     break;
-                case SyncGetDetail.ActiveTimingConstant:
+                case SyncGetDetail1.ActiveTimingConstant:
                     cmd += "3";
                     break;
-                case SyncGetDetail.PerformanceCharacteristics:
+                case SyncGetDetail1.PerformanceCharacteristics:
                     cmd += "4";
                     break;
                 default:
@@ -1171,19 +1171,19 @@ namespace Pribero.Protocols.DI2008
 
             switch (detail)
             {
-                case SyncGetDetail.PreferredTimingConstant:
+                case SyncGetDetail1.PreferredTimingConstant:
                     r = new int[1] { Int32.Parse(response, NumberStyles.Integer) };
                     break;
-                case SyncGetDetail.ForcedResync:
+                case SyncGetDetail1.ForcedResync:
                     r = new int[1] { Int32.Parse(response, NumberStyles.Integer) };
                     break;
-                case SyncGetDetail.TimeParameter:
+                case SyncGetDetail1.TimeParameter:
                     r = new int[1] { Int32.Parse(response, NumberStyles.Integer) };
                     break;
-                case SyncGetDetail.ActiveTimingConstant:
+                case SyncGetDetail1.ActiveTimingConstant:
                     r = new int[1] { Int32.Parse(response, NumberStyles.Integer) };
                     break;
-                case SyncGetDetail.PerformanceCharacteristics:
+                case SyncGetDetail1.PerformanceCharacteristics:
                     string[] parts = response.Split(new char[] { ' ' });
                     // This reply carries two space-separated integers; the other details return
                     // one.

@@ -1,0 +1,9 @@
+namespace Pribero.Devices
+{
+    /// <summary>
+    /// Digital channel; a marker with no members of its own.
+    /// </summary>
+    public interface IDigital : IChannel
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Pribero.Devices
+{
+    /// <summary>
+    /// Thermocouple type B.
+    /// </summary>
+    public interface IThermocoupleTypeB : IThermocoupleType
+    {
+    }
+}

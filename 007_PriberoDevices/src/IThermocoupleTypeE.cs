@@ -1,0 +1,9 @@
+namespace Pribero.Devices
+{
+    /// <summary>
+    /// Thermocouple type E.
+    /// </summary>
+    public interface IThermocoupleTypeE : IThermocoupleType
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Pribero.Devices
+{
+    /// <summary>
+    /// Thermocouple type J.
+    /// </summary>
+    public interface IThermocoupleTypeJ : IThermocoupleType
+    {
+    }
+}

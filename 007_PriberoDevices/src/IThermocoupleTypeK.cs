@@ -1,0 +1,9 @@
+namespace Pribero.Devices
+{
+    /// <summary>
+    /// Thermocouple type K.
+    /// </summary>
+    public interface IThermocoupleTypeK : IThermocoupleType
+    {
+    }
+}

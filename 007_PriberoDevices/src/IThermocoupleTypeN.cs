@@ -1,0 +1,9 @@
+namespace Pribero.Devices
+{
+    /// <summary>
+    /// Thermocouple type N.
+    /// </summary>
+    public interface IThermocoupleTypeN : IThermocoupleType
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Pribero.Devices
+{
+    /// <summary>
+    /// Thermocouple type R.
+    /// </summary>
+    public interface IThermocoupleTypeR : IThermocoupleType
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Pribero.Devices
+{
+    /// <summary>
+    /// Thermocouple type S.
+    /// </summary>
+    public interface IThermocoupleTypeS : IThermocoupleType
+    {
+    }
+}

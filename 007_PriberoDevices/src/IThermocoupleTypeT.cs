@@ -1,0 +1,9 @@
+namespace Pribero.Devices
+{
+    /// <summary>
+    /// Thermocouple type T.
+    /// </summary>
+    public interface IThermocoupleTypeT : IThermocoupleType
+    {
+    }
+}
