@@ -155,7 +155,7 @@ namespace Pribero.Devices
                     tasks[i] = ((Devices.DI2108P.Device)Devices[i])
                         .Protocol.SyncGetAsync
                         (
-                            Protocols.Enums.SyncGetDetail1.Calculated,
+                            Protocols.Enums.SyncGetDetail1.ForcedResync,
                             cancellationToken
                         )
                         .ConfigureAwait(false);
@@ -190,7 +190,7 @@ namespace Pribero.Devices
                     tasks[i] = ((Devices.DI2108P.Device)Devices[i])
                         .Protocol.SyncGetAsync
                         (
-                            Protocols.Enums.SyncGetDetail1.Raw,
+                            Protocols.Enums.SyncGetDetail1.PreferredTimingConstant,
                             cancellationToken
                         )
                         .ConfigureAwait(false);
@@ -219,7 +219,7 @@ namespace Pribero.Devices
                     tasks[i] = ((Devices.DI2108P.Device)Devices[i])
                         .Protocol.SyncGetAsync
                         (
-                            Protocols.Enums.SyncGetDetail1.Difference,
+                            Protocols.Enums.SyncGetDetail1.ActiveTimingConstant,
                             cancellationToken
                         )
                         .ConfigureAwait(false);
@@ -375,7 +375,7 @@ namespace Pribero.Devices
             // start argument.
             value = (await ((Devices.DI2108P.Device)Devices[0]).Protocol.SyncGetAsync
             (
-                Protocols.Enums.SyncGetDetail1.AllowStartImmediate, 
+                Protocols.Enums.SyncGetDetail1.TimeParameter, 
                 cancellationToken)
             )[0] ^ 1024;
             // Zero is replaced with 1, so the value passed to SyncStartAsync is never 0.

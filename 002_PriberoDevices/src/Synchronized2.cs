@@ -147,7 +147,7 @@ namespace Pribero.Devices
                     tasks[i] = ((Devices.DI2008.Device)Devices[i])
                         .Protocol.SyncGetAsync
                         (
-                            Protocols.Enums.SyncGetDetail1.Calculated,
+                            Protocols.Enums.SyncGetDetail1.ForcedResync,
                             cancellationToken
                         )
                         .ConfigureAwait(false);
@@ -182,7 +182,7 @@ namespace Pribero.Devices
                     tasks[i] = ((Devices.DI2008.Device)Devices[i])
                         .Protocol.SyncGetAsync
                         (
-                            Protocols.Enums.SyncGetDetail1.Raw,
+                            Protocols.Enums.SyncGetDetail1.PreferredTimingConstant,
                             cancellationToken
                         )
                         .ConfigureAwait(false);
@@ -211,7 +211,7 @@ namespace Pribero.Devices
                     tasks[i] = ((Devices.DI2008.Device)Devices[i])
                         .Protocol.SyncGetAsync
                         (
-                            Protocols.Enums.SyncGetDetail1.Difference,
+                            Protocols.Enums.SyncGetDetail1.ActiveTimingConstant,
                             cancellationToken
                         )
                         .ConfigureAwait(false);
@@ -356,7 +356,7 @@ namespace Pribero.Devices
             // Only the first device is queried; its value is used for the whole group.
             value = (await ((Devices.DI2008.Device)Devices[0]).Protocol.SyncGetAsync
             (
-                Protocols.Enums.SyncGetDetail1.AllowStartImmediate, 
+                Protocols.Enums.SyncGetDetail1.TimeParameter, 
                 cancellationToken)
             )[0] ^ 1024;
             if(value == 0)

@@ -156,15 +156,15 @@ namespace Pribero.Devices
                     // fetch all device timings
                     if (di1120 != null)
                     {
-                        tasks[i] = di1120.Protocol.SyncGetAsync(SyncGetDetail1.SampleCount, cancellationToken).ConfigureAwait(false);
+                        tasks[i] = di1120.Protocol.SyncGetAsync(SyncGetDetail1.ForcedResync, cancellationToken).ConfigureAwait(false);
                     }
                     else if (di4108 != null)
                     {
-                        tasks[i] = di4108.Protocol.SyncGetAsync(SyncGetDetail1.SampleCount, cancellationToken).ConfigureAwait(false);
+                        tasks[i] = di4108.Protocol.SyncGetAsync(SyncGetDetail1.ForcedResync, cancellationToken).ConfigureAwait(false);
                     }
                     else if (di4208 != null)
                     {
-                        tasks[i] = di4208.Protocol.SyncGetAsync(SyncGetDetail1.SampleCount, cancellationToken).ConfigureAwait(false);
+                        tasks[i] = di4208.Protocol.SyncGetAsync(SyncGetDetail1.ForcedResync, cancellationToken).ConfigureAwait(false);
                     }
                 }
 
@@ -209,15 +209,15 @@ namespace Pribero.Devices
                     // fetch all device timings
                     if (di1120 != null)
                     {
-                        tasks[i] = di1120.Protocol.SyncGetAsync(SyncGetDetail1.SampleRate, cancellationToken).ConfigureAwait(false);
+                        tasks[i] = di1120.Protocol.SyncGetAsync(SyncGetDetail1.PreferredTimingConstant, cancellationToken).ConfigureAwait(false);
                     }
                     else if (di4108 != null)
                     {
-                        tasks[i] = di4108.Protocol.SyncGetAsync(SyncGetDetail1.SampleRate, cancellationToken).ConfigureAwait(false);
+                        tasks[i] = di4108.Protocol.SyncGetAsync(SyncGetDetail1.PreferredTimingConstant, cancellationToken).ConfigureAwait(false);
                     }
                     else if (di4208 != null)
                     {
-                        tasks[i] = di4208.Protocol.SyncGetAsync(SyncGetDetail1.SampleRate, cancellationToken).ConfigureAwait(false);
+                        tasks[i] = di4208.Protocol.SyncGetAsync(SyncGetDetail1.PreferredTimingConstant, cancellationToken).ConfigureAwait(false);
                     }
                 }
 
@@ -252,15 +252,15 @@ namespace Pribero.Devices
                     // fetch all device timings
                     if (di1120 != null)
                     {
-                        tasks[i] = di1120.Protocol.SyncGetAsync(SyncGetDetail1.LastSample, cancellationToken).ConfigureAwait(false);
+                        tasks[i] = di1120.Protocol.SyncGetAsync(SyncGetDetail1.ActiveTimingConstant, cancellationToken).ConfigureAwait(false);
                     }
                     else if (di4108 != null)
                     {
-                        tasks[i] = di4108.Protocol.SyncGetAsync(SyncGetDetail1.LastSample, cancellationToken).ConfigureAwait(false);
+                        tasks[i] = di4108.Protocol.SyncGetAsync(SyncGetDetail1.ActiveTimingConstant, cancellationToken).ConfigureAwait(false);
                     }
                     else if (di4208 != null)
                     {
-                        tasks[i] = di4208.Protocol.SyncGetAsync(SyncGetDetail1.LastSample, cancellationToken).ConfigureAwait(false);
+                        tasks[i] = di4208.Protocol.SyncGetAsync(SyncGetDetail1.ActiveTimingConstant, cancellationToken).ConfigureAwait(false);
                     }
                 }
 
@@ -443,17 +443,17 @@ namespace Pribero.Devices
             if (di1120 != null)
             {
                 // fetch current state of the device
-                startState = (await di1120.Protocol.SyncGetAsync(SyncGetDetail1.StartState, cancellationToken))[0] ^ 0x0400;
+                startState = (await di1120.Protocol.SyncGetAsync(SyncGetDetail1.TimeParameter, cancellationToken))[0] ^ 0x0400;
             }
             else if (di4108 != null)
             {
                 // fetch current state of the device
-                startState = (await di4108.Protocol.SyncGetAsync(SyncGetDetail1.StartState, cancellationToken))[0] ^ 0x0400;
+                startState = (await di4108.Protocol.SyncGetAsync(SyncGetDetail1.TimeParameter, cancellationToken))[0] ^ 0x0400;
             }
             else if (di4208 != null)
             {
                 // fetch current state of the device
-                startState = (await di4208.Protocol.SyncGetAsync(SyncGetDetail1.StartState, cancellationToken))[0] ^ 0x0400;
+                startState = (await di4208.Protocol.SyncGetAsync(SyncGetDetail1.TimeParameter, cancellationToken))[0] ^ 0x0400;
             }
 
             // A result of zero is replaced with 1.

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Pribero.Devices.DI1100
 {
-    public class AnalogVoltageIn : ChannelIn, IAnalogVoltage
+    public class AnalogVoltageIn : ChannelIn, IAnalogVoltage, Dynamic.IAnalogVoltage
     {
 
         #region protected

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Pribero.Devices.DI1100
 {
-    public abstract class ChannelIn : IChannelIn
+    public abstract class ChannelIn : IChannelIn, IChannelSampleRate, Dynamic.IReadOnlyChannelSampleRate
     {
 
         #region private

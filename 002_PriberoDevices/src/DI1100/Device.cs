@@ -548,7 +548,7 @@ namespace Pribero.Devices.DI1100
             {
                 await this.InitializeAsync(cancellationToken).ConfigureAwait(false);
             }
-            await this.Protocol.AcquisitionStartAsync(AcquisitionStartMode1.StartImmediately, cancellationToken).ConfigureAwait(false);
+            await this.Protocol.AcquisitionStartAsync(AcquisitionStartMode1.Normal, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task AcquisitionStopAsync()

@@ -7,7 +7,7 @@ namespace Pribero.Devices.DI1110
     /// <summary>
     /// Represents an analog voltage input channel of the DI-111x series of devices.
     /// </summary>
-    public class AnalogVoltageIn : ChannelIn, IAnalogVoltage
+    public class AnalogVoltageIn : ChannelIn, IAnalogVoltage, Dynamic.IAnalogVoltage
     {
         /// <summary>
         /// The signed 12-bit count span used to scale samples into the hardware range.

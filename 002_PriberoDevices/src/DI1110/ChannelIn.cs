@@ -9,7 +9,7 @@ namespace Pribero.Devices.DI1110
     /// <summary>
     /// Represents an input channel of the DI-111x series of devices.
     /// </summary>
-    public abstract class ChannelIn : IChannelIn
+    public abstract class ChannelIn : IChannelIn, IChannelSampleRate, Dynamic.IReadOnlyChannelSampleRate
     {
         /// <summary>
         /// Highest per-channel scan rate multiplied by the total number of scan slots across

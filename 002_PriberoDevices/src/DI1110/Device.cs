@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Pribero.Collections;
 using Pribero.Protocols.DI1110;
 using Pribero.Protocols.Enums;
-using Pribero.Serial;
 
 namespace Pribero.Devices.DI1110
 {
@@ -54,7 +53,8 @@ namespace Pribero.Devices.DI1110
                     // Divisors are kept whole because they go to the device as an int. For
                     // example, 2.5 becomes 3 and 3.5 becomes 4.
                     source[index] = Math.Round(value, MidpointRounding.AwayFromZero);
-                }
+                },
+                null
             );
 
             SupportedSingleScanInChannelTypes = new ReadOnlyIndexerProperty<Type>(new List<Type> { typeof(DigitalIn) });
@@ -277,7 +277,7 @@ namespace Pribero.Devices.DI1110
                 // All inputs share one rate. The first channel's rate is checked against the
                 // supported range, and every other channel's rate must equal it.
                 double firstSampleRate = mChannelsIn[0].GetSampleRate(this);
-                if (!mChannelsIn[0].GetSupportedSampleRateRange(this).ContainsValue(firstSampleRate))
+                if (!((Dynamic.IReadOnlyChannelSampleRate)mChannelsIn[0]).GetSupportedSampleRateRange(this).ContainsValue(firstSampleRate))
                 {
                     throw new NotSupportedException("Unsupported channel sample rate.");
                 }
@@ -436,51 +436,51 @@ namespace Pribero.Devices.DI1110
 #pragma warning disable 0618
                     if (frequencyInChannel.FrequencyRange.Maximum <= 10)
                     {
-                        range = RateRange1.High11;
+                        range = RateRange1.Rate10;
                     }
                     else if (frequencyInChannel.FrequencyRange.Maximum <= 20)
                     {
-                        range = RateRange1.High10;
+                        range = RateRange1.Rate20;
                     }
                     else if (frequencyInChannel.FrequencyRange.Maximum <= 50)
                     {
-                        range = RateRange1.High09;
+                        range = RateRange1.Rate50;
                     }
                     else if (frequencyInChannel.FrequencyRange.Maximum <= 100)
                     {
-                        range = RateRange1.High08;
+                        range = RateRange1.Rate100;
                     }
                     else if (frequencyInChannel.FrequencyRange.Maximum <= 200)
                     {
-                        range = RateRange1.High07;
+                        range = RateRange1.Rate200;
                     }
                     else if (frequencyInChannel.FrequencyRange.Maximum <= 500)
                     {
-                        range = RateRange1.High06;
+                        range = RateRange1.Rate500;
                     }
                     else if (frequencyInChannel.FrequencyRange.Maximum <= 1000)
                     {
-                        range = RateRange1.High05;
+                        range = RateRange1.Rate1000;
                     }
                     else if (frequencyInChannel.FrequencyRange.Maximum <= 2000)
                     {
-                        range = RateRange1.High04;
+                        range = RateRange1.Rate2000;
                     }
                     else if (frequencyInChannel.FrequencyRange.Maximum <= 5000)
                     {
-                        range = RateRange1.High03;
+                        range = RateRange1.Rate5000;
                     }
                     else if (frequencyInChannel.FrequencyRange.Maximum <= 10000)
                     {
-                        range = RateRange1.High02;
+                        range = RateRange1.Rate10000;
                     }
                     else if (frequencyInChannel.FrequencyRange.Maximum <= 20000)
                     {
-                        range = RateRange1.High01;
+                        range = RateRange1.Rate20000;
                     }
                     else if (frequencyInChannel.FrequencyRange.Maximum <= 50000)
                     {
-                        range = RateRange1.High00;
+                        range = RateRange1.Rate50000;
                     }
 #pragma warning restore 0618
 

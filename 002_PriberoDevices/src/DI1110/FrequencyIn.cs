@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Pribero.Devices.DI1110
 {
-	public class FrequencyIn : ChannelIn, IFrequency
+	public class FrequencyIn : ChannelIn, IFrequency, IFrequencyRanges, IMovingAverage, Dynamic.IFrequencyRanges, Dynamic.IMovingAverage
 	{
 
         #region protected

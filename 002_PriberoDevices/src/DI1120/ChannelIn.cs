@@ -5,7 +5,7 @@ using Pribero.Protocols.DI1120;
 
 namespace Pribero.Devices.DI1120
 {
-    public abstract class ChannelIn : IChannelIn, IAcquisitionMode, IChannelSampleRate, IReadOnlyChannelSampleRate
+    public abstract class ChannelIn : IChannelIn, IAcquisitionMode, IChannelSampleRate, IReadOnlyChannelSampleRate, Dynamic.IAcquisitionMode, Dynamic.IReadOnlyChannelSampleRate
     {
         protected IAcquisitionModeType mAcquisitionMode;
 

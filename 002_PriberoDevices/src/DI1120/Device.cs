@@ -430,23 +430,23 @@ namespace Pribero.Devices.DI1120
                     // required HardwareRange to equal one of the supported ranges.
                     if ( analogVoltageIn.HardwareRange.Maximum == 50.0 )
                     {
-                        range2 = AnalogRange2.Range_50V;
+                        range2 = AnalogRange2.Bipolar50000;
                     }
                     else if ( analogVoltageIn.HardwareRange.Maximum == 20.0 )
                     {
-                        range2 = AnalogRange2.Range_20V;
+                        range2 = AnalogRange2.Bipolar20000;
                     }
                     else if ( analogVoltageIn.HardwareRange.Maximum == 10.0 )
                     {
-                        range2 = AnalogRange2.Range_10V;
+                        range2 = AnalogRange2.Bipolar10000;
                     }
                     else if ( analogVoltageIn.HardwareRange.Maximum == 5.0 )
                     {
-                        range2 = AnalogRange2.Range_5V;
+                        range2 = AnalogRange2.Bipolar5000;
                     }
                     else if ( analogVoltageIn.HardwareRange.Maximum == 2.0 )
                     {
-                        range2 = AnalogRange2.Range_2V;
+                        range2 = AnalogRange2.Bipolar2000;
                     }
 
                     // Analog channels are numbered from 1 for callers (see the +1 in
@@ -460,13 +460,13 @@ namespace Pribero.Devices.DI1120
                     if ( mChannelsIn[i].AcquisitionMode is ILastSample )
                     {
                         await Protocol
-                            .SetFilterAsync( mChannelsIn[i].Number - 1, FilterMode1.LastSample, cancellationToken )
+                            .SetFilterAsync( mChannelsIn[i].Number - 1, FilterMode1.LastPoint, cancellationToken )
                             .ConfigureAwait( false );
                     }
                     else if ( mChannelsIn[i].AcquisitionMode is ICascadedIntegratorCombFilter )
                     {
                         await Protocol
-                            .SetFilterAsync( mChannelsIn[i].Number - 1, FilterMode1.Cicfir, cancellationToken )
+                            .SetFilterAsync( mChannelsIn[i].Number - 1, FilterMode1.CicFilter, cancellationToken )
                             .ConfigureAwait( false );
                     }
                     else if ( mChannelsIn[i].AcquisitionMode is IMaximumSample )
@@ -502,51 +502,51 @@ namespace Pribero.Devices.DI1120
                     // maximum. For example, a maximum of 150 Hz selects Range_200Hz.
                     if ( frequencyIn.FrequencyRange.Maximum <= 10.0 )
                     {
-                        rateRange1 = RateRange1.Range_10Hz;
+                        rateRange1 = RateRange1.Rate10;
                     }
                     else if ( frequencyIn.FrequencyRange.Maximum <= 20.0 )
                     {
-                        rateRange1 = RateRange1.Range_20Hz;
+                        rateRange1 = RateRange1.Rate20;
                     }
                     else if ( frequencyIn.FrequencyRange.Maximum <= 50.0 )
                     {
-                        rateRange1 = RateRange1.Range_50Hz;
+                        rateRange1 = RateRange1.Rate50;
                     }
                     else if ( frequencyIn.FrequencyRange.Maximum <= 100.0 )
                     {
-                        rateRange1 = RateRange1.Range_100Hz;
+                        rateRange1 = RateRange1.Rate100;
                     }
                     else if ( frequencyIn.FrequencyRange.Maximum <= 200.0 )
                     {
-                        rateRange1 = RateRange1.Range_200Hz;
+                        rateRange1 = RateRange1.Rate200;
                     }
                     else if ( frequencyIn.FrequencyRange.Maximum <= 500.0 )
                     {
-                        rateRange1 = RateRange1.Range_500Hz;
+                        rateRange1 = RateRange1.Rate500;
                     }
                     else if ( frequencyIn.FrequencyRange.Maximum <= 1000.0 )
                     {
-                        rateRange1 = RateRange1.Range_1kHz;
+                        rateRange1 = RateRange1.Rate1000;
                     }
                     else if ( frequencyIn.FrequencyRange.Maximum <= 2000.0 )
                     {
-                        rateRange1 = RateRange1.Range_2kHz;
+                        rateRange1 = RateRange1.Rate2000;
                     }
                     else if ( frequencyIn.FrequencyRange.Maximum <= 5000.0 )
                     {
-                        rateRange1 = RateRange1.Range_5kHz;
+                        rateRange1 = RateRange1.Rate5000;
                     }
                     else if ( frequencyIn.FrequencyRange.Maximum <= 10000.0 )
                     {
-                        rateRange1 = RateRange1.Range_10kHz;
+                        rateRange1 = RateRange1.Rate10000;
                     }
                     else if ( frequencyIn.FrequencyRange.Maximum <= 20000.0 )
                     {
-                        rateRange1 = RateRange1.Range_20kHz;
+                        rateRange1 = RateRange1.Rate20000;
                     }
                     else if ( frequencyIn.FrequencyRange.Maximum <= 50000.0 )
                     {
-                        rateRange1 = RateRange1.Range_50kHz;
+                        rateRange1 = RateRange1.Rate50000;
                     }
 
                     Protocol.ScanListAppendChannel( ChannelType2.Rate, rateRange1 );
@@ -735,7 +735,7 @@ namespace Pribero.Devices.DI1120
 
             if ( UseExternalClock )
             {
-                await Protocol.AcquisitionStartAsync( AcquisitionStartMode2.ExternalStart, cancellationToken )
+                await Protocol.AcquisitionStartAsync( AcquisitionStartMode2.External, cancellationToken )
                     .ConfigureAwait( false );
             }
             else

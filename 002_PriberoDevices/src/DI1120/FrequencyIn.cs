@@ -9,7 +9,7 @@ namespace Pribero.Devices.DI1120
     /// Frequency input channel of the DI1120. Raw counts are scaled into the selected frequency
     /// range.
     /// </summary>
-    public class FrequencyIn : ChannelIn, IFrequency
+    public class FrequencyIn : ChannelIn, IFrequency, IFrequencyRanges, IMovingAverage, Dynamic.IFrequencyRanges, Dynamic.IMovingAverage
     {
         protected IReadOnlyRange<double> mCountRange;
 

@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Pribero.Collections;
-using Pribero.Protocols.DI2108P;
+using Pribero.Protocols.Enums;
 using Pribero.Exceptions;
 
 namespace Pribero.Devices.DI1120
@@ -95,7 +95,7 @@ namespace Pribero.Devices.DI1120
             {
                 // Set to current adc - averaged across devices
                 for (deviceIndex = 0; deviceIndex < this.Devices.Count; deviceIndex++)
-                    readTasks[deviceIndex] = ((Device)this.Devices[deviceIndex]).Protocol.SyncGetAsync(SyncGetDetail.CurrentAdc, cancellationToken).ConfigureAwait(false);
+                    readTasks[deviceIndex] = ((Device)this.Devices[deviceIndex]).Protocol.SyncGetAsync(SyncGetDetail1.ForcedResync, cancellationToken).ConfigureAwait(false);
                 for (deviceIndex = 0; deviceIndex < this.Devices.Count; deviceIndex++)
                     reportedAdc += (await readTasks[deviceIndex])[0];
                 // Integer division truncates. For example, 100, 101 and 103 average to 304 / 3 =
@@ -115,14 +115,14 @@ namespace Pribero.Devices.DI1120
 
                 // Get adc - averaged across devices
                 for (deviceIndex = 0; deviceIndex < this.Devices.Count; deviceIndex++)
-                    readTasks[deviceIndex] = ((Device)this.Devices[deviceIndex]).Protocol.SyncGetAsync(SyncGetDetail.Adc, cancellationToken).ConfigureAwait(false);
+                    readTasks[deviceIndex] = ((Device)this.Devices[deviceIndex]).Protocol.SyncGetAsync(SyncGetDetail1.PreferredTimingConstant, cancellationToken).ConfigureAwait(false);
                 for (deviceIndex = 0; deviceIndex < this.Devices.Count; deviceIndex++)
                     reportedAdc += (await readTasks[deviceIndex])[0];
                 reportedAdc /= this.Devices.Count;
 
                 // Check the number of interrupts
                 for (deviceIndex = 0; deviceIndex < this.Devices.Count; deviceIndex++)
-                    readTasks[deviceIndex] = ((Device)this.Devices[deviceIndex]).Protocol.SyncGetAsync(SyncGetDetail.DeviceInterrupts, cancellationToken).ConfigureAwait(false);
+                    readTasks[deviceIndex] = ((Device)this.Devices[deviceIndex]).Protocol.SyncGetAsync(SyncGetDetail1.ActiveTimingConstant, cancellationToken).ConfigureAwait(false);
                 for (deviceIndex = 0; deviceIndex < this.Devices.Count; deviceIndex++)
                     if (reportedAdc != (await readTasks[deviceIndex])[0])
                         forceResync = true;
@@ -145,7 +145,7 @@ namespace Pribero.Devices.DI1120
             }
         }
 
-        public ReadOnlyIndexerProperty<Type> SupportedDeviceTypes { get; private set; }
+        public IReadOnlyIndexerProperty<Type> SupportedDeviceTypes { get; private set; }
 
         public async Task AcquisitionStartAsync()
         {
@@ -215,7 +215,7 @@ namespace Pribero.Devices.DI1120
                 // The value is read from the first device only and sent unchanged to every device,
                 // so all devices start from the same register value; a result of zero is replaced
                 // with 1 before it is sent.
-                int startRegister = (await ((Device)this.Devices[0]).Protocol.SyncGetAsync(SyncGetDetail.ConfiguredChannels, cancellationToken))[0] ^ 1024;
+                int startRegister = (await ((Device)this.Devices[0]).Protocol.SyncGetAsync(SyncGetDetail1.TimeParameter, cancellationToken))[0] ^ 1024;
                 if (startRegister == 0)
                     startRegister = 1;
                 // Start commands are issued to all devices before any is awaited, so sampling

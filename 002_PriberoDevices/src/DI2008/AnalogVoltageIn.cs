@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Pribero.Collections;
-using Pribero.Dynamic;
 using Pribero.Protocols.DI2008;
 using IDynamicAnalogVoltage = Pribero.Devices.Dynamic.IAnalogVoltage;
 

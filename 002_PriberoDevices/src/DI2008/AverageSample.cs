@@ -4,7 +4,7 @@ using Pribero.Protocols.DI2008;
 
 namespace Pribero.Devices.DI2008
 {
-	public class AverageSample : IAverageSample
+	public class AverageSample : IAverageSample, Dynamic.IAcquisitionModeType
 	{
 		public AverageSample()
 		{

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 
 using Pribero.Collections;
-using Pribero.Dynamic;
 using Pribero.Protocols.DI2008;
 using IDynamicAcquisitionMode = Pribero.Devices.Dynamic.IAcquisitionMode;
 using IDynamicReadOnlyChannelSampleRate = Pribero.Devices.Dynamic.IReadOnlyChannelSampleRate;
@@ -15,7 +14,7 @@ namespace Pribero.Devices.DI2008
 	/// Base for input channels. It holds the acquisition mode and works out sample rates from the
 	/// device clock and the number of active analog inputs.
 	/// </summary>
-	public abstract class ChannelIn : IChannelIn, IDynamicAcquisitionMode, IDynamicReadOnlyChannelSampleRate
+	public abstract class ChannelIn : IChannelIn, IAcquisitionMode, IChannelSampleRate, IDynamicAcquisitionMode, IDynamicReadOnlyChannelSampleRate
 	{
 		// ------------------------------------
 		// PUBLIC INTERFACE

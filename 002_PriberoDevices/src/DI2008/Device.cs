@@ -414,55 +414,55 @@ namespace Pribero.Devices.DI2008
 				{
 					// Maximums are compared exactly. Validation has already required HardwareRange
 					// to equal a supported range.
-					AnalogRange1 analogRange = AnalogRange1.Range50V;
+					AnalogRange1 analogRange = AnalogRange1.Bipolar50000;
 					double maximum = analog.HardwareRange.Maximum;
 					if (maximum == 50d)
 					{
-						analogRange = AnalogRange1.Range50V;
+						analogRange = AnalogRange1.Bipolar50000;
 					}
 					else if (maximum == 25d)
 					{
-						analogRange = AnalogRange1.Range25V;
+						analogRange = AnalogRange1.Bipolar25000;
 					}
 					else if (maximum == 10d)
 					{
-						analogRange = AnalogRange1.Range10V;
+						analogRange = AnalogRange1.Bipolar10000;
 					}
 					else if (maximum == 5d)
 					{
-						analogRange = AnalogRange1.Range5V;
+						analogRange = AnalogRange1.Bipolar5000;
 					}
 					else if (maximum == 2.5)
 					{
-						analogRange = AnalogRange1.Range2_5V;
+						analogRange = AnalogRange1.Bipolar2500;
 					}
 					else if (maximum == 1d)
 					{
-						analogRange = AnalogRange1.Range1V;
+						analogRange = AnalogRange1.Bipolar1000;
 					}
 					else if (maximum == 0.5)
 					{
-						analogRange = AnalogRange1.Range500mV;
+						analogRange = AnalogRange1.Bipolar500;
 					}
 					else if (maximum == 0.25)
 					{
-						analogRange = AnalogRange1.Range250mV;
+						analogRange = AnalogRange1.Bipolar250;
 					}
 					else if (maximum == 0.1)
 					{
-						analogRange = AnalogRange1.Range100mV;
+						analogRange = AnalogRange1.Bipolar100;
 					}
 					else if (maximum == 0.05)
 					{
-						analogRange = AnalogRange1.Range50mV;
+						analogRange = AnalogRange1.Bipolar50;
 					}
 					else if (maximum == 0.025)
 					{
-						analogRange = AnalogRange1.Range25mV;
+						analogRange = AnalogRange1.Bipolar25;
 					}
 					else if (maximum == 0.01)
 					{
-						analogRange = AnalogRange1.Range10mV;
+						analogRange = AnalogRange1.Bipolar10;
 					}
 
 					Protocol.ScanListAppendChannel(ChannelType1.Analog, channel.Number - 1, analogRange);
@@ -473,39 +473,39 @@ namespace Pribero.Devices.DI2008
 				{
 					// Validation accepted only these eight types, so one branch below always
 					// replaces this initial value.
-					ThermocoupleRange1 thermocoupleRange = ThermocoupleRange1.TypeJ;
+					ThermocoupleRange1 thermocoupleRange = ThermocoupleRange1.J;
 					IThermocoupleType thermocoupleType = thermocouple.ThermocoupleType;
 					if (thermocoupleType is IThermocoupleTypeB)
 					{
-						thermocoupleRange = ThermocoupleRange1.TypeB;
+						thermocoupleRange = ThermocoupleRange1.B;
 					}
 					else if (thermocoupleType is IThermocoupleTypeE)
 					{
-						thermocoupleRange = ThermocoupleRange1.TypeE;
+						thermocoupleRange = ThermocoupleRange1.E;
 					}
 					else if (thermocoupleType is IThermocoupleTypeJ)
 					{
-						thermocoupleRange = ThermocoupleRange1.TypeJ;
+						thermocoupleRange = ThermocoupleRange1.J;
 					}
 					else if (thermocoupleType is IThermocoupleTypeK)
 					{
-						thermocoupleRange = ThermocoupleRange1.TypeK;
+						thermocoupleRange = ThermocoupleRange1.K;
 					}
 					else if (thermocoupleType is IThermocoupleTypeN)
 					{
-						thermocoupleRange = ThermocoupleRange1.TypeN;
+						thermocoupleRange = ThermocoupleRange1.N;
 					}
 					else if (thermocoupleType is IThermocoupleTypeR)
 					{
-						thermocoupleRange = ThermocoupleRange1.TypeR;
+						thermocoupleRange = ThermocoupleRange1.R;
 					}
 					else if (thermocoupleType is IThermocoupleTypeS)
 					{
-						thermocoupleRange = ThermocoupleRange1.TypeS;
+						thermocoupleRange = ThermocoupleRange1.S;
 					}
 					else if (thermocoupleType is IThermocoupleTypeT)
 					{
-						thermocoupleRange = ThermocoupleRange1.TypeT;
+						thermocoupleRange = ThermocoupleRange1.T;
 					}
 
 					Protocol.ScanListAppendChannel(ChannelType1.Thermocouple, channel.Number - 1, thermocoupleRange);
@@ -528,58 +528,58 @@ namespace Pribero.Devices.DI2008
 				}
 				else if (!hasRate && channel is FrequencyIn frequency)
 				{
-					RateRange1 rateRange = RateRange1.Range50kHz;
+					RateRange1 rateRange = RateRange1.Rate50000;
 					double maximum = frequency.FrequencyRange.Maximum;
 					// The smallest band whose top is at or above the requested maximum is chosen.
 					// A maximum of 150 selects Range200Hz, and anything above 50000 keeps
 					// Range50kHz.
 					if (maximum <= 10d)
 					{
-						rateRange = RateRange1.Range10Hz;
+						rateRange = RateRange1.Rate10;
 					}
 					else if (maximum <= 20d)
 					{
-						rateRange = RateRange1.Range20Hz;
+						rateRange = RateRange1.Rate20;
 					}
 					else if (maximum <= 50d)
 					{
-						rateRange = RateRange1.Range50Hz;
+						rateRange = RateRange1.Rate50;
 					}
 					else if (maximum <= 100d)
 					{
-						rateRange = RateRange1.Range100Hz;
+						rateRange = RateRange1.Rate100;
 					}
 					else if (maximum <= 200d)
 					{
-						rateRange = RateRange1.Range200Hz;
+						rateRange = RateRange1.Rate200;
 					}
 					else if (maximum <= 500d)
 					{
-						rateRange = RateRange1.Range500Hz;
+						rateRange = RateRange1.Rate500;
 					}
 					else if (maximum <= 1000d)
 					{
-						rateRange = RateRange1.Range1kHz;
+						rateRange = RateRange1.Rate1000;
 					}
 					else if (maximum <= 2000d)
 					{
-						rateRange = RateRange1.Range2kHz;
+						rateRange = RateRange1.Rate2000;
 					}
 					else if (maximum <= 5000d)
 					{
-						rateRange = RateRange1.Range5kHz;
+						rateRange = RateRange1.Rate5000;
 					}
 					else if (maximum <= 10000d)
 					{
-						rateRange = RateRange1.Range10kHz;
+						rateRange = RateRange1.Rate10000;
 					}
 					else if (maximum <= 20000d)
 					{
-						rateRange = RateRange1.Range20kHz;
+						rateRange = RateRange1.Rate20000;
 					}
 					else if (maximum <= 50000d)
 					{
-						rateRange = RateRange1.Range50kHz;
+						rateRange = RateRange1.Rate50000;
 					}
 
 					Protocol.ScanListAppendChannel(ChannelType1.Rate, rateRange);

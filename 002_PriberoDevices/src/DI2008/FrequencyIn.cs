@@ -7,7 +7,7 @@ namespace Pribero.Devices.DI2008
     /*
      * Models the DI-2008's frequency input channel configuration.
      */
-    public class FrequencyIn : ChannelIn, IFrequency, Dynamic.IFrequencyRanges, Dynamic.IMovingAverage
+    public class FrequencyIn : ChannelIn, IFrequency, IFrequencyRanges, IMovingAverage, Dynamic.IFrequencyRanges, Dynamic.IMovingAverage
     {
         protected IReadOnlyRange<double> mCountRange;
         

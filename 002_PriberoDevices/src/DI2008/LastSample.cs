@@ -4,7 +4,7 @@ using Pribero.Protocols.DI2008;
 
 namespace Pribero.Devices.DI2008
 {
-	public class LastSample : ILastSample
+	public class LastSample : ILastSample, Dynamic.IAcquisitionModeType
 	{
 		public LastSample()
 		{

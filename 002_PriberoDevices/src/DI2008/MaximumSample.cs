@@ -4,7 +4,7 @@ using Pribero.Protocols.DI2008;
 
 namespace Pribero.Devices.DI2008
 {
-	public class MaximumSample : IMaximumSample
+	public class MaximumSample : IMaximumSample, Dynamic.IAcquisitionModeType
 	{
 		public MaximumSample()
 		{

@@ -4,7 +4,7 @@ using Pribero.Protocols.DI2008;
 
 namespace Pribero.Devices.DI2008
 {
-	public class MinimumSample : IMinimumSample
+	public class MinimumSample : IMinimumSample, Dynamic.IAcquisitionModeType
 	{
 		public MinimumSample()
 		{

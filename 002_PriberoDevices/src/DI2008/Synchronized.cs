@@ -76,7 +76,7 @@ namespace Pribero.Devices.DI2008
                     // Taken only after a read reported a SynchronizationException. The resync is
                     // always sent in this case, and the flag is cleared so the next initialization
                     // takes the normal path.
-                    ConfiguredResult[i] = ((Device)Devices[i]).Protocol.SyncGetAsync(Protocols.DI2108P.SyncGetDetail.SyncSnapshotAtLast, cancellationToken).ConfigureAwait(false);
+                    ConfiguredResult[i] = ((Device)Devices[i]).Protocol.SyncGetAsync(Protocols.Enums.SyncGetDetail1.ForcedResync, cancellationToken).ConfigureAwait(false);
                 }
                 for (int i = 0; i < Devices.Count; i++)
                 {
@@ -95,7 +95,7 @@ namespace Pribero.Devices.DI2008
             {
                 for (int i = 0; i < Devices.Count; i++)
                 {
-                    ConfiguredResult[i] = ((Device)Devices[i]).Protocol.SyncGetAsync(Protocols.DI2108P.SyncGetDetail.SyncSnapshotAtFirst, cancellationToken).ConfigureAwait(false);
+                    ConfiguredResult[i] = ((Device)Devices[i]).Protocol.SyncGetAsync(Protocols.Enums.SyncGetDetail1.PreferredTimingConstant, cancellationToken).ConfigureAwait(false);
                 }
                 for (int i = 0; i < Devices.Count; i++)
                 {
@@ -107,7 +107,7 @@ namespace Pribero.Devices.DI2008
                 // average. Any device that disagrees causes the average to be sent to all units.
                 for (int i = 0; i < Devices.Count; i++)
                 {
-                    ConfiguredResult[i] = ((Device)Devices[i]).Protocol.SyncGetAsync(Protocols.DI2108P.SyncGetDetail.SyncSnapshot, cancellationToken).ConfigureAwait(false);
+                    ConfiguredResult[i] = ((Device)Devices[i]).Protocol.SyncGetAsync(Protocols.Enums.SyncGetDetail1.ActiveTimingConstant, cancellationToken).ConfigureAwait(false);
                 }
                 for (int i = 0; i < Devices.Count; i++)
                 {
@@ -138,7 +138,7 @@ namespace Pribero.Devices.DI2008
             }
         }
 
-        public ReadOnlyIndexerProperty<Type> SupportedDeviceTypes { get; private set; }
+        public IReadOnlyIndexerProperty<Type> SupportedDeviceTypes { get; private set; }
 
         public async Task AcquisitionStartAsync()
         {
@@ -213,7 +213,7 @@ namespace Pribero.Devices.DI2008
                 // Only the first device's sync register is read. Its value, with bit 1024 toggled,
                 // is the start argument used for every unit. A result of 0 is replaced by 1 so
                 // that a zero argument is never sent.
-                dual = (await ((Device)Devices[0]).Protocol.SyncGetAsync(Protocols.DI2108P.SyncGetDetail.SyncRegister, cancellationToken))[0];
+                dual = (await ((Device)Devices[0]).Protocol.SyncGetAsync(Protocols.Enums.SyncGetDetail1.TimeParameter, cancellationToken))[0];
                 dual = dual ^ 1024;
                 if (dual == 0) dual = 1;
  

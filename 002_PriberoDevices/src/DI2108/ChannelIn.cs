@@ -9,7 +9,7 @@ namespace Pribero.Devices.DI2108
     /// Base for DI2108 input channels: holds the acquisition mode and works out the sample rates
     /// the hardware allows.
     /// </summary>
-    public abstract class ChannelIn : IChannelIn, IChannelSampleRate, Dynamic.IAcquisitionMode, Dynamic.IReadOnlyChannelSampleRate
+    public abstract class ChannelIn : IChannelIn, IAcquisitionMode, IChannelSampleRate, Dynamic.IAcquisitionMode, Dynamic.IReadOnlyChannelSampleRate
     {
         /// <summary>
         /// Per-channel rate at the smallest scan divisor, shared across the analog channels, times

@@ -305,19 +305,19 @@ namespace Pribero.Devices.DI2108
                     // Other modes send no filter command and keep whatever the device holds.
                     if (mChannelsIn[i].AcquisitionMode is ILastSample)
                     {
-                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.LastSample, cancellationToken).ConfigureAwait(false);
+                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.LastPoint, cancellationToken).ConfigureAwait(false);
                     }
                     else if (mChannelsIn[i].AcquisitionMode is ICascadedIntegratorCombFilter)
                     {
-                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.CascadedIntegratorCombFilter, cancellationToken).ConfigureAwait(false);
+                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.CicFilter, cancellationToken).ConfigureAwait(false);
                     }
                     else if (mChannelsIn[i].AcquisitionMode is IMaximumSample)
                     {
-                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.MaximumSample, cancellationToken).ConfigureAwait(false);
+                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.Maximum, cancellationToken).ConfigureAwait(false);
                     }
                     else if (mChannelsIn[i].AcquisitionMode is IMinimumSample)
                     {
-                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.MinimumSample, cancellationToken).ConfigureAwait(false);
+                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.Minimum, cancellationToken).ConfigureAwait(false);
                     }
                 }
                 else if (mChannelsIn[i] is DigitalIn)
@@ -340,20 +340,20 @@ namespace Pribero.Devices.DI2108
                 {
                     // Chooses the smallest range whose top is at least FrequencyRange.Maximum,
                     // e.g. a maximum of 150 gives Range200. Anything above 50e3 keeps Range50000.
-                    var rangeCode = RateRange1.Range50000;
+                    var rangeCode = RateRange1.Rate50000;
                     var channel = (FrequencyIn)mChannelsIn[i];
-                    if (channel.FrequencyRange.Maximum <= 10) { rangeCode = RateRange1.Range10; }
-                    else if (channel.FrequencyRange.Maximum <= 20) { rangeCode = RateRange1.Range20; }
-                    else if (channel.FrequencyRange.Maximum <= 50) { rangeCode = RateRange1.Range50; }
-                    else if (channel.FrequencyRange.Maximum <= 100) { rangeCode = RateRange1.Range100; }
-                    else if (channel.FrequencyRange.Maximum <= 200) { rangeCode = RateRange1.Range200; }
-                    else if (channel.FrequencyRange.Maximum <= 500) { rangeCode = RateRange1.Range500; }
-                    else if (channel.FrequencyRange.Maximum <= 1e3) { rangeCode = RateRange1.Range1000; }
-                    else if (channel.FrequencyRange.Maximum <= 2e3) { rangeCode = RateRange1.Range2000; }
-                    else if (channel.FrequencyRange.Maximum <= 5e3) { rangeCode = RateRange1.Range5000; }
-                    else if (channel.FrequencyRange.Maximum <= 10e3) { rangeCode = RateRange1.Range10000; }
-                    else if (channel.FrequencyRange.Maximum <= 20e3) { rangeCode = RateRange1.Range20000; }
-                    else if (channel.FrequencyRange.Maximum <= 50e3) { rangeCode = RateRange1.Range50000; }
+                    if (channel.FrequencyRange.Maximum <= 10) { rangeCode = RateRange1.Rate10; }
+                    else if (channel.FrequencyRange.Maximum <= 20) { rangeCode = RateRange1.Rate20; }
+                    else if (channel.FrequencyRange.Maximum <= 50) { rangeCode = RateRange1.Rate50; }
+                    else if (channel.FrequencyRange.Maximum <= 100) { rangeCode = RateRange1.Rate100; }
+                    else if (channel.FrequencyRange.Maximum <= 200) { rangeCode = RateRange1.Rate200; }
+                    else if (channel.FrequencyRange.Maximum <= 500) { rangeCode = RateRange1.Rate500; }
+                    else if (channel.FrequencyRange.Maximum <= 1e3) { rangeCode = RateRange1.Rate1000; }
+                    else if (channel.FrequencyRange.Maximum <= 2e3) { rangeCode = RateRange1.Rate2000; }
+                    else if (channel.FrequencyRange.Maximum <= 5e3) { rangeCode = RateRange1.Rate5000; }
+                    else if (channel.FrequencyRange.Maximum <= 10e3) { rangeCode = RateRange1.Rate10000; }
+                    else if (channel.FrequencyRange.Maximum <= 20e3) { rangeCode = RateRange1.Rate20000; }
+                    else if (channel.FrequencyRange.Maximum <= 50e3) { rangeCode = RateRange1.Rate50000; }
                     Protocol.ScanListAppendChannel(ChannelType2.Rate, rangeCode);
                     hasRate = true;
                     _ScanListOffsets[i] = j;
@@ -479,7 +479,7 @@ namespace Pribero.Devices.DI2108
             }
             else
             {
-                await Protocol.AcquisitionStartAsync(AcquisitionStartMode2.Stream, cancellationToken).ConfigureAwait(false);
+                await Protocol.AcquisitionStartAsync(AcquisitionStartMode2.Normal, cancellationToken).ConfigureAwait(false);
             }
         }
         public async Task AcquisitionStopAsync()

@@ -13,7 +13,7 @@ namespace Pribero.Devices.DI2108
     /// <summary>
     /// Represents a frequency input channel on a DI-2108.
     /// </summary>
-    public class FrequencyIn : ChannelIn, IFrequency
+    public class FrequencyIn : ChannelIn, IFrequency, IFrequencyRanges, IMovingAverage, Dynamic.IFrequencyRanges, Dynamic.IMovingAverage
     {
         protected IReadOnlyRange<double> mCountRange;
 

@@ -14,7 +14,7 @@ namespace Pribero.Devices.DI2108P
     /// <summary>
     /// Represents an analog voltage input channel on a DI-2108P.
     /// </summary>
-    public class AnalogVoltageIn : ChannelIn, IAnalogVoltage
+    public class AnalogVoltageIn : ChannelIn, IAnalogVoltage, Dynamic.IAnalogVoltage
     {
         protected IReadOnlyRange<double> mCountRange;
 

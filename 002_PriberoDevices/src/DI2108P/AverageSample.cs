@@ -9,7 +9,7 @@ using Dynamic = Pribero.Devices.Dynamic;
 
 namespace Pribero.Devices.DI2108P
 {
-    public class AverageSample : IAverageSample
+    public class AverageSample : IAverageSample, Dynamic.IAcquisitionModeType
     {
         public AverageSample()
         {

@@ -16,7 +16,7 @@ namespace Pribero.Devices.DI2108P
     /// <summary>
     /// Represents an input channel on a DI-2108P.
     /// </summary>
-    public abstract class ChannelIn : IChannelIn
+    public abstract class ChannelIn : IChannelIn, IAcquisitionMode, IChannelSampleRate, Dynamic.IAcquisitionMode, Dynamic.IReadOnlyChannelSampleRate
     {
         protected IAcquisitionModeType mAcquisitionMode;
         private IReadOnlyRange<double> _DynamicSupportedSampleRateRange;

@@ -384,18 +384,18 @@ namespace Pribero.Devices.DI2108P
                         // Bipolar10 is kept when no case matches. A minimum of 0 selects unipolar;
                         // any other minimum is judged by its maximum alone. For example, 0..5
                         // gives Unipolar5 and -2.5..2.5 gives Bipolar2_5.
-                        var range = AnalogRange3.Bipolar10;
+                        var range = AnalogRange3.Bipolar10000;
                         var item = (AnalogVoltageIn)obj[ii];
                         if (0.0 == item.HardwareRange.Minimum)
                         {
-                            if (10.0 == item.HardwareRange.Maximum) { range = AnalogRange3.Unipolar10; }
-                            else if (5.0 == item.HardwareRange.Maximum) { range = AnalogRange3.Unipolar5; }
+                            if (10.0 == item.HardwareRange.Maximum) { range = AnalogRange3.Unipolar10000; }
+                            else if (5.0 == item.HardwareRange.Maximum) { range = AnalogRange3.Unipolar5000; }
                         }
                         else
                         {
-                            if (10.0 == item.HardwareRange.Maximum) { range = AnalogRange3.Bipolar10; }
-                            else if (5.0 == item.HardwareRange.Maximum) { range = AnalogRange3.Bipolar5; }
-                            else if (2.5 == item.HardwareRange.Maximum) { range = AnalogRange3.Bipolar2_5; }
+                            if (10.0 == item.HardwareRange.Maximum) { range = AnalogRange3.Bipolar10000; }
+                            else if (5.0 == item.HardwareRange.Maximum) { range = AnalogRange3.Bipolar5000; }
+                            else if (2.5 == item.HardwareRange.Maximum) { range = AnalogRange3.Bipolar2500; }
                         }
 
                         // Analog channel numbers are 1-based (SupportedChannels shifts the range
@@ -408,7 +408,7 @@ namespace Pribero.Devices.DI2108P
                         // sends no filter command.
                         if (obj[ii].AcquisitionMode is ILastSample)
                         {
-                            await Protocol.SetFilterAsync(obj[ii].Number - 1, FilterMode2.LastSample, cancellationToken).ConfigureAwait(false);
+                            await Protocol.SetFilterAsync(obj[ii].Number - 1, FilterMode2.LastPoint, cancellationToken).ConfigureAwait(false);
                         }
                         else if (obj[ii].AcquisitionMode is IAverageSample)
                         {
@@ -443,20 +443,20 @@ namespace Pribero.Devices.DI2108P
                         // Picks the smallest device range whose top is at or above the channel's
                         // maximum. For example, 150 gives Range200Hz. Above 50000 the default
                         // Range50kHz stays.
-                        var range = RateRange1.Range50kHz;
+                        var range = RateRange1.Rate50000;
                         var item = (FrequencyIn)obj[ii];
-                        if (10.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Range10Hz; }
-                        else if (20.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Range20Hz; }
-                        else if (50.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Range50Hz; }
-                        else if (100.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Range100Hz; }
-                        else if (200.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Range200Hz; }
-                        else if (500.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Range500Hz; }
-                        else if (1000.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Range1kHz; }
-                        else if (2000.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Range2kHz; }
-                        else if (5000.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Range5kHz; }
-                        else if (10000.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Range10kHz; }
-                        else if (20000.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Range20kHz; }
-                        else if (50000.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Range50kHz; }
+                        if (10.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Rate10; }
+                        else if (20.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Rate20; }
+                        else if (50.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Rate50; }
+                        else if (100.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Rate100; }
+                        else if (200.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Rate200; }
+                        else if (500.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Rate500; }
+                        else if (1000.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Rate1000; }
+                        else if (2000.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Rate2000; }
+                        else if (5000.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Rate5000; }
+                        else if (10000.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Rate10000; }
+                        else if (20000.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Rate20000; }
+                        else if (50000.0 >= item.FrequencyRange.Maximum) { range = RateRange1.Rate50000; }
 
                         Protocol.ScanListAppendChannel(ChannelType2.Rate, range);
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Pribero.Collections;
-using Pribero.Dynamic;
 using Pribero.Protocols.DI2108P;
 using IDynamicFrequencyRanges = Pribero.Devices.Dynamic.IFrequencyRanges;
 using IDynamicMovingAverage = Pribero.Devices.Dynamic.IMovingAverage;
@@ -13,7 +12,7 @@ namespace Pribero.Devices.DI2108P
 	/// <summary>
 	/// Frequency input whose raw count is scaled onto a selectable frequency range.
 	/// </summary>
-	public class FrequencyIn : ChannelIn, IFrequency, IDynamicFrequencyRanges, IDynamicMovingAverage
+	public class FrequencyIn : ChannelIn, IFrequency, IFrequencyRanges, IMovingAverage, IDynamicFrequencyRanges, IDynamicMovingAverage
 	{
 		public FrequencyIn( int channelNumber )
 		{

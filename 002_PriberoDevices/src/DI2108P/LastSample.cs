@@ -9,7 +9,7 @@ using Dynamic = Pribero.Devices.Dynamic;
 
 namespace Pribero.Devices.DI2108P
 {
-    public class LastSample : ILastSample
+    public class LastSample : ILastSample, Dynamic.IAcquisitionModeType
     {
         public LastSample()
         {

@@ -9,7 +9,7 @@ using Dynamic = Pribero.Devices.Dynamic;
 
 namespace Pribero.Devices.DI2108P
 {
-    public class MaximumSample : IMaximumSample
+    public class MaximumSample : IMaximumSample, Dynamic.IAcquisitionModeType
     {
         public MaximumSample()
         {

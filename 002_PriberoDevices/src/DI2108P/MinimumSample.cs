@@ -9,7 +9,7 @@ using Dynamic = Pribero.Devices.Dynamic;
 
 namespace Pribero.Devices.DI2108P
 {
-    public class MinimumSample : IMinimumSample
+    public class MinimumSample : IMinimumSample, Dynamic.IAcquisitionModeType
     {
         public MinimumSample()
         {

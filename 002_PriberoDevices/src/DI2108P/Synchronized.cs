@@ -1,6 +1,6 @@
 using Pribero.Collections;
 using Pribero.Exceptions;
-using Pribero.Protocols.DI2108P;
+using Pribero.Protocols.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -124,7 +124,7 @@ namespace Pribero.Devices.DI2108P
                 for (int x = 0; x < this.Devices.Count; x++)
                 {
                     // The cast to Device depends on ValidateDevicesType having passed above.
-                    syncTasks[x] = ((Device)this.Devices[x]).Protocol.SyncGetAsync(SyncGetDetail.SyncReset, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                    syncTasks[x] = ((Device)this.Devices[x]).Protocol.SyncGetAsync(SyncGetDetail1.ForcedResync, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 }
 
                 for (int x = 0; x < this.Devices.Count; x++)
@@ -142,7 +142,7 @@ namespace Pribero.Devices.DI2108P
                 // average the sync values of all devices
                 for (int x = 0; x < this.Devices.Count; x++)
                 {
-                    syncTasks[x] = ((Device)this.Devices[x]).Protocol.SyncGetAsync(SyncGetDetail.Sync, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                    syncTasks[x] = ((Device)this.Devices[x]).Protocol.SyncGetAsync(SyncGetDetail1.PreferredTimingConstant, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 }
 
                 for (int x = 0; x < this.Devices.Count; x++)
@@ -155,7 +155,7 @@ namespace Pribero.Devices.DI2108P
                 // check whether any device differs from the average
                 for (int x = 0; x < this.Devices.Count; x++)
                 {
-                    syncTasks[x] = ((Device)this.Devices[x]).Protocol.SyncGetAsync(SyncGetDetail.SyncCurrent, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                    syncTasks[x] = ((Device)this.Devices[x]).Protocol.SyncGetAsync(SyncGetDetail1.ActiveTimingConstant, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 }
 
                 for (int x = 0; x < this.Devices.Count; x++)
@@ -194,7 +194,7 @@ namespace Pribero.Devices.DI2108P
         /// <value>
         /// The supported device types.
         /// </value>
-        public ReadOnlyIndexerProperty<Type> SupportedDeviceTypes { get; private set; }
+        public IReadOnlyIndexerProperty<Type> SupportedDeviceTypes { get; private set; }
 
         /// <summary>
         /// Starts acquisition asynchronously.
@@ -303,7 +303,7 @@ namespace Pribero.Devices.DI2108P
             var tasks = new ConfiguredTaskAwaitable[Devices.Count];
 
             // get restart
-            int restart = (await ((Device)Devices[0]).Protocol.SyncGetAsync(SyncGetDetail.AcquisitionRestartate, cancellationToken))[0];
+            int restart = (await ((Device)Devices[0]).Protocol.SyncGetAsync(SyncGetDetail1.TimeParameter, cancellationToken))[0];
             // The value read from the first device has bit 0x0400 toggled, and the result is sent
             // to every device so they all start with the same value.
             restart = (restart ^ 0x0400);

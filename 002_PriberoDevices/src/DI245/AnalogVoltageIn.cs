@@ -8,7 +8,7 @@ namespace Pribero.Devices.DI245
     /// <summary>
     /// Represents an Analog Voltage Input (AIN) channel.
     /// </summary>
-    public class AnalogVoltageIn : ChannelIn, IAnalogVoltage
+    public class AnalogVoltageIn : ChannelIn, IAnalogVoltage, Dynamic.IAnalogVoltage
     {
         #region Fields
 

@@ -10,7 +10,7 @@ namespace Pribero.Devices.DI245
     /// Represents an input channel of a DI-245 device. This class must be inherited.
     /// </summary>
     /// <seealso cref="IChannelIn" />
-    public abstract class ChannelIn : IChannelIn
+    public abstract class ChannelIn : IChannelIn, IChannelSampleRate, Dynamic.IReadOnlyChannelSampleRate
     {
         #region C_TOR'S
 

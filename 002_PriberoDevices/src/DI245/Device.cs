@@ -435,22 +435,22 @@ namespace Pribero.Devices.DI245
             {
                 if (mChannelsIn[i] is AnalogVoltageIn)
                 {
-                    Protocols.Enums.AnalogRange1 hardwareRange = Protocols.Enums.AnalogRange1.PlusMinus50;
+                    Protocols.Enums.AnalogRange1 hardwareRange = Protocols.Enums.AnalogRange1.Bipolar50000;
                     var ai = (AnalogVoltageIn)mChannelsIn[i];
 
                     // Maximums are compared exactly. A value not listed keeps the ±50 default.
-                    if (ai.HardwareRange.Maximum == 50.0) { hardwareRange = Protocols.Enums.AnalogRange1.PlusMinus50; }
-                    else if (ai.HardwareRange.Maximum == 25.0) { hardwareRange = Protocols.Enums.AnalogRange1.PlusMinus25; }
-                    else if (ai.HardwareRange.Maximum == 10.0) { hardwareRange = Protocols.Enums.AnalogRange1.PlusMinus10; }
-                    else if (ai.HardwareRange.Maximum == 5.0) { hardwareRange = Protocols.Enums.AnalogRange1.PlusMinus5; }
-                    else if (ai.HardwareRange.Maximum == 2.5) { hardwareRange = Protocols.Enums.AnalogRange1.PlusMinus2pt5; }
-                    else if (ai.HardwareRange.Maximum == 1.0) { hardwareRange = Protocols.Enums.AnalogRange1.PlusMinus1; }
-                    else if (ai.HardwareRange.Maximum == 0.5) { hardwareRange = Protocols.Enums.AnalogRange1.PlusMinus0pt5; }
-                    else if (ai.HardwareRange.Maximum == 0.25) { hardwareRange = Protocols.Enums.AnalogRange1.PlusMinus0pt25; }
-                    else if (ai.HardwareRange.Maximum == 0.1) { hardwareRange = Protocols.Enums.AnalogRange1.PlusMinus0pt1; }
-                    else if (ai.HardwareRange.Maximum == 0.05) { hardwareRange = Protocols.Enums.AnalogRange1.PlusMinus0pt05; }
-                    else if (ai.HardwareRange.Maximum == 0.025) { hardwareRange = Protocols.Enums.AnalogRange1.PlusMinus0pt025; }
-                    else if (ai.HardwareRange.Maximum == 0.01) { hardwareRange = Protocols.Enums.AnalogRange1.PlusMinus0pt01; }
+                    if (ai.HardwareRange.Maximum == 50.0) { hardwareRange = Protocols.Enums.AnalogRange1.Bipolar50000; }
+                    else if (ai.HardwareRange.Maximum == 25.0) { hardwareRange = Protocols.Enums.AnalogRange1.Bipolar25000; }
+                    else if (ai.HardwareRange.Maximum == 10.0) { hardwareRange = Protocols.Enums.AnalogRange1.Bipolar10000; }
+                    else if (ai.HardwareRange.Maximum == 5.0) { hardwareRange = Protocols.Enums.AnalogRange1.Bipolar5000; }
+                    else if (ai.HardwareRange.Maximum == 2.5) { hardwareRange = Protocols.Enums.AnalogRange1.Bipolar2500; }
+                    else if (ai.HardwareRange.Maximum == 1.0) { hardwareRange = Protocols.Enums.AnalogRange1.Bipolar1000; }
+                    else if (ai.HardwareRange.Maximum == 0.5) { hardwareRange = Protocols.Enums.AnalogRange1.Bipolar500; }
+                    else if (ai.HardwareRange.Maximum == 0.25) { hardwareRange = Protocols.Enums.AnalogRange1.Bipolar250; }
+                    else if (ai.HardwareRange.Maximum == 0.1) { hardwareRange = Protocols.Enums.AnalogRange1.Bipolar100; }
+                    else if (ai.HardwareRange.Maximum == 0.05) { hardwareRange = Protocols.Enums.AnalogRange1.Bipolar50; }
+                    else if (ai.HardwareRange.Maximum == 0.025) { hardwareRange = Protocols.Enums.AnalogRange1.Bipolar25; }
+                    else if (ai.HardwareRange.Maximum == 0.01) { hardwareRange = Protocols.Enums.AnalogRange1.Bipolar10; }
 
                     // Converts the 1-based channel number back to the protocol's zero-based index.
                     Protocol.ScanListAppendChannel(
@@ -460,26 +460,26 @@ namespace Pribero.Devices.DI245
                 else if (mChannelsIn[i] is ThermocoupleIn)
                 {
                     Protocols.Enums.ThermocoupleRange1 hardwareRange =
-                        Protocols.Enums.ThermocoupleRange1.TypeJ; // default output
+                        Protocols.Enums.ThermocoupleRange1.J; // default output
 
                     var thermocouple = (ThermocoupleIn)mChannelsIn[i];
 
                     if (thermocouple.ThermocoupleType is
-                        IThermocoupleTypeB) { hardwareRange = Protocols.Enums.ThermocoupleRange1.TypeB; }
+                        IThermocoupleTypeB) { hardwareRange = Protocols.Enums.ThermocoupleRange1.B; }
                     else if (thermocouple.ThermocoupleType is
-                        IThermocoupleTypeE) { hardwareRange = Protocols.Enums.ThermocoupleRange1.TypeE; }
+                        IThermocoupleTypeE) { hardwareRange = Protocols.Enums.ThermocoupleRange1.E; }
                     else if (thermocouple.ThermocoupleType is
-                        IThermocoupleTypeJ) { hardwareRange = Protocols.Enums.ThermocoupleRange1.TypeJ; }
+                        IThermocoupleTypeJ) { hardwareRange = Protocols.Enums.ThermocoupleRange1.J; }
                     else if (thermocouple.ThermocoupleType is
-                        IThermocoupleTypeK) { hardwareRange = Protocols.Enums.ThermocoupleRange1.TypeK; }
+                        IThermocoupleTypeK) { hardwareRange = Protocols.Enums.ThermocoupleRange1.K; }
                     else if (thermocouple.ThermocoupleType is
-                        IThermocoupleTypeN) { hardwareRange = Protocols.Enums.ThermocoupleRange1.TypeN; }
+                        IThermocoupleTypeN) { hardwareRange = Protocols.Enums.ThermocoupleRange1.N; }
                     else if (thermocouple.ThermocoupleType is
-                        IThermocoupleTypeR) { hardwareRange = Protocols.Enums.ThermocoupleRange1.TypeR; }
+                        IThermocoupleTypeR) { hardwareRange = Protocols.Enums.ThermocoupleRange1.R; }
                     else if (thermocouple.ThermocoupleType is
-                        IThermocoupleTypeS) { hardwareRange = Protocols.Enums.ThermocoupleRange1.TypeS; }
+                        IThermocoupleTypeS) { hardwareRange = Protocols.Enums.ThermocoupleRange1.S; }
                     else if (thermocouple.ThermocoupleType is
-                        IThermocoupleTypeT) { hardwareRange = Protocols.Enums.ThermocoupleRange1.TypeT; }
+                        IThermocoupleTypeT) { hardwareRange = Protocols.Enums.ThermocoupleRange1.T; }
 
                     Protocol.ScanListAppendChannel(
                         Protocols.Enums.ChannelType1.Thermocouple, mChannelsIn[i].Number - 1, hardwareRange);
@@ -509,7 +509,7 @@ namespace Pribero.Devices.DI245
             {
                 Protocol.ScanListAppendChannel(
                     Protocols.Enums.ChannelType1.Analog,
-                    0, Protocols.Enums.AnalogRange1.PlusMinus50);
+                    0, Protocols.Enums.AnalogRange1.Bipolar50000);
                 _ScanListOffsets[0] = 1;
                 _CachedChannelsInScan++;
             }
@@ -518,7 +518,7 @@ namespace Pribero.Devices.DI245
             {
                 Protocol.ScanListAppendChannel(
                     Protocols.Enums.ChannelType1.Analog,
-                    0, Protocols.Enums.AnalogRange1.PlusMinus50);
+                    0, Protocols.Enums.AnalogRange1.Bipolar50000);
                 _ScanListOffsets[0] = 1; // CWIN(1)
                 _ScanListOffsets[1] = 1; // CWIN(2)
                 _CachedChannelsInScan++;

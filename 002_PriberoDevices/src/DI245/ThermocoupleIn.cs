@@ -10,7 +10,7 @@ namespace Pribero.Devices.DI245
     /// Thermocouple input whose temperature scale follows the selected thermocouple type, which
     /// defaults to type K.
     /// </summary>
-    public class ThermocoupleIn : ChannelIn, IThermocouple, Dynamic.IThermocouple
+    public class ThermocoupleIn : ChannelIn, IThermocouple, IExceptionsIn, Dynamic.IThermocouple
     {
         protected IReadOnlyRange<double> mCountRange;
         protected IThermocoupleType mThermocoupleType;

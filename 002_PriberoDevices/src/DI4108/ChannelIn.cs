@@ -9,7 +9,7 @@ using Pribero.Protocols.DI4108;
 namespace Pribero.Devices.DI4108
 {
     [SuppressMessage("Microsoft.Design", "CA1063:ImplementIDisposableCorrectly", Justification = "class is sealed")]
-    public abstract class ChannelIn : IChannelIn, Dynamic.IAcquisitionMode, Dynamic.IReadOnlyChannelSampleRate
+    public abstract class ChannelIn : IChannelIn, IAcquisitionMode, IChannelSampleRate, Dynamic.IAcquisitionMode, Dynamic.IReadOnlyChannelSampleRate
     {
         #region Protected Fields
 

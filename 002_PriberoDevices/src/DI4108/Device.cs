@@ -74,7 +74,8 @@ namespace Pribero.Devices.DI4108
                     // the value to int for SetScanRateAsync, and this rounding keeps that cast
                     // from dropping a fraction.
                     source[index] = Math.Round(value, MidpointRounding.AwayFromZero);
-                });
+                },
+                null);
             SupportedSingleScanInChannelTypes = new ReadOnlyIndexerProperty<Type>(new List<Type> { typeof(DigitalIn) });
             SupportedSingleScanOutChannelTypes = new ReadOnlyIndexerProperty<Type>(new List<Type> { typeof(DigitalOut) });
             FirmwareRevision = 0;
@@ -324,7 +325,7 @@ namespace Pribero.Devices.DI4108
                 // checked against that input's supported range, and every other input must match
                 // it exactly.
                 double sampleRate = mChannelsIn[0].GetSampleRate(this);
-                if(!mChannelsIn[0].GetSupportedSampleRateRange(this).ContainsValue(sampleRate))
+                if(!((Dynamic.IReadOnlyChannelSampleRate)mChannelsIn[0]).GetSupportedSampleRateRange(this).ContainsValue(sampleRate))
                 {
                     throw new NotSupportedException("Unsupported channel sample rate.");
                 }
@@ -453,49 +454,49 @@ namespace Pribero.Devices.DI4108
                 {
                     // The hardware range is chosen by exact equality with HardwareRange.Maximum.
                     // Any maximum not listed here falls back to TEN.
-                    AnalogRange4 a5 = AnalogRange4.TEN;
+                    AnalogRange4 a5 = AnalogRange4.Bipolar10000;
                     AnalogVoltageIn ai = (AnalogVoltageIn)mChannelsIn[i];
                     if (ai.HardwareRange.Maximum == 5)
                     {
-                        a5 = AnalogRange4.FIVE;
+                        a5 = AnalogRange4.Bipolar5000;
                     }
                     else if (ai.HardwareRange.Maximum == 2)
                     {
-                        a5 = AnalogRange4.TWO;
+                        a5 = AnalogRange4.Bipolar2000;
                     }
                     else if (ai.HardwareRange.Maximum == 1)
                     {
-                        a5 = AnalogRange4.ONE;
+                        a5 = AnalogRange4.Bipolar1000;
                     }
                     else if (ai.HardwareRange.Maximum == 0.5)
                     {
-                        a5 = AnalogRange4.POINT_FIVE;
+                        a5 = AnalogRange4.Bipolar500;
                     }
                     else if (ai.HardwareRange.Maximum == 0.2)
                     {
-                        a5 = AnalogRange4.POINT_TWO;
+                        a5 = AnalogRange4.Bipolar200;
                     }
                     // Converts the one-based analog number back to the protocol's zero-based
                     // index.
-                    Protocol.ScanListAppendChannel(ChannelType2.ANALOG, mChannelsIn[i].Number - 1, a5);
+                    Protocol.ScanListAppendChannel(ChannelType2.Analog, mChannelsIn[i].Number - 1, a5);
                     _ScanListOffsets[i] = j++;
                     // The filter is chosen by the acquisition mode's interface, and the first
                     // match wins. A mode matching none of these sends no filter command.
                     if (mChannelsIn[i].AcquisitionMode is ILastSample)
                     {
-                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.LAST_SAMPLE, cancellationToken).ConfigureAwait(false);
+                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.LastPoint, cancellationToken).ConfigureAwait(false);
                     }
                     else if (mChannelsIn[i].AcquisitionMode is ICascadedIntegratorCombFilter)
                     {
-                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.CASCADED_INTEGRATOR_COMB, cancellationToken).ConfigureAwait(false);
+                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.CicFilter, cancellationToken).ConfigureAwait(false);
                     }
                     else if (mChannelsIn[i].AcquisitionMode is IMaximumSample)
                     {
-                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.MAXIMUM_MODE, cancellationToken).ConfigureAwait(false);
+                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.Maximum, cancellationToken).ConfigureAwait(false);
                     }
                     else if (mChannelsIn[i].AcquisitionMode is IMinimumSample)
                     {
-                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.MINIMUM_MODE, cancellationToken).ConfigureAwait(false);
+                        await Protocol.SetFilterAsync(mChannelsIn[i].Number - 1, FilterMode1.Minimum, cancellationToken).ConfigureAwait(false);
                     }
                 }
                 else if (mChannelsIn[i] is DigitalIn)
@@ -504,7 +505,7 @@ namespace Pribero.Devices.DI4108
                     // offset, kept in dig.
                     if (!hasDigital)
                     {
-                        Protocol.ScanListAppendChannel(ChannelType2.DIGITAL);
+                        Protocol.ScanListAppendChannel(ChannelType2.Digital);
                         hasDigital = true;
                         _ScanListOffsets[i] = dig = j++;
                     }
@@ -518,57 +519,57 @@ namespace Pribero.Devices.DI4108
                     // Picks the smallest rate range whose top is at or above
                     // FrequencyRange.Maximum, so a maximum of 150 selects RATE_200_Hz. Anything
                     // above 50000 keeps the 50 kHz default.
-                    RateRange1 r1 = RateRange1.RATE_50_kHz;
+                    RateRange1 r1 = RateRange1.Rate50000;
                     FrequencyIn fi = (FrequencyIn)mChannelsIn[i];
                     if (fi.FrequencyRange.Maximum <= 10)
                     {
-                        r1 = RateRange1.RATE_10_Hz;
+                        r1 = RateRange1.Rate10;
                     }
                     else if (fi.FrequencyRange.Maximum <= 20)
                     {
-                        r1 = RateRange1.RATE_20_Hz;
+                        r1 = RateRange1.Rate20;
                     }
                     else if (fi.FrequencyRange.Maximum <= 50)
                     {
-                        r1 = RateRange1.RATE_50_Hz;
+                        r1 = RateRange1.Rate50;
                     }
                     else if (fi.FrequencyRange.Maximum <= 100)
                     {
-                        r1 = RateRange1.RATE_100_Hz;
+                        r1 = RateRange1.Rate100;
                     }
                     else if (fi.FrequencyRange.Maximum <= 200)
                     {
-                        r1 = RateRange1.RATE_200_Hz;
+                        r1 = RateRange1.Rate200;
                     }
                     else if (fi.FrequencyRange.Maximum <= 500)
                     {
-                        r1 = RateRange1.RATE_500_Hz;
+                        r1 = RateRange1.Rate500;
                     }
                     else if (fi.FrequencyRange.Maximum <= 1000)
                     {
-                        r1 = RateRange1.RATE_1_kHz;
+                        r1 = RateRange1.Rate1000;
                     }
                     else if (fi.FrequencyRange.Maximum <= 2000)
                     {
-                        r1 = RateRange1.RATE_2_kHz;
+                        r1 = RateRange1.Rate2000;
                     }
                     else if (fi.FrequencyRange.Maximum <= 5000)
                     {
-                        r1 = RateRange1.RATE_5_kHz;
+                        r1 = RateRange1.Rate5000;
                     }
                     else if (fi.FrequencyRange.Maximum <= 10000)
                     {
-                        r1 = RateRange1.RATE_10_kHz;
+                        r1 = RateRange1.Rate10000;
                     }
                     else if (fi.FrequencyRange.Maximum <= 20000)
                     {
-                        r1 = RateRange1.RATE_20_kHz;
+                        r1 = RateRange1.Rate20000;
                     }
                     else if (fi.FrequencyRange.Maximum <= 50000)
                     {
-                        r1 = RateRange1.RATE_50_kHz;
+                        r1 = RateRange1.Rate50000;
                     }
-                    Protocol.ScanListAppendChannel(ChannelType2.RATE, r1);
+                    Protocol.ScanListAppendChannel(ChannelType2.Rate, r1);
                     hasRate = true;
                     _ScanListOffsets[i] = j++;
                     // The frequency input must implement IMovingAverage, or this cast throws
@@ -579,7 +580,7 @@ namespace Pribero.Devices.DI4108
                 else if (!hasCounter && mChannelsIn[i] is CounterIn)
                 {
                     // Only the first counter input is appended to the scan list.
-                    Protocol.ScanListAppendChannel(ChannelType2.EVENT);
+                    Protocol.ScanListAppendChannel(ChannelType2.Counter);
                     hasCounter = true;
                     _ScanListOffsets[i] = j++;
                 }
@@ -789,11 +790,11 @@ namespace Pribero.Devices.DI4108
             // DIO 6 whenever this is set.
             if (UseExternalClock)
             {
-                await Protocol.AcquisitionStartAsync(AcquisitionStartMode2.EXTERNAL_SINGLE_RATE_EVENT, cancellationToken).ConfigureAwait(false);
+                await Protocol.AcquisitionStartAsync(AcquisitionStartMode2.External, cancellationToken).ConfigureAwait(false);
             }
             else
             {
-                await Protocol.AcquisitionStartAsync(AcquisitionStartMode2.RUN, cancellationToken).ConfigureAwait(false);
+                await Protocol.AcquisitionStartAsync(AcquisitionStartMode2.Normal, cancellationToken).ConfigureAwait(false);
             }
         }
 

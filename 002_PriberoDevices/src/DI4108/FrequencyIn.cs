@@ -8,7 +8,7 @@ namespace Pribero.Devices.DI4108
     /// <summary>
     /// Represents a Frequency Input (FREQ) channel.
     /// </summary>
-    public class FrequencyIn : ChannelIn, IFrequency
+    public class FrequencyIn : ChannelIn, IFrequency, IFrequencyRanges, IMovingAverage, Dynamic.IFrequencyRanges, Dynamic.IMovingAverage
     {
         #region Fields
 

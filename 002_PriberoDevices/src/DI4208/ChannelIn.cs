@@ -5,7 +5,6 @@ namespace Pribero.Devices.DI4208
     using System.Reflection;
     using Collections;
     using Protocols.DI4208;
-    using Dynamic;
 
     using DynamicIAcquisitionMode = Dynamic.IAcquisitionMode;
     using DynamicIReadOnlyChannelSampleRate = Dynamic.IReadOnlyChannelSampleRate;
@@ -14,7 +13,7 @@ namespace Pribero.Devices.DI4208
     /// Base for device input channels: checks the acquisition mode against the supported types and
     /// derives the sample rate from the device clock.
     /// </summary>
-    public abstract class ChannelIn : IChannelIn
+    public abstract class ChannelIn : IChannelIn, IAcquisitionMode, IChannelSampleRate, DynamicIAcquisitionMode, DynamicIReadOnlyChannelSampleRate
     {
         public abstract double ConvertFromRawData(Int16 sample);
 

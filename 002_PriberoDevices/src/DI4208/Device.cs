@@ -440,38 +440,38 @@ namespace Pribero.Devices.DI4208
                     // Set channel range.
                     if (channel.HardwareRange.Maximum == 50)
                     {
-                        range = AnalogRange2.Volts50;
+                        range = AnalogRange2.Bipolar50000;
                     }
                     else if (channel.HardwareRange.Maximum == 20)
                     {
-                        range = AnalogRange2.Volts20;
+                        range = AnalogRange2.Bipolar20000;
                     }
                     else if (channel.HardwareRange.Maximum == 10)
                     {
-                        range = AnalogRange2.Volts10;
+                        range = AnalogRange2.Bipolar10000;
                     }
                     else if (channel.HardwareRange.Maximum == 5)
                     {
-                        range = AnalogRange2.Volts5;
+                        range = AnalogRange2.Bipolar5000;
                     }
                     else if (channel.HardwareRange.Maximum == 2)
                     {
-                        range = AnalogRange2.Volts2;
+                        range = AnalogRange2.Bipolar2000;
                     }
 
                     // Set channel mode, channel
-                    Protocol.ScanListAppendChannel(ChannelType2.AnalogIn, mChannelsIn[idx].Number - 1, range);
+                    Protocol.ScanListAppendChannel(ChannelType2.Analog, mChannelsIn[idx].Number - 1, range);
                     // Track the number of samples in a scan.
                     _ScanListOffsets[idx] = offset++;
 
                     // Set filter.
                     if (mChannelsIn[idx].AcquisitionMode is ILastSample)
                     {
-                        await Protocol.SetFilterAsync(mChannelsIn[idx].Number - 1, FilterMode1.None, cancellationToken).ConfigureAwait(false);
+                        await Protocol.SetFilterAsync(mChannelsIn[idx].Number - 1, FilterMode1.LastPoint, cancellationToken).ConfigureAwait(false);
                     }
                     else if (mChannelsIn[idx].AcquisitionMode is ICascadedIntegratorCombFilter)
                     {
-                        await Protocol.SetFilterAsync(mChannelsIn[idx].Number - 1, FilterMode1.Average, cancellationToken).ConfigureAwait(false);
+                        await Protocol.SetFilterAsync(mChannelsIn[idx].Number - 1, FilterMode1.CicFilter, cancellationToken).ConfigureAwait(false);
                     }
                     else if (mChannelsIn[idx].AcquisitionMode is IMaximumSample)
                     {
@@ -486,7 +486,7 @@ namespace Pribero.Devices.DI4208
                 {
                     if (!hasDigital)
                     {
-                        Protocol.ScanListAppendChannel(ChannelType2.DigitalIn);
+                        Protocol.ScanListAppendChannel(ChannelType2.Digital);
                         hasDigital = true;
                         // Track the number of samples in a scan.
                         _ScanListOffsets[idx] = dioffset = offset++;
@@ -496,57 +496,57 @@ namespace Pribero.Devices.DI4208
                 }
                 else if (!hasRate && mChannelsIn[idx] is FrequencyIn)
                 {
-                    RateRange1 range = RateRange1.Hz50000;
+                    RateRange1 range = RateRange1.Rate50000;
                     FrequencyIn channel = (FrequencyIn)mChannelsIn[idx];
 
                     // Set channel range.
                     if (channel.FrequencyRange.Maximum <= 10)
                     {
-                        range = RateRange1.Hz10;
+                        range = RateRange1.Rate10;
                     }
                     else if (channel.FrequencyRange.Maximum <= 20)
                     {
-                        range = RateRange1.Hz20;
+                        range = RateRange1.Rate20;
                     }
                     else if (channel.FrequencyRange.Maximum <= 50)
                     {
-                        range = RateRange1.Hz50;
+                        range = RateRange1.Rate50;
                     }
                     else if (channel.FrequencyRange.Maximum <= 100)
                     {
-                        range = RateRange1.Hz100;
+                        range = RateRange1.Rate100;
                     }
                     else if (channel.FrequencyRange.Maximum <= 200)
                     {
-                        range = RateRange1.Hz200;
+                        range = RateRange1.Rate200;
                     }
                     else if (channel.FrequencyRange.Maximum <= 500)
                     {
-                        range = RateRange1.Hz500;
+                        range = RateRange1.Rate500;
                     }
                     else if (channel.FrequencyRange.Maximum <= 1000)
                     {
-                        range = RateRange1.Hz1000;
+                        range = RateRange1.Rate1000;
                     }
                     else if (channel.FrequencyRange.Maximum <= 2000)
                     {
-                        range = RateRange1.Hz2000;
+                        range = RateRange1.Rate2000;
                     }
                     else if (channel.FrequencyRange.Maximum <= 5000)
                     {
-                        range = RateRange1.Hz5000;
+                        range = RateRange1.Rate5000;
                     }
                     else if (channel.FrequencyRange.Maximum <= 10000)
                     {
-                        range = RateRange1.Hz10000;
+                        range = RateRange1.Rate10000;
                     }
                     else if (channel.FrequencyRange.Maximum <= 20000)
                     {
-                        range = RateRange1.Hz20000;
+                        range = RateRange1.Rate20000;
                     }
                     else if (channel.FrequencyRange.Maximum <= 50000)
                     {
-                        range = RateRange1.Hz50000;
+                        range = RateRange1.Rate50000;
                     }
 
                     // Set channel range, and averaging factor.
@@ -743,11 +743,11 @@ namespace Pribero.Devices.DI4208
             // no effect until the next start.
             if (UseExternalClock)
             {
-                await Protocol.AcquisitionStartAsync(AcquisitionStartMode2.ExternalClock, cancellationToken).ConfigureAwait(false);
+                await Protocol.AcquisitionStartAsync(AcquisitionStartMode2.External, cancellationToken).ConfigureAwait(false);
             }
             else
             {
-                await Protocol.AcquisitionStartAsync(AcquisitionStartMode2.InternalClock, cancellationToken).ConfigureAwait(false);
+                await Protocol.AcquisitionStartAsync(AcquisitionStartMode2.Normal, cancellationToken).ConfigureAwait(false);
             }
         }
 

@@ -8,7 +8,7 @@ using Pribero.Protocols.DI4208;
 namespace Pribero.Devices.DI4208
 {
     [SuppressMessage("Microsoft.Design", "CA1063:ImplementIDisposableCorrectly", Justification = "class is sealed")]
-    public class FrequencyIn : ChannelIn, IFrequency, IMovingAverage, Dynamic.IFrequencyRanges, Dynamic.IMovingAverage
+    public class FrequencyIn : ChannelIn, IFrequency, IFrequencyRanges, IMovingAverage, Dynamic.IFrequencyRanges, Dynamic.IMovingAverage
     {
         #region Protected Fields
 
