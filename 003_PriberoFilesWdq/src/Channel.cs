@@ -77,9 +77,16 @@ namespace Pribero.Files.Wdq
         /// <summary>
         /// Units string
         /// </summary>
-        public String Units
+        public unsafe String Units
         {
             get { return m_CachedUnits; }
+            set
+            {
+                // The record holds ChannelUnitsSize characters and a terminating zero.
+                string units = value.Length > ChannelUnitsSize ? value.Substring(0, ChannelUnitsSize) : value;
+                StringToBytesAnsi(units, &m_Channel->Units.FixedElementField);
+                m_CachedUnits = units;
+            }
         }
 
         /// <summary>
@@ -223,9 +230,17 @@ namespace Pribero.Files.Wdq
         /// <summary>
         /// Annotation string (max length = 39 bytes)
         /// </summary>
-        public String Annotation
+        public unsafe String Annotation
         {
             get { return m_CachedAnnotation; }
+            set
+            {
+                int ret = Native.NativeMethods.AnnotationSet(m_Ptr, (byte)m_Index, value);
+                if (ret != ErrNo.SUCCESS)
+                    throw new Exceptions.ErrnoException(ret);
+                // Caches what the native side stored, at most ChannelAnnotationSize bytes.
+                m_CachedAnnotation = Marshal.PtrToStringAnsi(new IntPtr(&m_Channel->Annotation.FixedElementField));
+            }
         }
 
         /// <summary>
@@ -245,6 +260,21 @@ namespace Pribero.Files.Wdq
         /// Only code inside Channel can create instances.
         /// </summary>
         private Channel() { }
+
+        /// <summary>
+        /// Builds the view of channel index of an opened file; Wdq calls this when it opens one.
+        /// </summary>
+        internal static unsafe Channel FromNative(Native.WdqPtr ptr, Native.Wdq* wdq, int index)
+        {
+            Channel channel = new Channel();
+            channel.m_Ptr = ptr;
+            channel.m_Wdq = wdq;
+            channel.m_Index = index;
+            channel.m_Channel = (Native.Channel*)channel.m_Wdq->Channels.ToPointer() + index;
+            channel.m_CachedUnits = Marshal.PtrToStringAnsi(new IntPtr(&channel.m_Channel->Units.FixedElementField));
+            channel.m_CachedAnnotation = Marshal.PtrToStringAnsi(new IntPtr(&channel.m_Channel->Annotation.FixedElementField));
+            return channel;
+        }
 
         /// <summary>
         /// Writes str.Length bytes plus a terminating zero, so the destination must hold str.Length

@@ -440,6 +440,16 @@ namespace Pribero.Files.Wdq {
 		/// </summary>
 		private Header(){ }
 
+		/// <summary>
+		/// Builds the view over an opened file's header; Wdq calls this when it opens one.
+		/// </summary>
+		internal static unsafe Header FromNative(Native.Wdq* wdq) {
+			Header header = new Header();
+			header.m_Wdq = wdq;
+			header.m_ChannelAssignments = new ReadOnlySpan<byte>(&wdq->Header.ChannelAssignments.FixedElementField, ChannelAssignmentsSize).ToArray();
+			return header;
+		}
+
 	}
 
 }

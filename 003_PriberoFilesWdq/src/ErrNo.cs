@@ -1,0 +1,12 @@
+namespace Pribero.Files.Wdq {
+	/// <summary>
+	/// Return codes of the native library, which are errno numbers; SUCCESS is 0.
+	/// </summary>
+	internal static class ErrNo {
+		public const int SUCCESS					= 0;
+		public const int ENOENT						= 2;
+		public const int EEXIST						= 17;
+		public const int EINVAL						= 22;
+	}
+
+}
