@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using LibUsbDotNet;
 using LibUsbDotNet.Main;
+using Pribero.Devices;
 
 namespace Pribero.Misc
 {
@@ -23,7 +26,7 @@ namespace Pribero.Misc
 	/// </code>
 	/// </example>
 	/// </remarks>
-	public class LibusbStream : Stream
+	public class LibusbStream : Stream, IStreamableConnection
 	{
 		#region Fields
 
@@ -345,6 +348,55 @@ namespace Pribero.Misc
 					// Stream.Write has no byte count.
 					throw new IOException(LibUsbDotNet.UsbDevice.LastErrorString);
 			}
+		}
+
+		/// <summary>
+		/// Flushes at once, so the unawaited FlushAsync in each Protocol constructor cannot discard the first reply later.
+		/// </summary>
+		public override Task FlushAsync(CancellationToken cancellationToken)
+		{
+			Flush();
+			return Task.CompletedTask;
+		}
+
+		#endregion
+		#region IStreamableConnection
+
+		// The device is opened by the constructor and closed for good by Dispose, which DisconnectAsync calls.
+		public bool IsConnected { get { return CanRead; } }
+		public Task ConnectAsync() { return ConnectAsync(CancellationToken.None); }
+		public Task ConnectAsync(CancellationToken cancellationToken)
+		{
+			if (!IsConnected)
+				throw new ObjectDisposedException(this.GetType().FullName);
+			return Task.CompletedTask;
+		}
+		public Task DisconnectAsync() { return DisconnectAsync(CancellationToken.None); }
+		public Task DisconnectAsync(CancellationToken cancellationToken)
+		{
+			Dispose();
+			return Task.CompletedTask;
+		}
+		public Task ReadFlushAsync() { return ReadFlushAsync(CancellationToken.None); }
+		public Task ReadFlushAsync(CancellationToken cancellationToken)
+		{
+			mReader.ReadFlush();
+			return Task.CompletedTask;
+		}
+		public Task WriteFlushAsync() { return WriteFlushAsync(CancellationToken.None); }
+		public Task WriteFlushAsync(CancellationToken cancellationToken)
+		{
+			mWriter.Flush();
+			return Task.CompletedTask;
+		}
+		Task<int> IStreamWrite.WriteAsync(byte[] buffer, int offset, int count) { return ((IStreamWrite)this).WriteAsync(buffer, offset, count, CancellationToken.None); }
+		/// <summary>
+		/// Writes on its own task: Stream.WriteAsync would queue the write behind a pending ReadAsync, such as a
+		/// stop sent while a read loop waits for data.
+		/// </summary>
+		Task<int> IStreamWrite.WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+		{
+			return Task.Run(() => { Write(buffer, offset, count); return count; }, cancellationToken);
 		}
 
 		#endregion
