@@ -1,7 +1,7 @@
 // Stand-in, not a real instrument: a simulated unit behind the LibUsbDotNet replacement. It
 // answers the instruments' ASCII commands and streams scans computed from its inputs and from
 // the commands it was sent. Each model (Unit1100.cs ...) adds its product id, command set,
-// analog encoding and scan clock.
+// analog encoding and scan clock; a model with commands of its own overrides Command.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -42,6 +42,10 @@ namespace LibUsbDotNet.Simulation
         long streamed;
         int packetSize, counterBase, activeConstant;
 
+        /// <summary>
+        /// packetSize and srate are the model's packet bytes and clock divisor until ps and
+        /// srate are sent.
+        /// </summary>
         protected Unit(int pid, string name, string serial, int packetSize, int srate)
         {
             Pid = pid;
@@ -159,14 +163,15 @@ namespace LibUsbDotNet.Simulation
             }
         }
 
-        void Send(string text) { transfers.Enqueue(Encoding.ASCII.GetBytes(text + "\r")); }
+        /// <summary>Queues text and a CR as one IN transfer.</summary>
+        protected void Send(string text) { transfers.Enqueue(Encoding.ASCII.GetBytes(text + "\r")); }
 
         /// <summary>
         /// Carries out one command line: idle, it echoes the line, with " value" for a query;
         /// streaming, it applies led/endo/dout/reset 1 silently and ignores all else but stop.
         /// start and syncstart are never echoed, and stop is always answered by "stop\r".
         /// </summary>
-        void Command(string text)
+        protected virtual void Command(string text)
         {
             var word = text.Split(' ');
             if (!Commands.Split(' ').Contains(word[0]) || Streaming && !StreamingCommands.Contains(word[0])) return;
