@@ -25,10 +25,14 @@ namespace LibUsbDotNet.Simulation
         static readonly Dictionary<string, Func<string, Unit>> Models = new Dictionary<string, Func<string, Unit>>
         {
             ["1100"] = serial => new Unit1100(serial),
+            ["1110"] = serial => new Unit1110(serial),
             ["1120"] = serial => new Unit1120(serial),
             ["2008"] = serial => new Unit2008(serial),
             ["2108"] = serial => new Unit2108(serial),
             ["2109"] = serial => new Unit2108P(serial),
+            ["2450"] = serial => new Unit245(serial),
+            ["4108"] = serial => new Unit4108(serial),
+            ["4208"] = serial => new Unit4208(serial),
         };
         static readonly string[] StreamingCommands = { "led", "endo", "dout", "reset", "stop" };
 
