@@ -23,6 +23,10 @@ namespace Pribero.Tests
             ["2008"] = (typeof(Devices.DI2008.Device), true, "AnalogVoltageIn CounterIn DigitalIn DigitalOut FrequencyIn ThermocoupleIn", 8),
             ["2108"] = (typeof(Devices.DI2108.Device), true, "AnalogVoltageIn CounterIn DigitalIn DigitalOut FrequencyIn", 8),
             ["2109"] = (typeof(Devices.DI2108P.Device), true, "AnalogVoltageIn CounterIn DigitalIn DigitalOut FrequencyIn", 8),
+            ["1110"] = (typeof(Devices.DI1110.Device), true, "AnalogVoltageIn CounterIn DigitalIn DigitalOut FrequencyIn", 4),
+            ["2450"] = (typeof(Devices.DI245.Device), false, "AnalogVoltageIn DigitalIn ThermocoupleIn", 4),
+            ["4108"] = (typeof(Devices.DI4108.Device), false, "AnalogVoltageIn CounterIn DigitalIn DigitalOut FrequencyIn", 8),
+            ["4208"] = (typeof(Devices.DI4208.Device), false, "AnalogVoltageIn CounterIn DigitalIn DigitalOut FrequencyIn", 8),
         };
 
         // A device over the unit: through Discovery where it finds the model, else through its
@@ -45,6 +49,10 @@ namespace Pribero.Tests
                 case "1120": return new Devices.DI1120.Device(new Protocols.DI1120.Protocol(stream));
                 case "2008": return new Devices.DI2008.Device(new Protocols.DI2008.Protocol(stream));
                 case "2108": return new Devices.DI2108.Device(new Protocols.DI2108.Protocol(stream));
+                case "1110": return new Devices.DI1110.Device(new Protocols.DI1110.Protocol(stream));
+                case "2450": return new Devices.DI245.Device(new Protocols.DI245.Protocol(stream));
+                case "4108": return new Devices.DI4108.Device(new Protocols.DI4108.Protocol(stream));
+                case "4208": return new Devices.DI4208.Device(new Protocols.DI4208.Protocol(stream));
                 default: return new Devices.DI2108P.Device(new Protocols.DI2108P.Protocol(stream));
             }
         }
@@ -91,7 +99,7 @@ namespace Pribero.Tests
                 await connection.ConnectAsync();
                 Assert.True(connection.IsConnected);
                 await device.QueryDeviceAsync();
-                Assert.Equal(("Pribero Instruments, Inc.", "DI-" + (model == "2109" ? "2108-P" : model), "Q1W2E3R4"), (device.Manufacturer, device.Model, device.Serial));
+                Assert.Equal(("Pribero Instruments, Inc.", "DI-" + (model == "2109" ? "2108-P" : model == "2450" ? "245" : model), "Q1W2E3R4"), (device.Manufacturer, device.Model, device.Serial));
                 Assert.Equal(0x6A, (int)((dynamic)device).FirmwareRevision);
                 await connection.DisconnectAsync();
                 Assert.False(connection.IsConnected);
@@ -131,7 +139,7 @@ namespace Pribero.Tests
                     Assert.Throws<ArgumentOutOfRangeException>(() => device.ChannelFactory(supported.Key, supported.Value.Maximum + 1));
                 }
                 Assert.Equal(device.SupportedChannels.Count, device.Channels.Count);
-                Assert.Throws<ArgumentException>(() => device.ChannelFactory(typeof(Devices.DI245.ThermocoupleIn), 1));
+                Assert.Throws<ArgumentException>(() => device.ChannelFactory(typeof(IAnalogVoltage), 1));
                 Assert.Throws<ArgumentNullException>(() => device.ChannelFactory(null, 1));
                 ((IDisposable)device).Dispose();
             }
