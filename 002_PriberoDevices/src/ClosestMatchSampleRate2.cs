@@ -291,7 +291,7 @@ namespace Pribero.Devices
                 tempSampleRate = baseClock / checked(aqModeSamples * clockDivisor * channels);
             }
             if ((clockDivisor > clockDivisorsRange.Minimum) &&
-                ((tempSampleRate - (baseClock / checked(aqModeSamples * (clockDivisor - 1) * channels))) > (sampleRate - tempSampleRate)))
+                (((baseClock / checked(aqModeSamples * (clockDivisor - 1) * channels)) - sampleRate) < (sampleRate - tempSampleRate)))
             {
                 clockDivisor = checked(clockDivisor - 1);
                 tempSampleRate = baseClock / checked(aqModeSamples * clockDivisor * channels);

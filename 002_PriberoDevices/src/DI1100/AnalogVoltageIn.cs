@@ -56,9 +56,9 @@ namespace Pribero.Devices.DI1100
 
         public override double ConvertFromRawData(short sample)
         {
-            // Integer division by 16 drops the low four bits, for example 32752 / 16 = 2047, which
-            // maps to +10 V, and -32768 / 16 = -2048, which maps to -10 V.
-            return mCountRange.TransposeValueBetweenRanges(sample / 16, DataRange);
+            // Shifting right by 4 drops the low four bits, for example 32752 >> 4 = 2047, which
+            // maps to +10 V, and -32768 >> 4 = -2048, which maps to -10 V.
+            return mCountRange.TransposeValueBetweenRanges(sample >> 4, DataRange);
         }
 
         #endregion

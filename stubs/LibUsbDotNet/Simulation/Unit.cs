@@ -96,14 +96,21 @@ namespace LibUsbDotNet.Simulation
         /// <summary>The time parameter of the last syncstart.</summary>
         public int SyncTime { get; private set; }
         public bool Streaming { get; private set; }
+        /// <summary>m of the last start m: 0 normal, 2 external clock.</summary>
+        public int StartMode { get; private set; }
+        /// <summary>filter c m: m of analog input c.</summary>
+        public int[] Filters { get; } = new int[8];
 
         /// <summary>
         /// N in 1..3 makes the next packet end with the trailer "stop 0N\r\0\0".
         /// </summary>
         public int Trailer { get; set; }
 
-        protected int Srate { get; private set; }
-        protected int Dec { get; private set; } = 1;
+        /// <summary>The clock divisor and decimation sent by srate and dec.</summary>
+        public int Srate { get; private set; }
+        public int Dec { get; private set; } = 1;
+        /// <summary>Scans per second at the srate and dec sent, for the scan list sent.</summary>
+        public double ScanRate { get { return ScansPerSecond(scanList); } }
 
         /// <summary>The command words this model answers, separated by spaces.</summary>
         protected abstract string Commands { get; }
@@ -192,7 +199,8 @@ namespace LibUsbDotNet.Simulation
                 case "srate": Srate = arg(1); break;
                 case "dec": Dec = arg(1); break;
                 // The filters leave a steady input as it is.
-                case "filter": case "ffl": break;
+                case "filter": Filters[arg(1)] = arg(2); break;
+                case "ffl": break;
                 case "led": Led = arg(1); break;
                 case "endo": Directions = arg(1); break;
                 case "dout": Outputs = arg(1); break;
@@ -213,6 +221,7 @@ namespace LibUsbDotNet.Simulation
                     activeConstant = SyncConstant;
                     goto case "start";
                 case "start":
+                    if (word[0] == "start") StartMode = arg(1);
                     Streaming = true;
                     streamed = 0;
                     clock.Restart();
