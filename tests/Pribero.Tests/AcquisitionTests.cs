@@ -311,8 +311,8 @@ namespace Pribero.Tests
                 foreach (var channel in thermocouples.Skip(2)) device.Channels.Remove(channel);
                 foreach (var cjc in new[] { false, true })
                 {
-                    unit.Celsius[0] = cjc ? 100 : double.NaN;
-                    unit.CjcFault = cjc;
+                    unit.Open[0] = !cjc;
+                    unit.ColdJunctionFault = cjc;
                     foreach (var channel in new[] { open, good })
                     {
                         channel.DataIn.Clear();

@@ -10,8 +10,8 @@ namespace LibUsbDotNet.Simulation
     /// ±50, ±25, ±10, ±5, ±2.5, ±1 V, or ch | g &lt;&lt; 8 for ±500, ±250, ±100, ±50, ±25, ±10 mV, on
     /// the full 16-bit span; thermocouple entry ch | 0x1000 | t &lt;&lt; 8 with t 0-7 = type B, E, J,
     /// K, N, R, S, T, their range on -32767..32766. Scans per second: 8000 Hz (800 Hz with more
-    /// than one analog or thermocouple entry) / srate / dec / those entries. A thermocouple input
-    /// at NaN °C is open and reads -32768; with CjcFault every thermocouple entry reads 32767.
+    /// than one analog or thermocouple entry) / srate / dec / those entries. An open thermocouple
+    /// (Open[i]) reads -32768; with ColdJunctionFault every thermocouple entry reads 32767.
     /// </summary>
     public class Unit2008 : Unit
     {
@@ -21,15 +21,17 @@ namespace LibUsbDotNet.Simulation
 
         public Unit2008(string serial) : base(0x2008, "2008", serial, 128, 2232) { }
 
-        /// <summary>The cold-junction sensor has failed.</summary>
-        public bool CjcFault { get; set; }
+        /// <summary>Thermocouple i is open.</summary>
+        public bool[] Open { get; } = new bool[8];
+        /// <summary>The cold junction is at fault.</summary>
+        public bool ColdJunctionFault { get; set; }
 
         protected override string Commands { get { return "info ps slist srate dec filter ffl led endo dout din reset cjcdelta syncget syncset syncstart start stop"; } }
 
         protected override int Analog(int entry)
         {
             int gain = entry >> 8 & 7;
-            if ((entry & 0x1000) != 0) return double.IsNaN(Celsius[entry & 7]) ? -32768 : CjcFault ? 32767 : Lin(Celsius[entry & 7], Thermocouples[gain, 0], Thermocouples[gain, 1], -32767, 32766);
+            if ((entry & 0x1000) != 0) return Open[entry & 7] ? -32768 : ColdJunctionFault ? 32767 : Lin(Celsius[entry & 7], Thermocouples[gain, 0], Thermocouples[gain, 1], -32767, 32766);
             double range = (entry & 0x800) != 0 ? High[gain] : Low[gain];
             return Lin(Volts[entry & 7], -range, range, -32768, 32767);
         }
