@@ -326,7 +326,7 @@ namespace Pribero.Devices
                 tempSampleRate = baseClock / checked(aqModeSamples * clockDivisor);
             }
             if ((clockDivisor > clockDivisorsRange.Minimum) &&
-                ((tempSampleRate - (baseClock / checked(aqModeSamples * (clockDivisor - 1)))) > (sampleRate - tempSampleRate)))
+                (((baseClock / checked(aqModeSamples * (clockDivisor - 1))) - sampleRate) < (sampleRate - tempSampleRate)))
             {
                 clockDivisor = checked(clockDivisor - 1);
                 tempSampleRate = baseClock / checked(aqModeSamples * clockDivisor);

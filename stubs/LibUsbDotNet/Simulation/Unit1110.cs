@@ -11,6 +11,9 @@ namespace LibUsbDotNet.Simulation
     {
         public Unit1110(string serial) : base(0x1110, "1110", serial, 512, 65535) { }
 
+        /// <summary>The divisor srate it was sent.</summary>
+        public int ScanRate { get { return Srate; } }
+
         protected override string Commands { get { return "info ps slist srate ffl endo dout din reset start stop"; } }
 
         protected override int Analog(int entry) { return Lin(Volts[entry & 7], -10, 10, -2048, 2047) << 4; }
