@@ -219,7 +219,7 @@ namespace Pribero.Devices
             // Steps back one divisor when the rate above the target is strictly nearer than the
             // current one below it.
             if (clockDivisor > clockDivisorsRange.Minimum
-                && calcSampleRate - baseClock / (aqModeSamples * (clockDivisor - 1)) > sampleRate - calcSampleRate)
+                && baseClock / (aqModeSamples * (clockDivisor - 1)) - sampleRate < sampleRate - calcSampleRate)
             {
                 clockDivisor--;
                 calcSampleRate = baseClock / (aqModeSamples * clockDivisor);

@@ -199,7 +199,7 @@ namespace Pribero.Devices
 
             // Steps back one divisor when the rate above the target is strictly nearer.
             if (clockDivisor > clockDivisorsRange.Minimum
-                && calcSampleRate - baseClock / (aqModeSamples * (clockDivisor - 1) * channels) > sampleRate - calcSampleRate)
+                && baseClock / (aqModeSamples * (clockDivisor - 1) * channels) - sampleRate < sampleRate - calcSampleRate)
             {
                 clockDivisor--;
                 calcSampleRate = baseClock / (aqModeSamples * clockDivisor * channels);

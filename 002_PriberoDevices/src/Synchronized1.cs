@@ -297,15 +297,10 @@ namespace Pribero.Devices
                         _DeviceMaxBandwidthRate[i] = ((IReadOnlyChannelSampleRate)j)
                             .GetSampleRate(Devices[i]);
                     }
-                    
-                    // Sits inside the channel loop, so the running value is multiplied by 2 × the
-                    // input channel count once per channel, not once per device. With 2 channels
-                    // at 100 Hz and 2 scan channels: 100 × 4 = 400 after the first, then 400 × 4 =
-                    // 1600 after the second.
-                    _DeviceMaxBandwidthRate[i] = _DeviceMaxBandwidthRate[i]
-                        * 2 /*sizeof(short)*/
-                        * ((Devices.DI2108P.Device)Devices[i]).CountScanChannelsIn();
                 }
+                _DeviceMaxBandwidthRate[i] = _DeviceMaxBandwidthRate[i]
+                    * 2 /*sizeof(short)*/
+                    * ((Devices.DI2108P.Device)Devices[i]).CountScanChannelsIn();
                 if(_MaxBandwidthRate < _DeviceMaxBandwidthRate[i])
                 {
                     _MaxBandwidthRate = _DeviceMaxBandwidthRate[i];
@@ -547,8 +542,7 @@ namespace Pribero.Devices
 
         /// <summary>
         /// Requires every device to be a DI2108P and rejects a group that mixes firmware below 110
-        /// with firmware 110 or above. The cast comes before the type check, so a foreign device
-        /// throws InvalidCastException, not NotSupportedException.
+        /// with firmware 110 or above.
         /// </summary>
         protected async Task ValidateDevicesType
         (
@@ -562,13 +556,13 @@ namespace Pribero.Devices
 
             foreach (var i in Devices)
             {
-                var device = (Devices.DI2108P.Device)i;
+                var device = i as Devices.DI2108P.Device;
                 var supported = false;
 
                 for (var j = 0; j < SupportedDeviceTypes.Count; j++)
                 {
                     if (SupportedDeviceTypes[j].GetTypeInfo()
-                        .IsAssignableFrom(device.GetType().GetTypeInfo()))
+                        .IsAssignableFrom(i.GetType().GetTypeInfo()))
                     {
                         supported = true;
                         break;

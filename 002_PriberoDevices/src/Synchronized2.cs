@@ -285,13 +285,10 @@ namespace Pribero.Devices
                         _DeviceMaxBandwidthRate[i] = ((IReadOnlyChannelSampleRate)j)
                             .GetSampleRate(Devices[i]);
                     }
-                    
-                    // Inside the channel loop, so the value is multiplied once per channel. Two
-                    // channels at 100 Hz and 2 scan channels give 1600, not 400.
-                    _DeviceMaxBandwidthRate[i] = _DeviceMaxBandwidthRate[i]
-                        * 2 /*sizeof(short)*/
-                        * ((Devices.DI2008.Device)Devices[i]).CountScanChannelsIn();
                 }
+                _DeviceMaxBandwidthRate[i] = _DeviceMaxBandwidthRate[i]
+                    * 2 /*sizeof(short)*/
+                    * ((Devices.DI2008.Device)Devices[i]).CountScanChannelsIn();
                 if(_MaxBandwidthRate < _DeviceMaxBandwidthRate[i])
                 {
                     _MaxBandwidthRate = _DeviceMaxBandwidthRate[i];
@@ -520,8 +517,7 @@ namespace Pribero.Devices
         }
 
         /// <summary>
-        /// Requires DI2008 devices with all firmware below 110 or all at 110 and above. The cast
-        /// comes first, so other device types throw InvalidCastException.
+        /// Requires DI2008 devices with all firmware below 110 or all at 110 and above.
         /// </summary>
         protected async Task ValidateDevicesType
         (
@@ -535,13 +531,13 @@ namespace Pribero.Devices
 
             foreach (var i in Devices)
             {
-                var device = (Devices.DI2008.Device)i;
+                var device = i as Devices.DI2008.Device;
                 var supported = false;
 
                 for (var j = 0; j < SupportedDeviceTypes.Count; j++)
                 {
                     if (SupportedDeviceTypes[j].GetTypeInfo()
-                        .IsAssignableFrom(device.GetType().GetTypeInfo()))
+                        .IsAssignableFrom(i.GetType().GetTypeInfo()))
                     {
                         supported = true;
                         break;
