@@ -35,10 +35,7 @@ namespace Pribero.Tests
         {
             if (Models[unit.Name].Discovered)
                 return (await Discovery.AllDevicesAsync()).Last(device => device.GetType() == Models[unit.Name].Device);
-            var found = UsbDevice.AllLibUsbDevices.FindAll(new UsbDeviceFinder(1667));
-            for (int i = found.Count - 1; ; i--)
-                if (found[i].Pid == unit.Pid && found[i].Open(out UsbDevice usb))
-                    return OpenAs(unit.Name, new LibusbStream(usb));
+            return OpenAs(unit.Name, UsbTests.Open(unit));
         }
 
         static IDevice OpenAs(string model, LibusbStream stream)

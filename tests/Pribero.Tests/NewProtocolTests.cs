@@ -1,14 +1,9 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using LibUsbDotNet;
-using LibUsbDotNet.Main;
 using LibUsbDotNet.Simulation;
-using Pribero.Collections;
 using Pribero.Exceptions;
-using Pribero.Misc;
 using Pribero.Protocols.Enums;
 using Xunit;
 
@@ -24,30 +19,14 @@ namespace Pribero.Tests
 
         static dynamic Connect(Unit unit)
         {
-            var found = UsbDevice.AllLibUsbDevices.FindAll(new UsbDeviceFinder(1667));
-            // The unit a test attached is the last of its product id (PRIBERO_SIM_USB's come first).
-            for (int i = found.Count - 1; ; i--)
+            var stream = UsbTests.Open(unit);
+            switch (unit.Name)
             {
-                if (found[i].Pid != unit.Pid || !found[i].Open(out UsbDevice device))
-                    continue;
-                var stream = new LibusbStream(device);
-                switch (unit.Name)
-                {
-                    case "1110": return new Protocols.DI1110.Protocol(stream);
-                    case "4108": return new Protocols.DI4108.Protocol(stream);
-                    case "4208": return new Protocols.DI4208.Protocol(stream);
-                    default: return new Protocols.DI245.Protocol(stream);
-                }
+                case "1110": return new Protocols.DI1110.Protocol(stream);
+                case "4108": return new Protocols.DI4108.Protocol(stream);
+                case "4208": return new Protocols.DI4208.Protocol(stream);
+                default: return new Protocols.DI245.Protocol(stream);
             }
-        }
-
-        // Identity as the devices query it: info 0, 1, 6, 2.
-        static async Task Identify(dynamic protocol, Unit unit)
-        {
-            Assert.Equal("PRIBERO", (string)await protocol.QueryDeviceManufacturerAsync(None));
-            Assert.Equal(unit.Name, (string)await protocol.QueryDeviceNameAsync(None));
-            Assert.Equal(unit.Serial, (string)await protocol.QuerySerialAsync(None));
-            Assert.Equal(unit.Firmware, (int)await protocol.QueryFirmwareRevisionAsync(None));
         }
 
         static async Task<short[]> Scans(dynamic protocol, int entries, int scans)
@@ -56,23 +35,6 @@ namespace Pribero.Tests
             for (int n = 0; n < scans; )
                 n += (int)await protocol.ReadDataAsync(words, n * entries, scans - n, None);
             return words;
-        }
-
-        // Stop drains up to the unit's "stop\r"; without it the drain would end only at its 8 s timeout.
-        static async Task Stop(dynamic protocol, Unit unit)
-        {
-            var watch = Stopwatch.StartNew();
-            await protocol.AcquisitionStopAsync(None);
-            Assert.InRange(watch.ElapsedMilliseconds, 0, 4000);
-            Assert.False((bool)protocol.IsAcquiring);
-            Assert.False(unit.Streaming);
-        }
-
-        // A count converted as the device classes of 002 do is within one count of the input.
-        static void Near(double input, double count, double min, double max, double low, double high)
-        {
-            double value = new ReadOnlyRange<double>(min, max).TransposeValueBetweenRanges(count, new ReadOnlyRange<double>(low, high));
-            Assert.InRange(value, input - (high - low) / (max - min), input + (high - low) / (max - min));
         }
 
         [Fact]
@@ -88,7 +50,7 @@ namespace Pribero.Tests
             using (UsbBus.Attach(unit))
             using (var protocol = (Protocols.DI1110.Protocol)Connect(unit))
             {
-                await Identify(protocol, unit);
+                await UsbTests.Identify(protocol, unit.Name, unit.Serial);
                 protocol.ScanListReset();
                 protocol.ScanListAppendChannel(ChannelType2.Analog, 3);
                 protocol.ScanListAppendChannel(ChannelType2.Analog, 1);
@@ -107,13 +69,13 @@ namespace Pribero.Tests
                 unit.Pulses = 127;
                 await protocol.AcquisitionStartAsync(AcquisitionStartMode1.Normal, None);
                 var words = await Scans(protocol, 5, 300);
-                await Stop(protocol, unit);
+                await UsbTests.Stop(protocol, unit);
                 for (int i = 0; i < words.Length; i += 5)
                 {
-                    Near(-7.25, words[i] / 16, -2048, 2047, -10, 10);
-                    Near(1.5, words[i + 1] / 16, -2048, 2047, -10, 10);
+                    UsbTests.Near(-7.25, words[i] / 16, -2048, 2047, -10, 10);
+                    UsbTests.Near(1.5, words[i + 1] / 16, -2048, 2047, -10, 10);
                     Assert.Equal(0x3000, words[i + 2]);
-                    Near(321, words[i + 3] + 32768, 0, 65535, 0, 500);
+                    UsbTests.Near(321, words[i + 3] + 32768, 0, 65535, 0, 500);
                     Assert.Equal(77, words[i + 4] + 32768);
                 }
             }
@@ -136,7 +98,7 @@ namespace Pribero.Tests
                 dynamic protocol = Connect(unit);
                 using ((IDisposable)protocol)
                 {
-                    await Identify(protocol, unit);
+                    await UsbTests.Identify(protocol, unit.Name, unit.Serial);
                     protocol.ScanListReset();
                     protocol.ScanListAppendChannel(ChannelType2.Analog, 0, (dynamic)gain0);
                     await protocol.SetFilterAsync(0, FilterMode1.CicFilter, None);
@@ -157,13 +119,13 @@ namespace Pribero.Tests
                     unit.Pulses = 9100;
                     await protocol.AcquisitionStartAsync(AcquisitionStartMode2.Normal, None);
                     short[] words = await Scans(protocol, 5, 300);
-                    await Stop(protocol, unit);
+                    await UsbTests.Stop(protocol, unit);
                     for (int i = 0; i < words.Length; i += 5)
                     {
-                        Near(-0.6 * range0, words[i], -32768, 32767, -range0, range0);
-                        Near(0.3 * range2, words[i + 1], -32768, 32767, -range2, range2);
+                        UsbTests.Near(-0.6 * range0, words[i], -32768, 32767, -range0, range0);
+                        UsbTests.Near(0.3 * range2, words[i + 1], -32768, 32767, -range2, range2);
                         Assert.Equal(0x0300, words[i + 2]);
-                        Near(4321, words[i + 3] + 32768, 0, 65535, 0, 5000);
+                        UsbTests.Near(4321, words[i + 3] + 32768, 0, 65535, 0, 5000);
                         Assert.Equal(100, words[i + 4] + 32768);
                     }
                 }
@@ -189,7 +151,7 @@ namespace Pribero.Tests
                     await protocol.SyncStartAsync(0x401, None);
                     Assert.True(unit.Streaming);
                     await Scans(protocol, 1, 100);
-                    await Stop(protocol, unit);
+                    await UsbTests.Stop(protocol, unit);
                     Assert.Equal(new[] { 4321 }, (int[])await protocol.SyncGetAsync(SyncGetDetail1.ForcedResync, None));
                     Assert.Equal(new[] { 0x401 }, (int[])await protocol.SyncGetAsync(SyncGetDetail1.TimeParameter, None));
                     Assert.Equal(new[] { 4321 }, (int[])await protocol.SyncGetAsync(SyncGetDetail1.ActiveTimingConstant, None));
@@ -210,7 +172,7 @@ namespace Pribero.Tests
             using (UsbBus.Attach(unit))
             using (var protocol = (Protocols.DI245.Protocol)Connect(unit))
             {
-                await Identify(protocol, unit);
+                await UsbTests.Identify(protocol, unit.Name, unit.Serial);
                 Assert.Equal(new DateTime(2025, 11, 30), await protocol.QueryCalibrationDateAsync(None));
                 protocol.ScanListReset();
                 // Appended first, the digital entry still ends the scan.
@@ -224,12 +186,12 @@ namespace Pribero.Tests
                 Assert.Equal((2, 0), (unit.XRateAF, unit.XRateSF));
                 await protocol.AcquisitionStartAsync(None);
                 var words = await Scans(protocol, 4, 20);
-                await Stop(protocol, unit);
+                await UsbTests.Stop(protocol, unit);
                 for (int i = 0; i < words.Length; i += 4)
                 {
-                    Near(-12.5, words[i], -32768, 32767, -25, 25);
-                    Near(250.25, words[i + 1] >> 2, -8191, 8190, -200, 1372);
-                    Near(0.0421, words[i + 2], -32768, 32767, -0.05, 0.05);
+                    UsbTests.Near(-12.5, words[i], -32768, 32767, -25, 25);
+                    UsbTests.Near(250.25, words[i + 1] >> 2, -8191, 8190, -200, 1372);
+                    UsbTests.Near(0.0421, words[i + 2], -32768, 32767, -0.05, 0.05);
                     Assert.Equal(0x4100, words[i + 3]);
                 }
             }
@@ -268,7 +230,7 @@ namespace Pribero.Tests
                         // Takes the scans of the failed packet, so the next read fetches a new one.
                         await protocol.ReadDataAsync(words, 0, words.Length, None);
                     }
-                    await Stop(protocol, unit);
+                    await UsbTests.Stop(protocol, unit);
                 }
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using LibUsbDotNet;
 using LibUsbDotNet.Main;
@@ -20,7 +21,7 @@ namespace Pribero.Tests
     [Collection("usb")]
     public class UsbTests
     {
-        static LibusbStream Open(Unit unit)
+        internal static LibusbStream Open(Unit unit)
         {
             var found = UsbDevice.AllLibUsbDevices.FindAll(new UsbDeviceFinder(1667));
             // The unit a test attached is the last of its product id (PRIBERO_SIM_USB's come first).
@@ -53,22 +54,22 @@ namespace Pribero.Tests
         }
 
         // Stop drains up to the unit's "stop\r"; without it the drain would end only at its 8 s timeout.
-        static async Task Stop(dynamic protocol, Unit unit)
+        internal static async Task Stop(dynamic protocol, Unit unit)
         {
             var watch = Stopwatch.StartNew();
-            await protocol.AcquisitionStopAsync();
+            await protocol.AcquisitionStopAsync(CancellationToken.None);
             Assert.InRange(watch.ElapsedMilliseconds, 0, 4000);
             Assert.False((bool)protocol.IsAcquiring);
             Assert.False(unit.Streaming);
         }
 
         // Identity as the devices query it: info 0, 1, 6, 2.
-        static async Task Identify(dynamic protocol, string name, string serial)
+        internal static async Task Identify(dynamic protocol, string name, string serial)
         {
-            Assert.Equal("PRIBERO", (string)await protocol.QueryDeviceManufacturerAsync());
-            Assert.Equal(name, (string)await protocol.QueryDeviceNameAsync());
-            Assert.Equal(serial, (string)await protocol.QuerySerialAsync());
-            Assert.Equal(0x70, (int)await protocol.QueryFirmwareRevisionAsync());
+            Assert.Equal("PRIBERO", (string)await protocol.QueryDeviceManufacturerAsync(CancellationToken.None));
+            Assert.Equal(name, (string)await protocol.QueryDeviceNameAsync(CancellationToken.None));
+            Assert.Equal(serial, (string)await protocol.QuerySerialAsync(CancellationToken.None));
+            Assert.Equal(0x70, (int)await protocol.QueryFirmwareRevisionAsync(CancellationToken.None));
         }
 
         static async Task<short[]> Scans(Func<short[], int, int, Task<int>> read, int entries, int scans)
@@ -81,7 +82,7 @@ namespace Pribero.Tests
 
         // Converts a count as the device classes of 002 do (counts [min, max] onto [low, high])
         // and checks it is within one count of the input the unit was given.
-        static void Near(double input, double count, double min, double max, double low, double high)
+        internal static void Near(double input, double count, double min, double max, double low, double high)
         {
             double value = new ReadOnlyRange<double>(min, max).TransposeValueBetweenRanges(count, new ReadOnlyRange<double>(low, high));
             Assert.InRange(value, input - (high - low) / (max - min), input + (high - low) / (max - min));
