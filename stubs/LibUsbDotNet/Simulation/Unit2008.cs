@@ -15,9 +15,9 @@ namespace LibUsbDotNet.Simulation
     /// </summary>
     public class Unit2008 : Unit
     {
-        static readonly double[] High = { 50, 25, 10, 5, 2.5, 1 };
-        static readonly double[] Low = { 0.5, 0.25, 0.1, 0.05, 0.025, 0.01 };
-        static readonly double[,] Thermocouples = { { 250, 1820 }, { -200, 1000 }, { -210, 1200 }, { -200, 1372 }, { -200, 1300 }, { -50, 1768 }, { -50, 1768 }, { -200, 400 } };
+        internal static readonly double[] High = { 50, 25, 10, 5, 2.5, 1 };
+        internal static readonly double[] Low = { 0.5, 0.25, 0.1, 0.05, 0.025, 0.01 };
+        internal static readonly double[,] Thermocouples = { { 250, 1820 }, { -200, 1000 }, { -210, 1200 }, { -200, 1372 }, { -200, 1300 }, { -50, 1768 }, { -50, 1768 }, { -200, 400 } };
 
         public Unit2008(string serial) : base(0x2008, "2008", serial, 128, 2232) { }
 

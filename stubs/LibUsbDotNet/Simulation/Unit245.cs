@@ -7,7 +7,8 @@ using System.Linq;
 namespace LibUsbDotNet.Simulation
 {
     /// <summary>
-    /// Four inputs, each analog or thermocouple. Analog entry ch | 0x800 | g &lt;&lt; 8 with g 0-5 =
+    /// Four inputs, each analog or thermocouple, on the DI2008's ranges and thermocouple spans.
+    /// Analog entry ch | 0x800 | g &lt;&lt; 8 with g 0-5 =
     /// ±50, ±25, ±10, ±5, ±2.5, ±1 V, or ch | g &lt;&lt; 8 for ±500, ±250, ±100, ±50, ±25, ±10 mV,
     /// on the full 16-bit span; thermocouple entry ch | 0x1000 | t &lt;&lt; 8 with t 0-7 = type B,
     /// E, J, K, N, R, S, T, its range on the counts -8191..8190 in bits 15..2, -32768 for an open
@@ -18,10 +19,6 @@ namespace LibUsbDotNet.Simulation
     /// </summary>
     public class Unit245 : Unit
     {
-        static readonly double[] High = { 50, 25, 10, 5, 2.5, 1 };
-        static readonly double[] Low = { 0.5, 0.25, 0.1, 0.05, 0.025, 0.01 };
-        static readonly double[,] Thermocouples = { { 250, 1820 }, { -200, 1000 }, { -210, 1200 }, { -200, 1372 }, { -200, 1300 }, { -50, 1768 }, { -50, 1768 }, { -200, 400 } };
-
         public Unit245(string serial) : base(0x2450, "2450", serial, 128, 0) { }
 
         /// <summary>What info 7 answers.</summary>
@@ -55,12 +52,12 @@ namespace LibUsbDotNet.Simulation
             int gain = entry >> 8 & 7;
             if ((entry & 0x1000) == 0)
             {
-                double range = (entry & 0x800) != 0 ? High[gain] : Low[gain];
+                double range = (entry & 0x800) != 0 ? Unit2008.High[gain] : Unit2008.Low[gain];
                 return Lin(Volts[entry & 7], -range, range, -32768, 32767);
             }
             if (Open[entry & 3]) return short.MinValue;
             if (ColdJunctionFault) return short.MaxValue;
-            return Lin(Celsius[entry & 7], Thermocouples[gain, 0], Thermocouples[gain, 1], -8191, 8190) << 2;
+            return Lin(Celsius[entry & 7], Unit2008.Thermocouples[gain, 0], Unit2008.Thermocouples[gain, 1], -8191, 8190) << 2;
         }
 
         protected override double ScansPerSecond(IReadOnlyList<int> scanList)
