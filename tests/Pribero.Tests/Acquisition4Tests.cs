@@ -31,24 +31,6 @@ namespace Pribero.Tests
             }
         }
 
-        // Starts, reads until every input holds at least five values, and stops.
-        static async Task Stream(IDevice device)
-        {
-            var acquisition = (IStreamingAcquisition)device;
-            await acquisition.AcquisitionStartAsync();
-            Assert.True(acquisition.IsAcquiring);
-            while (device.Channels.OfType<IChannelIn>().Any(channel => channel.DataIn.Count < 5))
-                await acquisition.ReadDataAsync();
-            await acquisition.AcquisitionStopAsync();
-            Assert.False(acquisition.IsAcquiring);
-        }
-
-        // The channel of the model's type with that name.
-        static T Channel<T>(IDevice device, string type, int number) where T : class
-        {
-            return (T)device.ChannelFactory(device.SupportedChannels.Keys.First(t => t.Name == type), number);
-        }
-
         // The exception InitializeAsync or another call throws, by its message.
         static async Task Fails<T>(string message, Func<Task> act) where T : Exception
         {
@@ -61,7 +43,7 @@ namespace Pribero.Tests
         {
             await With(model, async (unit, device) =>
             {
-                var inputs = Enumerable.Range(1, 3).Select(n => Channel<IAnalogVoltage>(device, "AnalogVoltageIn", n)).ToList();
+                var inputs = Enumerable.Range(1, 3).Select(n => AcquisitionTests.Add<IAnalogVoltage>(device, "AnalogVoltageIn", n)).ToList();
                 device.SetSampleRateOnChannels(model == "2450" ? 200 : 1000);
                 foreach (var range in inputs[0].SupportedHardwareRanges)
                 {
@@ -72,8 +54,7 @@ namespace Pribero.Tests
                         ((IChannelIn)inputs[i]).DataIn.Clear();
                         unit.Volts[i] = range.Maximum * fractions[i];
                     }
-                    await device.InitializeAsync();
-                    await Stream(device);
+                    await AcquisitionTests.Acquire(device, 5);
                     double count = (range.Maximum - range.Minimum) / (model == "1110" ? 4095 : 65535);
                     for (int i = 0; i < 3; i++)
                         Assert.All(((IChannelIn)inputs[i]).DataIn, volts => Assert.InRange(volts, unit.Volts[i] - count, unit.Volts[i] + count));
@@ -89,19 +70,18 @@ namespace Pribero.Tests
         {
             await With(model, async (unit, device) =>
             {
-                var low = Channel<IChannelIn>(device, "DigitalIn", 0);
-                var high = Channel<IChannelIn>(device, "DigitalIn", 5);
+                var low = AcquisitionTests.Add<IChannelIn>(device, "DigitalIn", 0);
+                var high = AcquisitionTests.Add<IChannelIn>(device, "DigitalIn", 5);
                 unit.Inputs[5] = true;
                 unit.Frequency = 730;
                 unit.Pulses = 1234;
                 bool counts = device.SupportedChannels.Keys.Any(t => t.Name == "CounterIn");
-                var frequency = counts ? Channel<IFrequencyRanges>(device, "FrequencyIn", 1) : null;
-                var counter = counts ? Channel<ICounter>(device, "CounterIn", 1) : null;
+                var frequency = counts ? AcquisitionTests.Add<IFrequencyRanges>(device, "FrequencyIn", 1) : null;
+                var counter = counts ? AcquisitionTests.Add<ICounter>(device, "CounterIn", 1) : null;
                 if (counts)
                     frequency.FrequencyRange = new Range<double>(0, 1000);
                 device.SetSampleRateOnChannels(model == "2450" ? 2000 : 1000);
-                await device.InitializeAsync();
-                await Stream(device);
+                await AcquisitionTests.Acquire(device, 5);
                 Assert.All(low.DataIn, value => Assert.Equal(0, value));
                 Assert.All(high.DataIn, value => Assert.Equal(1, value));
                 if (!counts)
@@ -131,8 +111,8 @@ namespace Pribero.Tests
         {
             await With("2450", async (unit, device) =>
             {
-                var k = Channel<Devices.DI245.ThermocoupleIn>(device, "ThermocoupleIn", 1);
-                var j = Channel<Devices.DI245.ThermocoupleIn>(device, "ThermocoupleIn", 2);
+                var k = AcquisitionTests.Add<Devices.DI245.ThermocoupleIn>(device, "ThermocoupleIn", 1);
+                var j = AcquisitionTests.Add<Devices.DI245.ThermocoupleIn>(device, "ThermocoupleIn", 2);
                 k.IsExceptionsInEnabled = j.IsExceptionsInEnabled = true;
                 unit.Celsius[0] = 250.5;
                 unit.Celsius[1] = 370;
@@ -141,8 +121,7 @@ namespace Pribero.Tests
                 {
                     k.ThermocoupleType = (IThermocoupleType)Activator.CreateInstance(k.SupportedThermocoupleTypes[type]);
                     j.ThermocoupleType = (IThermocoupleType)Activator.CreateInstance(k.SupportedThermocoupleTypes[type + 4]);
-                    await device.InitializeAsync();
-                    await Stream(device);
+                    await AcquisitionTests.Acquire(device, 5);
                     foreach (var tc in new[] { k, j })
                     {
                         double count = (tc.DataRange.Maximum - tc.DataRange.Minimum) / 16381;
@@ -155,7 +134,7 @@ namespace Pribero.Tests
                 j.ThermocoupleType = new Devices.DI245.ThermocoupleTypeJ();
                 ((Unit245)unit).Open[0] = true;
                 ((Unit245)unit).ColdJunctionFault = true;
-                await Stream(device);
+                await AcquisitionTests.Acquire(device, 5);
                 Assert.All(k.DataIn, celsius => Assert.InRange(celsius, -200 - 0.1, -200 + 0.1));
                 Assert.All(k.ExceptionsIn, e => Assert.IsType<Exceptions.ThermocoupleException>(e));
                 Assert.All(j.DataIn, celsius => Assert.InRange(celsius, 1200 - 0.1, 1200 + 0.1));
@@ -170,10 +149,10 @@ namespace Pribero.Tests
         {
             await With(model, async (unit, device) =>
             {
-                var low = Channel<IChannelIn>(device, "DigitalIn", 0);
-                var high = Channel<IChannelIn>(device, "DigitalIn", 4);
-                var one = Channel<IChannelOut>(device, "DigitalOut", 1);
-                var six = Channel<IChannelOut>(device, "DigitalOut", 6);
+                var low = AcquisitionTests.Add<IChannelIn>(device, "DigitalIn", 0);
+                var high = AcquisitionTests.Add<IChannelIn>(device, "DigitalIn", 4);
+                var one = AcquisitionTests.Add<IChannelOut>(device, "DigitalOut", 1);
+                var six = AcquisitionTests.Add<IChannelOut>(device, "DigitalOut", 6);
                 unit.Inputs[4] = true;
                 await device.InitializeAsync();
                 Assert.Equal(0x42, unit.Directions);
@@ -202,13 +181,13 @@ namespace Pribero.Tests
         {
             await With(model, async (unit, device) =>
             {
-                var inputs = Enumerable.Range(1, 4).Select(n => Channel<IAcquisitionMode>(device, "AnalogVoltageIn", n)).ToList();
+                var inputs = Enumerable.Range(1, 4).Select(n => AcquisitionTests.Add<IAcquisitionMode>(device, "AnalogVoltageIn", n)).ToList();
                 for (int i = 0; i < 4; i++)
                 {
                     inputs[i].AcquisitionMode = (IAcquisitionModeType)Activator.CreateInstance(inputs[i].SupportedAcquisitionModes[i]);
                     unit.Volts[i] = 1.25 * (i - 1.5);
                 }
-                var counter = Channel<IAcquisitionMode>(device, "CounterIn", 1);
+                var counter = AcquisitionTests.Add<IAcquisitionMode>(device, "CounterIn", 1);
                 Assert.Throws<ArgumentOutOfRangeException>(() => counter.AcquisitionMode = inputs[1].AcquisitionMode);
                 device.SetSampleRateOnChannels(100);
                 Assert.Equal(new[] { 400, 400, 400, 400, 400 }, inputs.Append(counter).Select(c => c.AcquisitionMode.Samples));
@@ -216,7 +195,7 @@ namespace Pribero.Tests
                 Assert.Equal(400, unit.Dec);
                 Assert.Equal(new[] { 0, 1, 2, 3 }, unit.Filters.Take(4));
                 Assert.Equal(100, ((IChannelSampleRate)counter).GetSampleRate(device));
-                await Stream(device);
+                await AcquisitionTests.Acquire(device, 5);
                 for (int i = 0; i < 4; i++)
                     Assert.All(((IChannelIn)inputs[i]).DataIn, volts => Assert.InRange(volts, unit.Volts[i] - 200 / 65535.0, unit.Volts[i] + 200 / 65535.0));
                 inputs[2].AcquisitionMode.Samples = 513;
@@ -232,16 +211,15 @@ namespace Pribero.Tests
         {
             await With(model, async (unit, device) =>
             {
-                Channel<IChannel>(device, "AnalogVoltageIn", 1);
+                AcquisitionTests.Add<IChannel>(device, "AnalogVoltageIn", 1);
                 var external = (IExternalClock)device;
                 external.UseExternalClock = true;
-                await device.InitializeAsync();
-                await Stream(device);
+                await AcquisitionTests.Acquire(device, 5);
                 Assert.Equal(2, unit.StartMode);
-                Channel<IChannel>(device, "DigitalOut", 6);
+                AcquisitionTests.Add<IChannel>(device, "DigitalOut", 6);
                 await Fails<NotSupportedException>("Channel input/output conflict.", device.InitializeAsync);
                 external.UseExternalClock = false;
-                await Stream(device);
+                await AcquisitionTests.Acquire(device, 5);
                 Assert.Equal(0, unit.StartMode);
             });
         }
@@ -256,25 +234,25 @@ namespace Pribero.Tests
                 var acquisition = (IStreamingAcquisition)device;
                 await Fails<InvalidOperationException>("No channels enabled.", device.InitializeAsync);
                 await Fails<InvalidOperationException>("No input channels.", acquisition.AcquisitionStartAsync);
-                var analog = Channel<IAnalogVoltage>(device, "AnalogVoltageIn", 1);
+                var analog = AcquisitionTests.Add<IAnalogVoltage>(device, "AnalogVoltageIn", 1);
                 analog.HardwareRange = new Range<double>(-3, 3);
                 await Fails<NotSupportedException>("Unsupported hardware range.", device.InitializeAsync);
                 analog.HardwareRange = new Range<double>(analog.SupportedHardwareRanges[0]);
                 var twins = model == "2450" ? new[] { "AnalogVoltageIn", "ThermocoupleIn" } : new[] { "AnalogVoltageIn", "AnalogVoltageIn", "DigitalOut", "DigitalOut" };
                 for (int i = 0; i < twins.Length; i += 2)
                 {
-                    Channel<IChannel>(device, twins[i], 1);
+                    AcquisitionTests.Add<IChannel>(device, twins[i], 1);
                     device.Channels.Add((IChannel)Activator.CreateInstance(device.SupportedChannels.Keys.First(t => t.Name == twins[i + 1]), 1));
                     await Fails<NotSupportedException>("Duplicate channels.", device.InitializeAsync);
                     device.Channels.RemoveAt(device.Channels.Count - 1);
                 }
                 if (model != "2450")
                 {
-                    var frequency = Channel<IFrequencyRanges>(device, "FrequencyIn", 1);
-                    Channel<IChannel>(device, "CounterIn", 1);
+                    var frequency = AcquisitionTests.Add<IFrequencyRanges>(device, "FrequencyIn", 1);
+                    AcquisitionTests.Add<IChannel>(device, "CounterIn", 1);
                     foreach (int line in new[] { 2, 3 })
                     {
-                        Channel<IChannel>(device, "DigitalOut", line);
+                        AcquisitionTests.Add<IChannel>(device, "DigitalOut", line);
                         await Fails<NotSupportedException>("Channel input/output conflict.", device.InitializeAsync);
                         device.Channels.RemoveAt(device.Channels.Count - 1);
                     }
@@ -306,7 +284,7 @@ namespace Pribero.Tests
         {
             await With(model, async (unit, device) =>
             {
-                var analog = Channel<IChannelSampleRate>(device, "AnalogVoltageIn", 1);
+                var analog = AcquisitionTests.Add<IChannelSampleRate>(device, "AnalogVoltageIn", 1);
                 var clock = (IClockDivisors)device;
                 foreach (double rate in model == "1110" ? new[] { 159000.0 } : new[] { 159000.0, 10.5 })
                 {
@@ -322,7 +300,7 @@ namespace Pribero.Tests
                 }
                 Assert.Throws<ArgumentOutOfRangeException>(() => device.SetSampleRateOnChannels(160001));
                 Assert.Throws<ArgumentOutOfRangeException>(() => device.SetSampleRateOnChannels(tooSlow));
-                Channel<IChannel>(device, "AnalogVoltageIn", 2);
+                AcquisitionTests.Add<IChannel>(device, "AnalogVoltageIn", 2);
                 Assert.Throws<ArgumentOutOfRangeException>(() => device.SetSampleRateOnChannels(150000));
                 if (analog is IAcquisitionMode mode)
                     mode.AcquisitionMode.Samples = 1;
@@ -342,7 +320,7 @@ namespace Pribero.Tests
             {
                 var x = (Unit245)unit;
                 x.CalibrationDate = new DateTime(2023, 7, 14);
-                var first = Channel<IChannelSampleRate>(device, "AnalogVoltageIn", 1);
+                var first = AcquisitionTests.Add<IChannelSampleRate>(device, "AnalogVoltageIn", 1);
                 var clock = (IClockDivisors)device;
                 device.SetSampleRateOnChannels(333);
                 await device.InitializeAsync();
@@ -356,7 +334,7 @@ namespace Pribero.Tests
                 Assert.Equal(16000, (x.XRateAF + 3) * (x.XRateSF + 1));
                 Assert.Throws<ArgumentOutOfRangeException>(() => device.SetSampleRateOnChannels(2001));
                 Assert.Throws<ArgumentOutOfRangeException>(() => device.SetSampleRateOnChannels(0.12));
-                Channel<IChannel>(device, "ThermocoupleIn", 2);
+                AcquisitionTests.Add<IChannel>(device, "ThermocoupleIn", 2);
                 device.SetSampleRateOnChannels(33.3);
                 await device.InitializeAsync();
                 Assert.Equal((0, 23), (x.XRateAF, x.XRateSF));

@@ -35,7 +35,7 @@ namespace Pribero.Tests
             return device.SupportedChannels.Keys.SingleOrDefault(type => type.Name == kind);
         }
 
-        static T Add<T>(IDevice device, string kind, int number)
+        internal static T Add<T>(IDevice device, string kind, int number)
         {
             return (T)device.ChannelFactory(Kind(device, kind), number);
         }
@@ -48,11 +48,12 @@ namespace Pribero.Tests
         }
 
         // Initializes, starts, reads until every input holds at least scans values, and stops.
-        static async Task Acquire(IDevice device, int scans)
+        internal static async Task Acquire(IDevice device, int scans)
         {
             var acquisition = (IStreamingAcquisition)device;
             await device.InitializeAsync();
             await acquisition.AcquisitionStartAsync();
+            Assert.True(acquisition.IsAcquiring);
             while (device.Channels.OfType<IChannelIn>().Any(channel => channel.DataIn.Count < scans))
                 await acquisition.ReadDataAsync();
             await acquisition.AcquisitionStopAsync();
