@@ -85,7 +85,7 @@ namespace Pribero.Files.Wdq
                 // The record holds ChannelUnitsSize characters and a terminating zero.
                 string units = value.Length > ChannelUnitsSize ? value.Substring(0, ChannelUnitsSize) : value;
                 StringToBytesAnsi(units, &m_Channel->Units.FixedElementField);
-                m_CachedUnits = units;
+                m_CachedUnits = Marshal.PtrToStringAnsi(new IntPtr(&m_Channel->Units.FixedElementField));
             }
         }
 

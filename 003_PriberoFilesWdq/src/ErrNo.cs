@@ -4,9 +4,6 @@ namespace Pribero.Files.Wdq {
 	/// </summary>
 	internal static class ErrNo {
 		public const int SUCCESS					= 0;
-		public const int ENOENT						= 2;
-		public const int EEXIST						= 17;
-		public const int EINVAL						= 22;
 	}
 
 }

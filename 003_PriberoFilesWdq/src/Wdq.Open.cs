@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace Pribero.Files.Wdq
 {
@@ -17,6 +18,7 @@ namespace Pribero.Files.Wdq
         /// <returns>The opened file</returns>
         public static Wdq Open(String filename, OpenMode omode, OpenType otype, byte channels)
         {
+            CheckVersion();
             Native.WdqPtr ptr;
             // The name goes over as UTF-8, the encoding CacheFilename reads it back in.
             IntPtr name = Marshal.StringToCoTaskMemUTF8(filename);
@@ -32,6 +34,7 @@ namespace Pribero.Files.Wdq
         /// <returns>The opened file</returns>
         public static Wdq OpenRead(String filename)
         {
+            CheckVersion();
             Native.WdqPtr ptr;
             IntPtr name = Marshal.StringToCoTaskMemUTF8(filename);
             int ret = Native.NativeMethods.OpenRead(out ptr, name);
@@ -42,6 +45,22 @@ namespace Pribero.Files.Wdq
         #endregion
 
         #region Private methods/functions
+
+        /// <summary>
+        /// Throws VersionException when the native library's major version is not the one the
+        /// declarations match.
+        /// </summary>
+        private static void CheckVersion()
+        {
+            int major, minor, patch, build;
+            StringBuilder extra = new StringBuilder(Native.NativeMethods.LIBDIFILE_VERSION_EXTRA_SIZE);
+            Native.NativeMethods.Version(out major, out minor, out patch, out build, extra);
+            if (major != Native.NativeMethods.LIBDIFILE_VERSION_MAJOR)
+                throw new Exceptions.VersionException("libdifile",
+                    String.Format("{0}.{1}.{2}.{3}", Native.NativeMethods.LIBDIFILE_VERSION_MAJOR, Native.NativeMethods.LIBDIFILE_VERSION_MINOR,
+                        Native.NativeMethods.LIBDIFILE_VERSION_PATCH, Native.NativeMethods.LIBDIFILE_VERSION_BUILD),
+                    String.Format("{0}.{1}.{2}.{3} {4}", major, minor, patch, build, extra));
+        }
 
         /// <summary>
         /// Wraps the handle an open returned, and fills Header, Channels, Marks and the cached

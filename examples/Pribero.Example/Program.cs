@@ -28,7 +28,7 @@ namespace Pribero.Example
             var first = devices[0];
             var analog = first.SupportedChannels.Keys.First(type => typeof(IAnalogVoltage).IsAssignableFrom(type));
             var channels = new[] { (IChannelIn)first.ChannelFactory(analog, 1), (IChannelIn)first.ChannelFactory(analog, 2) };
-            first.SetSampleRateOnChannels(100);
+            first.SetSampleRateOnChannels(Math.Max(100, ((IReadOnlyChannelSampleRate)channels[0]).SupportedSampleRateRange.Minimum));
             await first.InitializeAsync();
             var acquisition = (IStreamingAcquisition)first;
             await acquisition.AcquisitionStartAsync();

@@ -29,7 +29,8 @@ namespace Pribero.Tests
             Wdq wdq = Create(3, 250);
             Channel[] channels = wdq.Channels;
             channels[0].Units = "millivolts";
-            channels[1].Units = "volts";
+            channels[1].Units = "µV";
+            string units = channels[1].Units;
             channels[1].Annotation = "pressure";
             channels[2].ScaleSlope = 0.5f;
             channels[2].ScaleIntercept = -1f;
@@ -43,7 +44,7 @@ namespace Pribero.Tests
             Assert.Equal(250, wdq.Header.SampleRate);
             Assert.Equal(Started, wdq.Header.TimeStarted);
             channels = wdq.Channels;
-            Assert.Equal(new[] { "milliv", "volts", "" }, channels.Select(c => c.Units));
+            Assert.Equal(new[] { "milliv", units, "" }, channels.Select(c => c.Units));
             Assert.Equal(new[] { "", "pressure", "" }, channels.Select(c => c.Annotation));
             Assert.Equal((0.5f, -1f), (channels[2].ScaleSlope, channels[2].ScaleIntercept));
             short[] data = new short[12];
