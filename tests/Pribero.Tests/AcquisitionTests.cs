@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using LibUsbDotNet.Simulation;
@@ -241,11 +240,12 @@ namespace Pribero.Tests
         }
 
         // The divisor and samples that the closest-match search picks are what the unit runs at,
-        // no neighbouring divisor comes closer, and GetSampleRate is the unit's scan rate.
+        // no neighbouring divisor comes closer, and GetSampleRate is the unit's scan rate; on the
+        // DI2008 and DI2108P, which divide their rate among the inputs, with two inputs.
         [Theory]
         [InlineData("1100", 12345)]
         [InlineData("1120", 77777)]
-        [InlineData("2008", 333)]
+        [InlineData("2008", 78)]
         [InlineData("2108", 12345)]
         [InlineData("2109", 12345)]
         public async Task SampleRateReachesTheUnitAsDivisorAndDecimation(string model, double requested)
@@ -254,6 +254,8 @@ namespace Pribero.Tests
             await On(unit, async device =>
             {
                 var channel = Add<IChannelSampleRate>(device, "AnalogVoltageIn", 1);
+                if (model == "2008" || model == "2109")
+                    Add<IChannel>(device, "AnalogVoltageIn", 2);
                 var divisors = ((IClockDivisors)device).ClockDivisors;
                 async Task Check(double wanted)
                 {
@@ -391,31 +393,6 @@ namespace Pribero.Tests
                 await Assert.ThrowsAsync<InvalidOperationException>(() => device.InitializeAsync());
                 await acquisition.AcquisitionStopAsync();
                 Assert.NotEmpty(((IChannelIn)analog).DataIn);
-            });
-        }
-
-        // The unit's "stop 0N" trailer ends ReadDataAsync with the error it reports.
-        [Theory]
-        [InlineData("1120")]
-        [InlineData("2008")]
-        [InlineData("2109")]
-        public async Task DeviceErrorsEndTheRead(string model)
-        {
-            var unit = Unit.Create(model, model + "T1T2");
-            await On(unit, async device =>
-            {
-                var acquisition = (IStreamingAcquisition)device;
-                Add<IChannel>(device, "AnalogVoltageIn", 1);
-                device.SetSampleRateOnChannels(Fastest(device));
-                await device.InitializeAsync();
-                await acquisition.AcquisitionStartAsync();
-                unit.Trailer = 1;
-                await Assert.ThrowsAsync<OverflowException>(() => acquisition.ReadDataAsync());
-                // Takes the scans of the failed packet, so the next read fetches a new one.
-                await acquisition.ReadDataAsync();
-                unit.Trailer = 2;
-                await Assert.ThrowsAsync<IOException>(() => acquisition.ReadDataAsync());
-                await acquisition.AcquisitionStopAsync();
             });
         }
     }

@@ -102,27 +102,6 @@ namespace Pribero.Tests
             });
         }
 
-        // The closest-match search on several inputs: the DI2108P's and DI2008's rates divided
-        // by their inputs, and a rate below the DI1120's slowest divisor reached by samples; the
-        // unit then runs at the rate the inputs report.
-        [Theory]
-        [InlineData("2109", 1000, 60000, 1, 1000)]
-        [InlineData("2008", 7, 57, 1, 800.0 / 57 / 2)]
-        [InlineData("1120", 100, 1172, 512, 6e7 / 512 / 1172)]
-        public async Task ClosestMatchSetsEveryInput(string model, double requested, double divisor, int samples, double rate)
-        {
-            await On(new[] { model }, async (units, devices) =>
-            {
-                var device = devices[0];
-                Add(device, "AnalogVoltageIn", 1);
-                Add(device, "AnalogVoltageIn", 2);
-                device.SetSampleRateOnChannels(requested);
-                Chose(device, divisor, new[] { samples, samples }, new[] { rate, rate });
-                await device.InitializeAsync();
-                Assert.Equal(rate, units[0].ScanRate, 9);
-            });
-        }
-
         // A device the helper does not list, an input of another model, a rate out of range, and
         // a device with no input channel.
         [Theory]

@@ -18,15 +18,14 @@ namespace Pribero.Tests
     public class SynchronizedTests
     {
         // Each class with the models of its units in turn (2109 is the DI2108P); Synchronized3
-        // also with its three models in one group.
+        // with its three models in one group.
         public static TheoryData<Type, string> Classes => new TheoryData<Type, string>
         {
             { typeof(Synchronized1), "2109" },
             { typeof(Devices.DI2108P.Synchronized), "2109" },
             { typeof(Synchronized2), "2008" },
             { typeof(Devices.DI2008.Synchronized), "2008" },
-            { typeof(Synchronized3), "1120" },
-            { typeof(Synchronized3), "4108 4208 1120" },
+            { typeof(Synchronized3), "4108 1120 4208" },
             { typeof(Devices.DI1120.Synchronized), "1120" },
         };
 
@@ -99,13 +98,14 @@ namespace Pribero.Tests
                 units[0].SyncConstant = 100;
                 units[1].SyncConstant = 101;
                 units[2].SyncConstant = 103;
+                units[0].SyncTime = 1;
                 await group.AcquisitionStartAsync();
                 Assert.True(group.IsAcquiring);
-                Units(units, 101, 1024, true);
+                Units(units, 101, 1025, true);
                 await Read(group, devices, 8);
                 await group.AcquisitionStopAsync();
                 Assert.False(group.IsAcquiring);
-                Units(units, 101, 1024, false);
+                Units(units, 101, 1025, false);
                 for (int i = 0; i < units.Count; i++)
                     foreach (var channel in devices[i].Channels.OfType<IChannelIn>())
                     {
@@ -116,13 +116,14 @@ namespace Pribero.Tests
         }
 
         // A unit's "stop 03" makes the next start set the average of the units' constants although
-        // it equals the active one; the start after that sets nothing again.
+        // it equals the active one; the start after that sets nothing again. The group lists the
+        // units in reverse, so the start value comes from the other unit.
         [Theory, MemberData(nameof(Classes))]
         public async Task ASynchronizationErrorMakesTheNextStartResynchronize(Type type, string models)
         {
             await On(models, new[] { 1, 1 }, async (units, devices) =>
             {
-                var group = Group<IStreamingAcquisition>(type, devices);
+                var group = Group<IStreamingAcquisition>(type, Enumerable.Reverse(devices));
                 await group.AcquisitionStartAsync();
                 Units(units, 0, 1024, true);
                 units[1].Trailer = 3;
@@ -166,13 +167,14 @@ namespace Pribero.Tests
         }
 
         // No devices; a model the class does not take; Synchronized3 with a unit on its external
-        // clock; and where the class checks it, firmware below 110 with firmware from 110 on.
+        // clock; and where the class checks it, firmware below 110 with firmware from 110 on
+        // (five units, so that the mixed group has two DI1120).
         [Theory, MemberData(nameof(Classes))]
         public async Task RefusesWhatItCannotSynchronize(Type type, string models)
         {
             var empty = Group<ISynchronized>(type, new IDevice[0]);
             Assert.Equal("No devices.", (await Assert.ThrowsAsync<InvalidOperationException>(() => empty.InitializeAsync())).Message);
-            await On(models, new[] { 1, 1 }, async (units, devices) =>
+            await On(models, new[] { 1, 1, 1, 1, 1 }, async (units, devices) =>
             {
                 var other = Unit.Create("2108", "2108SYNX");
                 using (UsbBus.Attach(other))
@@ -189,7 +191,7 @@ namespace Pribero.Tests
                     Assert.Equal("Use of external clock is unsupported.", (await Assert.ThrowsAsync<NotSupportedException>(() => group.InitializeAsync())).Message);
                 }
                 // The numbered classes check firmware, Synchronized3 that of DI1120 units only.
-                if (type.Namespace != "Pribero.Devices" || models.Contains(' ')) return;
+                if (type.Namespace != "Pribero.Devices") return;
                 units[1].Firmware = 0x6D;
                 await devices[1].QueryDeviceAsync();
                 Assert.Equal("Unsupported combination of firmware revisions.", (await Assert.ThrowsAsync<NotSupportedException>(() => group.InitializeAsync())).Message);

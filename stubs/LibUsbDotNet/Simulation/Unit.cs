@@ -98,7 +98,7 @@ namespace LibUsbDotNet.Simulation
         /// <summary>The timing constant syncset sets and syncget 0 answers.</summary>
         public int SyncConstant { get; set; }
         /// <summary>The time parameter of the last syncstart.</summary>
-        public int SyncTime { get; private set; }
+        public int SyncTime { get; set; }
         public bool Streaming { get; private set; }
         /// <summary>m of the last start m: 0 normal, 2 external clock.</summary>
         public int StartMode { get; private set; }
