@@ -179,9 +179,6 @@ namespace Pribero.Devices
                 // Integer average that truncates, e.g. values 100, 101 and 103 give 304 / 3 = 101.
                 timingValue = timingValue / Devices.Count;
                 doSyncSet = true;
-                // Cleared only after every read succeeded, so a failed resync is tried again on
-                // the next initialize.
-                _ForceResync = false;
             }
             else
             {
@@ -272,6 +269,9 @@ namespace Pribero.Devices
                 {
                     throw new AggregateException(aggExc);
                 }
+                // Cleared only after every set succeeded, so a failed resync is tried again on
+                // the next initialize.
+                _ForceResync = false;
 
                 // One second pause after setting the timing, before anything else is sent to the
                 // devices.
@@ -363,9 +363,10 @@ namespace Pribero.Devices
                 await InitializeAsync(cancellationToken).ConfigureAwait(false);
             }
 
-            // Resets the schedule clock; _DeviceNextRead was zeroed by initialize, so every device
-            // is read on the first call.
+            // Resets the schedule clock and every device's next read, so every device is read on
+            // the first call, also on a start without initialize.
             _CurrentRead = 0;
+            if (_DeviceNextRead != null) Array.Clear(_DeviceNextRead, 0, _DeviceNextRead.Length);
             // Bit 1024 of the first device's AllowStartImmediate value is flipped to form the
             // start argument.
             value = (await ((Devices.DI2108P.Device)Devices[0]).Protocol.SyncGetAsync

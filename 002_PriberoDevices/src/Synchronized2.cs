@@ -171,9 +171,6 @@ namespace Pribero.Devices
                 // Truncating integer average, e.g. 100, 101 and 103 give 101.
                 timingValue = timingValue / Devices.Count;
                 doSyncSet = true;
-                // Cleared only after a successful read, so a failed resync is retried on the next
-                // initialize.
-                _ForceResync = false;
             }
             else
             {
@@ -263,6 +260,9 @@ namespace Pribero.Devices
                 {
                     throw new AggregateException(aggExc);
                 }
+                // Cleared only after a successful set, so a failed resync is retried on the next
+                // initialize.
+                _ForceResync = false;
 
                 // One second wait after setting the timing, before streaming starts.
                 await Task.Delay(1000, cancellationToken)
@@ -350,6 +350,7 @@ namespace Pribero.Devices
             }
 
             _CurrentRead = 0;
+            if (_DeviceNextRead != null) Array.Clear(_DeviceNextRead, 0, _DeviceNextRead.Length);
             // Only the first device is queried; its value is used for the whole group.
             value = (await ((Devices.DI2008.Device)Devices[0]).Protocol.SyncGetAsync
             (

@@ -192,9 +192,6 @@ namespace Pribero.Devices
 
                 // device timing should be thus set
                 doSyncSet = true;
-
-                // disassert resync flag
-                _ForceResync = false;
             }
             else
             {
@@ -331,6 +328,9 @@ namespace Pribero.Devices
                     throw new AggregateException(aggExc);
                 }
 
+                // disassert resync flag once every device took the set
+                _ForceResync = false;
+
                 // Waits one second after the sync set before going on; a cancellation during the
                 // wait throws.
                 await Task.Delay(1000, cancellationToken).ConfigureAwait(false);
@@ -439,6 +439,7 @@ namespace Pribero.Devices
             Pribero.Devices.DI4208.Device di4208 = Devices[0] as Pribero.Devices.DI4208.Device;
 
             _CurrentRead = 0.0;
+            if (_DeviceNextRead != null) Array.Clear(_DeviceNextRead, 0, _DeviceNextRead.Length);
 
             if (di1120 != null)
             {

@@ -151,18 +151,17 @@ namespace Pribero.Tests
             {
                 var low = AcquisitionTests.Add<IChannelIn>(device, "DigitalIn", 0);
                 var high = AcquisitionTests.Add<IChannelIn>(device, "DigitalIn", 4);
-                var one = AcquisitionTests.Add<IChannelOut>(device, "DigitalOut", 1);
-                var six = AcquisitionTests.Add<IChannelOut>(device, "DigitalOut", 6);
                 unit.Inputs[4] = true;
-                await device.InitializeAsync();
-                Assert.Equal(0x42, unit.Directions);
                 await ((ISingleScanIn)device).SingleScanInAsync();
                 Assert.Equal((0, 1), (low.DataIn.Single(), high.DataIn.Single()));
+                var one = AcquisitionTests.Add<IChannelOut>(device, "DigitalOut", 1);
+                var six = AcquisitionTests.Add<IChannelOut>(device, "DigitalOut", 6);
                 one.DataOut.Add(1);
                 one.DataOut.Add(0);
                 six.DataOut.Add(0);
                 six.DataOut.Add(1);
                 await ((ISingleScanOut)device).SingleScanOutAsync();
+                Assert.Equal(0x42, unit.Directions);
                 Assert.Equal(0x02, unit.Outputs);
                 var acquisition = (IStreamingAcquisition)device;
                 await acquisition.AcquisitionStartAsync();
@@ -233,7 +232,8 @@ namespace Pribero.Tests
             {
                 var acquisition = (IStreamingAcquisition)device;
                 await Fails<InvalidOperationException>("No channels enabled.", device.InitializeAsync);
-                await Fails<InvalidOperationException>("No input channels.", acquisition.AcquisitionStartAsync);
+                await Fails<InvalidOperationException>("No channels enabled.", acquisition.AcquisitionStartAsync);
+                await Fails<InvalidOperationException>("No input channels.", () => acquisition.AcquisitionStartAsync(false));
                 var analog = AcquisitionTests.Add<IAnalogVoltage>(device, "AnalogVoltageIn", 1);
                 analog.HardwareRange = new Range<double>(-3, 3);
                 await Fails<NotSupportedException>("Unsupported hardware range.", device.InitializeAsync);

@@ -46,11 +46,11 @@ namespace Pribero.Tests
             return Enumerable.Range(numbers.Minimum, numbers.Maximum - numbers.Minimum + 1).Select(number => Add<T>(device, kind, number)).ToList();
         }
 
-        // Initializes, starts, reads until every input holds at least scans values, and stops.
+        // Starts (which initializes), reads until every input holds at least scans values, and
+        // stops.
         internal static async Task Acquire(IDevice device, int scans)
         {
             var acquisition = (IStreamingAcquisition)device;
-            await device.InitializeAsync();
             await acquisition.AcquisitionStartAsync();
             Assert.True(acquisition.IsAcquiring);
             while (device.Channels.OfType<IChannelIn>().Any(channel => channel.DataIn.Count < scans))
@@ -164,17 +164,17 @@ namespace Pribero.Tests
             {
                 var line0 = Add<IChannelIn>(device, "DigitalIn", 0);
                 var line1 = Add<IChannelIn>(device, "DigitalIn", 1);
-                var out4 = Add<IChannelOut>(device, "DigitalOut", 4);
-                var out5 = Add<IChannelOut>(device, "DigitalOut", 5);
                 device.SetSampleRateOnChannels(Fastest(device));
-                await device.InitializeAsync();
-                Assert.Equal(0x30, unit.Directions);
+                // Each single scan initializes first, so the outputs added after the first count.
                 await ((ISingleScanIn)device).SingleScanInAsync();
                 Assert.Equal(new double[] { 0 }, line0.DataIn);
                 Assert.Equal(new double[] { 1 }, line1.DataIn);
+                var out4 = Add<IChannelOut>(device, "DigitalOut", 4);
+                var out5 = Add<IChannelOut>(device, "DigitalOut", 5);
                 out4.DataOut.Add(1);
                 out5.DataOut.Add(0);
                 await ((ISingleScanOut)device).SingleScanOutAsync();
+                Assert.Equal(0x30, unit.Directions);
                 Assert.Equal(0x10, unit.Outputs);
                 Assert.Empty(out4.DataOut);
 

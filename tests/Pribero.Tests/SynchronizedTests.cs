@@ -145,7 +145,8 @@ namespace Pribero.Tests
         }
 
         // The classes that schedule by byte rate read units of equal byte rates on every call:
-        // here one input at twice the rate of the other unit's two inputs.
+        // here one input at twice the rate of the other unit's two inputs, also after a restart
+        // without initialize.
         [Theory]
         [InlineData(typeof(Synchronized1), "2109", 6000, 6000)]
         [InlineData(typeof(Synchronized2), "2008", 40, 4)]
@@ -155,14 +156,17 @@ namespace Pribero.Tests
             await On(model, new[] { 1, 2 }, async (units, devices) =>
             {
                 var group = Group<IStreamingAcquisition>(type, devices);
-                await group.AcquisitionStartAsync();
-                for (int call = 0; call < 4; call++)
+                foreach (var initialize in new[] { true, false })
                 {
-                    var before = Inputs(devices).Select(channel => channel.DataIn.Count).ToList();
-                    await group.ReadDataAsync();
-                    Assert.All(Inputs(devices).Zip(before), pair => Assert.True(pair.First.DataIn.Count > pair.Second));
+                    await group.AcquisitionStartAsync(initialize);
+                    for (int call = 0; call < 4; call++)
+                    {
+                        var before = Inputs(devices).Select(channel => channel.DataIn.Count).ToList();
+                        await group.ReadDataAsync();
+                        Assert.All(Inputs(devices).Zip(before), pair => Assert.True(pair.First.DataIn.Count > pair.Second));
+                    }
+                    await group.AcquisitionStopAsync();
                 }
-                await group.AcquisitionStopAsync();
             }, one, two);
         }
 

@@ -167,8 +167,7 @@ namespace Pribero.Devices.DI1100
             }
 
 
-            // Zero analog channels gives a double division by zero, yielding infinity or NaN
-            // instead of throwing.
+            // CountAnalogChannelsIn is never below 1, so zero analog channels keep the full maximum.
             double max = SupportedSampleRateRange.Maximum/dev.CountAnalogChannelsIn();
             if (_DynamicSupportedSampleRateRange.Maximum != max)
             {

@@ -646,10 +646,6 @@ namespace Pribero.Devices.DI1110
             {
                 throw new MemberAccessException("Missing Protocol.");
             }
-            if (mChannelsIn.Count == 0)
-            {
-                throw new InvalidOperationException("No input channels.");
-            }
 
             // Already running is not an error; the call returns without reinitializing.
             if (IsAcquiring)
@@ -659,6 +655,10 @@ namespace Pribero.Devices.DI1110
             if (initialize)
             {
                 await InitializeAsync(cancellationToken).ConfigureAwait(false);
+            }
+            if (mChannelsIn.Count == 0)
+            {
+                throw new InvalidOperationException("No input channels.");
             }
             await Protocol.AcquisitionStartAsync(AcquisitionStartMode1.Normal, cancellationToken).ConfigureAwait(false);
         }
@@ -771,6 +771,10 @@ namespace Pribero.Devices.DI1110
             {
                 throw new InvalidOperationException("Invalid device state.");
             }
+            if (initialize)
+            {
+                await InitializeAsync(cancellationToken).ConfigureAwait(false);
+            }
             if (mChannelsIn.Count == 0)
             {
                 throw new InvalidOperationException("No input channels.");
@@ -786,10 +790,6 @@ namespace Pribero.Devices.DI1110
                 }
             }
 
-            if (initialize)
-            {
-                await InitializeAsync(cancellationToken).ConfigureAwait(false);
-            }
             bool[] digitalStates = await Protocol.QueryDioValuesAsync(cancellationToken).ConfigureAwait(false);
 
             for (int i = 0; i < mChannelsIn.Count; i++)
@@ -831,6 +831,12 @@ namespace Pribero.Devices.DI1110
                 throw new MemberAccessException("Missing Protocol.");
             }
 
+            // Outputs may be written while acquiring. Initialization is skipped then, even when
+            // asked for.
+            if (initialize && !IsAcquiring)
+            {
+                await InitializeAsync(cancellationToken).ConfigureAwait(false);
+            }
             if (mChannelsOut.Count == 0)
             {
                 throw new InvalidOperationException("No output channels.");
@@ -844,12 +850,6 @@ namespace Pribero.Devices.DI1110
                 }
             }
 
-            // Outputs may be written while acquiring. Initialization is skipped then, even when
-            // asked for.
-            if (initialize && !IsAcquiring)
-            {
-                await InitializeAsync(cancellationToken).ConfigureAwait(false);
-            }
             bool[] digitalStates = new bool[Protocol.DigitalChannelsRange.Maximum + 1];
             for (int i = 0; i < digitalStates.Length; i++)
             {

@@ -715,13 +715,6 @@ namespace Pribero.Devices.DI1120
                 throw new MemberAccessException( "Missing Protocol." );
             }
 
-            // mChannelsIn is filled by InitializeAsync, so this check reflects the channel split
-            // of the last initialization.
-            if ( mChannelsIn.Count == 0 )
-            {
-                throw new InvalidOperationException( "No input channels." );
-            }
-
             // A start while already acquiring is ignored, and does not reinitialize the device.
             if ( IsAcquiring )
             {
@@ -731,6 +724,10 @@ namespace Pribero.Devices.DI1120
             if ( initialize )
             {
                 await InitializeAsync( cancellationToken ).ConfigureAwait( false );
+            }
+            if ( mChannelsIn.Count == 0 )
+            {
+                throw new InvalidOperationException( "No input channels." );
             }
 
             if ( UseExternalClock )
@@ -864,6 +861,10 @@ namespace Pribero.Devices.DI1120
                 throw new InvalidOperationException( "Invalid device state." );
             }
 
+            if ( initialize )
+            {
+                await InitializeAsync( cancellationToken ).ConfigureAwait( false );
+            }
             if ( mChannelsIn.Count == 0 )
             {
                 throw new InvalidOperationException( "No input channels." );
@@ -875,11 +876,6 @@ namespace Pribero.Devices.DI1120
                 {
                     throw new InvalidOperationException( "Unsupported input channel type." );
                 }
-            }
-
-            if ( initialize )
-            {
-                await InitializeAsync( cancellationToken ).ConfigureAwait( false );
             }
 
             bool[] states = await Protocol.QueryDioValuesAsync( cancellationToken ).ConfigureAwait( false );
@@ -921,6 +917,10 @@ namespace Pribero.Devices.DI1120
                 throw new MemberAccessException( "Missing Protocol." );
             }
 
+            if ( initialize && !IsAcquiring )
+            {
+                await InitializeAsync( cancellationToken ).ConfigureAwait( false );
+            }
             if ( mChannelsOut.Count == 0 )
             {
                 throw new InvalidOperationException( "No output channels." );
@@ -932,11 +932,6 @@ namespace Pribero.Devices.DI1120
                 {
                     throw new InvalidOperationException( "Unsupported output channel type." );
                 }
-            }
-
-            if ( initialize && !IsAcquiring )
-            {
-                await InitializeAsync( cancellationToken ).ConfigureAwait( false );
             }
 
             var states = new bool[Protocols.DI1120.Protocol.DigitalChannelsRange.Maximum + 1];

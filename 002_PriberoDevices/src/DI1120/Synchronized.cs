@@ -102,10 +102,6 @@ namespace Pribero.Devices.DI1120
                 // 101.
                 reportedAdc /= this.Devices.Count;
                 forceResync = true;
-
-                // The flag is consumed here. ReadDataAsync sets it again when a device read throws
-                // a SynchronizationException.
-                _ForceResync = false;
             }
             else
             {
@@ -139,6 +135,10 @@ namespace Pribero.Devices.DI1120
                     initializeTasks[deviceIndex] = ((Device)this.Devices[deviceIndex]).Protocol.SyncSetAsync(reportedAdc, cancellationToken).ConfigureAwait(false);
                 for (deviceIndex = 0; deviceIndex < this.Devices.Count; deviceIndex++)
                     await initializeTasks[deviceIndex];
+
+                // The flag is consumed once the set succeeded. ReadDataAsync sets it again when a
+                // device read throws a SynchronizationException.
+                _ForceResync = false;
 
                 // Wait 1 second to allow interrupt/clock counts to be zeroed
                 await Task.Delay(1000, cancellationToken).ConfigureAwait(false);

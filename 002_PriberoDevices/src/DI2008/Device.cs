@@ -763,10 +763,6 @@ namespace Pribero.Devices.DI2008
 			{
 				throw new MemberAccessException("Missing Protocol.");
 			}
-			if (mChannelsIn.Count == 0)
-			{
-				throw new InvalidOperationException("No input channels.");
-			}
 			// A second start while already acquiring returns without error and does not
 			// reinitialize.
 			if (IsAcquiring)
@@ -776,6 +772,10 @@ namespace Pribero.Devices.DI2008
 			if (initialize)
 			{
 				await InitializeAsync(cancellationToken).ConfigureAwait(false);
+			}
+			if (mChannelsIn.Count == 0)
+			{
+				throw new InvalidOperationException("No input channels.");
 			}
 			await Protocol.AcquisitionStartAsync(cancellationToken).ConfigureAwait(false);
 		}
@@ -913,6 +913,10 @@ namespace Pribero.Devices.DI2008
 			{
 				throw new InvalidOperationException("Invalid device state.");
 			}
+			if (initialize)
+			{
+				await InitializeAsync(cancellationToken).ConfigureAwait(false);
+			}
 			if (mChannelsIn.Count == 0)
 			{
 				throw new InvalidOperationException("No input channels.");
@@ -925,11 +929,6 @@ namespace Pribero.Devices.DI2008
 				{
 					throw new InvalidOperationException("Unsupported input channel type.");
 				}
-			}
-
-			if (initialize)
-			{
-				await InitializeAsync(cancellationToken).ConfigureAwait(false);
 			}
 
 			bool[] values = await Protocol.QueryDioValuesAsync(cancellationToken).ConfigureAwait(false);
@@ -968,6 +967,12 @@ namespace Pribero.Devices.DI2008
 			{
 				throw new MemberAccessException("Missing Protocol.");
 			}
+			// Outputs may be written during acquisition. In that case initialize is skipped so the
+			// running scan setup is kept.
+			if (initialize && !IsAcquiring)
+			{
+				await InitializeAsync(cancellationToken).ConfigureAwait(false);
+			}
 			if (mChannelsOut.Count == 0)
 			{
 				throw new InvalidOperationException("No output channels.");
@@ -978,13 +983,6 @@ namespace Pribero.Devices.DI2008
 				{
 					throw new InvalidOperationException("Unsupported output channel type.");
 				}
-			}
-
-			// Outputs may be written during acquisition. In that case initialize is skipped so the
-			// running scan setup is kept.
-			if (initialize && !IsAcquiring)
-			{
-				await InitializeAsync(cancellationToken).ConfigureAwait(false);
 			}
 
 			bool[] values = new bool[DI2008Protocol.DigitalChannelsRange.Maximum + 1];

@@ -74,8 +74,8 @@ namespace Pribero.Devices.DI2008
                 for (int i = 0; i < Devices.Count; i++)
                 {
                     // Taken only after a read reported a SynchronizationException. The resync is
-                    // always sent in this case, and the flag is cleared so the next initialization
-                    // takes the normal path.
+                    // always sent in this case, and the flag is cleared once it was set, so the next
+                    // initialization takes the normal path.
                     ConfiguredResult[i] = ((Device)Devices[i]).Protocol.SyncGetAsync(Protocols.Enums.SyncGetDetail1.ForcedResync, cancellationToken).ConfigureAwait(false);
                 }
                 for (int i = 0; i < Devices.Count; i++)
@@ -89,7 +89,6 @@ namespace Pribero.Devices.DI2008
                 // give 3.
                 err = err / Devices.Count;
                 senderr = true;
-                _ForceResync = false;
             }
             else
             {
@@ -131,6 +130,7 @@ namespace Pribero.Devices.DI2008
                 {
                     await Configured[i];
                 }
+                _ForceResync = false;
 
                 // Sending a sync value is followed by a one-second wait before returning. Removing
                 // it would let acquisition start before the units settle.

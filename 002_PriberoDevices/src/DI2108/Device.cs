@@ -469,10 +469,10 @@ namespace Pribero.Devices.DI2108
             cancellationToken.ThrowIfCancellationRequested();
             if (Protocol == null) { throw new MemberAccessException("Missing Protocol."); }
 
-            if (mChannelsIn.Count == 0) { throw new InvalidOperationException("No input channels."); }
             // Starting while already acquiring is a no-op, not an error.
             if (IsAcquiring) { return; }
             if (initialize) { await InitializeAsync(cancellationToken).ConfigureAwait(false); }
+            if (mChannelsIn.Count == 0) { throw new InvalidOperationException("No input channels."); }
             if (UseExternalClock)
             {
                 await Protocol.AcquisitionStartAsync(AcquisitionStartMode2.External, cancellationToken).ConfigureAwait(false);
@@ -556,6 +556,7 @@ namespace Pribero.Devices.DI2108
             if (Protocol == null) { throw new MemberAccessException("Missing Protocol."); }
 
             if (IsAcquiring) { throw new InvalidOperationException("Invalid device state."); }
+            if (initialize) { await InitializeAsync(cancellationToken).ConfigureAwait(false); }
             if (mChannelsIn.Count == 0) { throw new InvalidOperationException("No input channels."); }
             for (int i = 0; i < mChannelsIn.Count; ++i)
             {
@@ -564,7 +565,6 @@ namespace Pribero.Devices.DI2108
                     throw new InvalidOperationException("Unsupported input channel type.");
                 }
             }
-            if (initialize) { await InitializeAsync(cancellationToken).ConfigureAwait(false); }
             bool[] state = await Protocol.QueryDioValuesAsync(cancellationToken).ConfigureAwait(false);
             for (int i = 0; i < mChannelsIn.Count; ++i)
             {
@@ -592,6 +592,11 @@ namespace Pribero.Devices.DI2108
             cancellationToken.ThrowIfCancellationRequested();
             if (Protocol == null) { throw new MemberAccessException("Missing Protocol."); }
 
+            // Outputs can be written during acquisition, but then no reinitialization is done.
+            if (initialize && !IsAcquiring)
+            {
+                await InitializeAsync(cancellationToken).ConfigureAwait(false);
+            }
             if (mChannelsOut.Count == 0) { throw new InvalidOperationException("No output channels."); }
             for (int i = 0; i < mChannelsOut.Count; ++i)
             {
@@ -599,11 +604,6 @@ namespace Pribero.Devices.DI2108
                 {
                     throw new InvalidOperationException("Unsupported output channel type.");
                 }
-            }
-            // Outputs can be written during acquisition, but then no reinitialization is done.
-            if (initialize && !IsAcquiring)
-            {
-                await InitializeAsync(cancellationToken).ConfigureAwait(false);
             }
             var states = new bool[Protocol.DigitalChannelsRange.Maximum + 1];
             for (int i = 0; i < states.Length; ++i) { states[i] = false; }
@@ -618,7 +618,6 @@ namespace Pribero.Devices.DI2108
             // value per output channel.
             foreach (var ch in mChannelsOut) { ch.DataOut.RemoveAt(0); }
         }
-
 
         public bool UseExternalClock { get; set; }
 

@@ -625,10 +625,6 @@ namespace Pribero.Devices.DI2108P
 
             if (Protocol == null) { throw new MemberAccessException("Missing Protocol."); }
 
-            // mChannelsIn is filled only by InitializeAsync. An earlier InitializeAsync must
-            // therefore have found input channels, even when initialize is true.
-            if (0 == mChannelsIn.Count) { throw new InvalidOperationException("No input channels."); }
-
             // A running acquisition is left as is and is not reinitialized.
             if (IsAcquiring) { return; }
 
@@ -636,6 +632,7 @@ namespace Pribero.Devices.DI2108P
             {
                 await InitializeAsync(cancellationToken).ConfigureAwait(false);
             }
+            if (0 == mChannelsIn.Count) { throw new InvalidOperationException("No input channels."); }
 
             await Protocol.AcquisitionStartAsync(cancellationToken).ConfigureAwait(false);
         }
@@ -728,9 +725,12 @@ namespace Pribero.Devices.DI2108P
             if (Protocol == null) { throw new MemberAccessException("Missing Protocol."); }
 
             // Single-scan input is refused during acquisition, and every input must be DigitalIn.
-            // All checks run before any initialization.
             if (IsAcquiring) { throw new InvalidOperationException("Invalid device state."); }
 
+            if (initialize)
+            {
+                await InitializeAsync(cancellationToken).ConfigureAwait(false);
+            }
             if (0 == mChannelsIn.Count) { throw new InvalidOperationException("No input channels."); }
 
             for (var i = 0; i < mChannelsIn.Count; i++)
@@ -739,11 +739,6 @@ namespace Pribero.Devices.DI2108P
                 {
                     throw new InvalidOperationException("Unsupported input channel type.");
                 }
-            }
-
-            if (initialize)
-            {
-                await InitializeAsync(cancellationToken).ConfigureAwait(false);
             }
 
             bool[] inputs = await Protocol.QueryDioValuesAsync(cancellationToken).ConfigureAwait(false);
@@ -786,6 +781,11 @@ namespace Pribero.Devices.DI2108P
 
             if (Protocol == null) { throw new MemberAccessException("Missing Protocol."); }
 
+            if (initialize)
+            {
+                if (!IsAcquiring)
+                { await InitializeAsync(cancellationToken).ConfigureAwait(false); }
+            }
             if (0 == mChannelsOut.Count) { throw new InvalidOperationException("No output channels."); }
 
             for (var i = 0; i < mChannelsOut.Count; i++)
@@ -794,12 +794,6 @@ namespace Pribero.Devices.DI2108P
                 {
                     throw new InvalidOperationException("Unsupported output channel type.");
                 }
-            }
-
-            if (initialize)
-            {
-                if (!IsAcquiring)
-                { await InitializeAsync(cancellationToken).ConfigureAwait(false); }
             }
 
             // Lines without a DigitalOut are sent as false.

@@ -135,7 +135,6 @@ namespace Pribero.Devices.DI2108P
                 // Integer division truncates. For example, values 10, 11 and 11 give 32 / 3 = 10.
                 sync /= this.Devices.Count;
                 resync = true;
-                _ForceResync = false;
             }
             else
             {
@@ -182,6 +181,7 @@ namespace Pribero.Devices.DI2108P
                 {
                     await initializeTasks[x];
                 }
+                _ForceResync = false;
 
                 // give the devices time to settle
                 await Task.Delay(1000, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);

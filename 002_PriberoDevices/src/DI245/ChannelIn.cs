@@ -153,8 +153,7 @@ namespace Pribero.Devices.DI245
             if (!(device is DI245.Device dev))
                 throw new ArgumentException("unsupported device type", nameof(device));
 
-            // A count of 0 makes both bounds divide by zero, giving infinite values rather than an
-            // exception.
+            // The count is never below 1 (CountAnalogChannelsIn), so no bound divides by zero.
             var analogChannelsInUse = dev.CountAnalogChannelsIn();
             // With several channels the upper bound is cut by 10 and by the count: 4 channels give
             // minimum / 4 and maximum / 40.

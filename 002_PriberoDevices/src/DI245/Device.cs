@@ -658,13 +658,6 @@ namespace Pribero.Devices.DI245
                 throw new MemberAccessException("Missing Protocol.");
             }
 
-            // mChannelsIn is filled only by InitializeAsync, so this check sees the channels from
-            // the last initialization.
-            if (mChannelsIn.Count == 0)
-            {
-                throw new InvalidOperationException("No input channels.");
-            }
-
             // A second start while acquiring returns without re-initializing, even when initialize
             // is true.
             if (IsAcquiring)
@@ -675,6 +668,10 @@ namespace Pribero.Devices.DI245
             if (initialize)
             {
                 await InitializeAsync(cancellationToken).ConfigureAwait(false);
+            }
+            if (mChannelsIn.Count == 0)
+            {
+                throw new InvalidOperationException("No input channels.");
             }
 
             await Protocol.AcquisitionStartAsync(cancellationToken).ConfigureAwait(false);

@@ -767,13 +767,6 @@ namespace Pribero.Devices.DI4108
             {
                 throw new MemberAccessException("Missing Protocol.");
             }
-            // mChannelsIn is filled only by InitializeAsync, and this check runs before the
-            // initialization below. InitializeAsync must therefore have run at least once before
-            // the first start.
-            if (mChannelsIn.Count == 0)
-            {
-                throw new InvalidOperationException("No input channels.");
-            }
 
             // A second start while acquiring returns without reinitializing or touching the
             // device.
@@ -785,6 +778,10 @@ namespace Pribero.Devices.DI4108
             if (initialize)
             {
                 await InitializeAsync(cancellationToken).ConfigureAwait(false);
+            }
+            if (mChannelsIn.Count == 0)
+            {
+                throw new InvalidOperationException("No input channels.");
             }
             // External pacing uses the external single-rate start mode. InitializeAsync reserves
             // DIO 6 whenever this is set.
@@ -960,6 +957,10 @@ namespace Pribero.Devices.DI4108
                 throw new InvalidOperationException("Invalid device state.");
             }
 
+            if (initialize)
+            {
+                await InitializeAsync(cancellationToken).ConfigureAwait(false);
+            }
             if (mChannelsIn.Count == 0)
             {
                 throw new InvalidOperationException("No input channels.");
@@ -972,11 +973,6 @@ namespace Pribero.Devices.DI4108
                 {
                     throw new InvalidOperationException("Unsupported input channel type.");
                 }
-            }
-
-            if (initialize)
-            {
-                await InitializeAsync(cancellationToken).ConfigureAwait(false);
             }
 
             bool[] dioValues = await Protocol.QueryDioValuesAsync(cancellationToken).ConfigureAwait(false);
@@ -1036,6 +1032,12 @@ namespace Pribero.Devices.DI4108
             {
                 throw new MemberAccessException("Missing Protocol.");
             }
+            // Initialization is skipped while acquiring. This overload does not reject an
+            // acquiring device, so outputs can be written during streaming.
+            if (initialize && !IsAcquiring)
+            {
+                await InitializeAsync(cancellationToken).ConfigureAwait(false);
+            }
             if (mChannelsOut.Count == 0)
             {
                 throw new InvalidOperationException("No output channels.");
@@ -1047,13 +1049,6 @@ namespace Pribero.Devices.DI4108
                 {
                     throw new InvalidOperationException("Unsupported output channel type.");
                 }
-            }
-
-            // Initialization is skipped while acquiring. This overload does not reject an
-            // acquiring device, so outputs can be written during streaming.
-            if (initialize && !IsAcquiring)
-            {
-                await InitializeAsync(cancellationToken).ConfigureAwait(false);
             }
 
             // Lines that are not outputs are sent as false.

@@ -724,10 +724,6 @@ namespace Pribero.Devices.DI4208
             {
                 throw new MemberAccessException("Missing Protocol.");
             }
-            if (mChannelsIn.Count == 0)
-            {
-                throw new InvalidOperationException("No input channels.");
-            }
             // Returns without reinitializing or restarting while a stream is already running.
             if (IsAcquiring)
             {
@@ -737,6 +733,10 @@ namespace Pribero.Devices.DI4208
             if (initialize)
             {
                 await InitializeAsync(cancellationToken).ConfigureAwait(false);
+            }
+            if (mChannelsIn.Count == 0)
+            {
+                throw new InvalidOperationException("No input channels.");
             }
 
             // The clock source is read at start. Changing UseExternalClock during acquisition has
@@ -852,6 +852,10 @@ namespace Pribero.Devices.DI4208
             {
                 throw new InvalidOperationException("Invalid device state.");
             }
+            if (initialize)
+            {
+                await InitializeAsync(cancellationToken).ConfigureAwait(false);
+            }
             if (mChannelsIn.Count == 0)
             {
                 throw new InvalidOperationException("No input channels.");
@@ -867,10 +871,6 @@ namespace Pribero.Devices.DI4208
                 }
             }
 
-            if (initialize)
-            {
-                await InitializeAsync(cancellationToken).ConfigureAwait(false);
-            }
             bool[] ch = await Protocol.QueryDioValuesAsync(cancellationToken).ConfigureAwait(false);
             for (int idx = 0; idx < mChannelsIn.Count; idx++)
             {
@@ -911,6 +911,12 @@ namespace Pribero.Devices.DI4208
             {
                 throw new MemberAccessException("Missing Protocol.");
             }
+            // Output may be written during acquisition. Initialization is skipped then so the
+            // running scan setup is left untouched.
+            if (initialize && !IsAcquiring)
+            {
+                await InitializeAsync(cancellationToken).ConfigureAwait(false);
+            }
             if (mChannelsOut.Count == 0)
             {
                 throw new InvalidOperationException("No output channels.");
@@ -922,13 +928,6 @@ namespace Pribero.Devices.DI4208
                 {
                     throw new InvalidOperationException("Unsupported output channel type.");
                 }
-            }
-
-            // Output may be written during acquisition. Initialization is skipped then so the
-            // running scan setup is left untouched.
-            if (initialize && !IsAcquiring)
-            {
-                await InitializeAsync(cancellationToken).ConfigureAwait(false);
             }
 
             bool[] channels = new bool[Protocols.DI4208.Protocol.DigitalChannelsRange.Maximum + 1];
