@@ -226,22 +226,22 @@ namespace pribero.simple
             {
                 try
                 {
-                    int _numberOfScansAvailable = 0;
+                    int _numberOfScansAvailable = -1;
                     foreach (Pribero.Channels.IChannel _channel in _baseDevice.Channels)
                     {
                         if (_channel.Enabled)
                         {
-                            // The "<= 0" test treats the running value as unset, so the first
-                            // enabled channel always seeds it. The non-short-circuit "|" evaluates
-                            // both sides.
-                            if (((Pribero.Channels.IIn)_channel).Available < _numberOfScansAvailable | _numberOfScansAvailable <= 0)
+                            // The "< 0" test treats the running value as unset, so the first
+                            // enabled channel always seeds it, and a later one never replaces a
+                            // count of 0. The non-short-circuit "|" evaluates both sides.
+                            if (((Pribero.Channels.IIn)_channel).Available < _numberOfScansAvailable | _numberOfScansAvailable < 0)
                             {
 
                                 _numberOfScansAvailable = ((Pribero.Channels.IIn)_channel).Available;
                             }
                         }
                     }
-                    return _numberOfScansAvailable;
+                    return _numberOfScansAvailable < 0 ? 0 : _numberOfScansAvailable;
                 }
 
                 catch (Exception ex)
@@ -378,7 +378,7 @@ namespace pribero.simple
                     ((Pribero.Connections.UsbConnection)_baseDevice.Connection).Port = value;
                     // Connect writes this cached value back onto a UsbConnection. A port set
                     // directly on the connection object is therefore replaced by the last value
-                    // set here, or by the empty string if none was set.
+                    // set here, and kept if none was set.
                     _commPort = value;
                 }
                 else
@@ -564,8 +564,8 @@ namespace pribero.simple
 
 
                     // Exact type match, so only a plain UsbConnection gets the cached port
-                    // reapplied.
-                    if (_baseDevice.Connection.GetType() == typeof(Pribero.Connections.UsbConnection))
+                    // reapplied, and only when ComPort set one.
+                    if (_baseDevice.Connection.GetType() == typeof(Pribero.Connections.UsbConnection) && !string.IsNullOrEmpty(_commPort))
                     {
 
                         ((Pribero.Connections.UsbConnection)_baseDevice.Connection).Port = _commPort;
@@ -773,10 +773,10 @@ namespace pribero.simple
                     }
 
 
-                    // The same number indexes both the base channel and the slot list. In the
-                    // DI-245 layout these coincide only for slots 0-3.
+                    // number indexes the base channel. In the DI-245 layout slots 0-3 hold base
+                    // channels 0-3 and slot 8 holds base channel 4.
                     _dqChannel = new PriberoChannel(_baseDevice.Channels[number]);
-                    _ChannelList[number] = _dqChannel;
+                    _ChannelList[number < 4 ? number : number + 4] = _dqChannel;
 
                     return StartResultCode.Success;
                 }
