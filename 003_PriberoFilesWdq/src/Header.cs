@@ -127,10 +127,11 @@ namespace Pribero.Files.Wdq {
 			}
 			set {
 				DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+				// A local time is converted to UTC first; an unspecified one is taken as UTC.
 				// The cast is checked, so a time before 1970 or after the uint range throws
 				// OverflowException instead of wrapping. Fractional seconds are truncated:
 				// 12:00:00.9 is stored as 12:00:00.
-				m_Wdq->Header.TimeStarted = checked((uint)(value - epoch).TotalSeconds);
+				m_Wdq->Header.TimeStarted = checked((uint)((value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value) - epoch).TotalSeconds);
 			}
 		}
 
@@ -141,9 +142,9 @@ namespace Pribero.Files.Wdq {
 			}
 			set {
 				DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-				// Same rules as TimeStarted: whole seconds only, and a time outside the uint range
-				// from 1970 throws.
-				m_Wdq->Header.TimeStopped = checked((uint)(value - epoch).TotalSeconds);
+				// Same rules as TimeStarted: a local time is converted to UTC, whole seconds only, and
+				// a time outside the uint range from 1970 throws.
+				m_Wdq->Header.TimeStopped = checked((uint)((value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value) - epoch).TotalSeconds);
 			}
 		}
 

@@ -80,10 +80,18 @@ namespace Pribero.Tests
         {
             Wdq wdq = Create(2, 10);
             wdq.Append(new short[40], 40);
+            string tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Etc/GMT-2");
+            TimeZoneInfo.ClearCachedData();
+            wdq.Header.TimeStarted = Started.ToLocalTime();
+            wdq.Header.TimeStopped = Started.AddSeconds(4).ToLocalTime();
             Mark set = new Mark { Sample = 15, Comment = "valve open", Slope = MarkSlope.Negative };
-            Mark start = new Mark { Sample = 3, Timestamp = Started.AddSeconds(100), Slope = MarkSlope.Negative };
+            Mark start = new Mark { Sample = 3, Timestamp = Started.AddSeconds(100).ToLocalTime(), Slope = MarkSlope.Negative };
             Assert.Equal(0, wdq.MarkSet(ref set));
             Assert.Equal(0, wdq.MarkStart(ref start));
+            Environment.SetEnvironmentVariable("TZ", tz);
+            TimeZoneInfo.ClearCachedData();
+            Assert.Equal(Started.AddSeconds(4), wdq.Header.TimeStopped);
             Assert.Equal(0, wdq.MarkSet(ref set));
             Assert.Equal(0, wdq.MarkDelete());
             wdq.Read(new short[2], 2);

@@ -27,10 +27,9 @@ namespace Pribero.Files.Wdq.Native {
 		[MarshalAs(UnmanagedType.R8)]
 		public double		CalibrationIntercept;
 		/// <summary>
-		/// SizeConst must stay equal to the UnitsBuffer size of 7, or marshalling and direct
-		/// pointer access would disagree about where later fields start.
+		/// UnitsBuffer's Size=7 gives the field its 7 bytes, for marshalling and direct pointer
+		/// access alike.
 		/// </summary>
-		[MarshalAs(UnmanagedType.ByValTStr,SizeConst=7)]
 		public UnitsBuffer	Units;
 
 		/// <summary>
@@ -74,9 +73,8 @@ namespace Pribero.Files.Wdq.Native {
 		public bool			RecalibrationDisabled;
 
 		/// <summary>
-		/// SizeConst must match AnnotationBuffer's Size=40.
+		/// AnnotationBuffer's Size=40 gives the field its 40 bytes.
 		/// </summary>
-		[MarshalAs(UnmanagedType.ByValTStr,SizeConst=40)]
 		public AnnotationBuffer	Annotation;
 
 		public ushort		_WdcConstant;

@@ -108,9 +108,8 @@ namespace Pribero.Files.Wdq.Native {
 		public bool					ShowVerticalUnitsPerDivision;
 
 		/// <summary>
-		/// SizeConst must match ChannelAssignmentsBuffer's Size=32.
+		/// ChannelAssignmentsBuffer's Size=32 gives the field its 32 bytes.
 		/// </summary>
-		[MarshalAs(UnmanagedType.ByValArray,SizeConst=32)]
 		public ChannelAssignmentsBuffer	ChannelAssignments;
 
 		[MarshalAs(UnmanagedType.U1)]

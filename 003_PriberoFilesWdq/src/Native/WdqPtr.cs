@@ -16,7 +16,7 @@ namespace Pribero.Files.Wdq.Native
         /// </summary>
         private WdqPtr() : base(IntPtr.Zero, true /* ownsHandle */) { }
 
-        internal WdqPtr(IntPtr ptr, bool ownsPtr) : base(IntPtr.Zero, true /* ownsHandle */)
+        internal WdqPtr(IntPtr ptr, bool ownsPtr) : base(IntPtr.Zero, ownsPtr)
         {
             base.SetHandle(ptr);
         }
