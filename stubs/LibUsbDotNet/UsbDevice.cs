@@ -65,6 +65,8 @@ namespace LibUsbDotNet
 
         public bool IsOpen { get { lock (Opened) return Opened.Contains(this); } }
 
+        internal static int Handles(Unit unit) { lock (Opened) return Opened.FindAll(device => device.Unit == unit).Count; }
+
         public bool Close()
         {
             bool open;

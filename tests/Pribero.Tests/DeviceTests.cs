@@ -65,11 +65,14 @@ namespace Pribero.Tests
                 Assert.Equal(units.Select(u => Models[u.Name].Device), all.Select(d => d.GetType()));
                 Assert.Equal(new[] { typeof(Devices.DI2008.Device) }, (await Discovery.ByModelAsync(typeof(Devices.DI2008.Device))).Select(d => d.GetType()));
                 // A device interface selects every series that implements it.
-                Assert.Equal(units.Count, (await Discovery.ByModelAsync(typeof(IReadOnlyDeviceBaseClock))).Count);
+                var every = await Discovery.ByModelAsync(typeof(IReadOnlyDeviceBaseClock));
+                Assert.Equal(units.Count, every.Count);
                 var bySerial = await Discovery.BySerialAsync("SN2X4Y5Z");
                 Assert.IsType<Devices.DI2008.Device>(bySerial);
                 Assert.Equal("SN2X4Y5Z", bySerial.Serial);
                 Assert.Null(await Discovery.BySerialAsync("NOSUCHSN"));
+                // The other units stay open only through all and every, not through the searches.
+                Assert.All(units.Where((u, i) => i != 2), u => Assert.Equal(2, u.Handles));
                 plugs[2].Dispose();
                 Assert.Empty(await Discovery.ByModelAsync(typeof(Devices.DI2008.Device)));
                 await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => Discovery.ByModelAsync(typeof(IExternalClock)));

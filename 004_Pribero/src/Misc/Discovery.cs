@@ -93,7 +93,9 @@ namespace Pribero.Misc
                         }
 
                         // Checked after each device so a cancelled search stops between opens;
-                        // devices already opened in this pass are dropped with the list.
+                        // devices already opened in this pass are closed before it throws.
+                        if (cancellationToken.IsCancellationRequested == true)
+                        { devices.ForEach(device => ((IDisposable)device).Dispose()); }
                         cancellationToken.ThrowIfCancellationRequested();
                     }
 
@@ -123,6 +125,8 @@ namespace Pribero.Misc
                 // base type can select several series at once.
                 if (model.IsAssignableFrom(device.GetType()) == true)
                 { devices.Add(device); }
+                else
+                { ((IDisposable)device).Dispose(); }
             }
 
             return devices;
@@ -137,18 +141,32 @@ namespace Pribero.Misc
 
             if (serial == null) throw new ArgumentNullException("serial");
 
-            foreach (var device in await Discovery.AllDevicesAsync(cancellationToken).ConfigureAwait(false))
+            var collection = await Discovery.AllDevicesAsync(cancellationToken).ConfigureAwait(false);
+            IDevice found = null;
+            try
             {
-                // The serial is only known after the device has been queried, so each candidate is
-                // queried in turn and the search stops at the first ordinal match, leaving later
-                // devices unqueried.
-                await device.QueryDeviceAsync(cancellationToken).ConfigureAwait(false);
-                if (device.Serial.Equals(serial, StringComparison.Ordinal) == true)
-                { return device; }
+                foreach (var device in collection)
+                {
+                    // The serial is only known after the device has been queried, so each candidate is
+                    // queried in turn and the search stops at the first ordinal match, leaving later
+                    // devices unqueried.
+                    await device.QueryDeviceAsync(cancellationToken).ConfigureAwait(false);
+                    if (device.Serial.Equals(serial, StringComparison.Ordinal) == true)
+                    { found = device; break; }
+                }
+            }
+            finally
+            {
+                // All but the device returned are closed, also when a query fails or is cancelled.
+                foreach (var device in collection)
+                {
+                    if (device != found)
+                    { ((IDisposable)device).Dispose(); }
+                }
             }
             // No attached device carries the requested serial, so the result is null rather than
             // an exception.
-            return null;
+            return found;
         }
 
         #endregion // Public Static Methods

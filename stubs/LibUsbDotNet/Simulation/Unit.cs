@@ -100,6 +100,8 @@ namespace LibUsbDotNet.Simulation
         /// <summary>The time parameter of the last syncstart.</summary>
         public int SyncTime { get; set; }
         public bool Streaming { get; private set; }
+        /// <summary>Handles opened on the unit and not closed yet.</summary>
+        public int Handles { get { return UsbDevice.Handles(this); } }
         /// <summary>m of the last start m: 0 normal, 2 external clock.</summary>
         public int StartMode { get; private set; }
         /// <summary>filter c m: m of analog input c.</summary>
