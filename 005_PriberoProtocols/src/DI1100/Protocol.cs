@@ -484,6 +484,7 @@ namespace Pribero.Protocols.DI1100
             // The reply text is not inspected; only the echo check in SendCommandWithReply
             // applies.
             await SendCommandWithReply(cmd, cancellationToken).ConfigureAwait(false);
+            mPacketSize = size;
         }
 
         #endregion
@@ -903,9 +904,9 @@ namespace Pribero.Protocols.DI1100
         public async Task SetScanRateAsync(int rate, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // rate must lie within ScanRateRange, 1500 to 65535. It is checked before the
-            // connection and state.
-            if (!ScanRateRange.ContainsValue(rate)) throw new ArgumentOutOfRangeException("rate");
+            // rate must lie within CurrentScanRateRange, whose minimum follows the scan-list
+            // length. It is checked before the connection and state.
+            if (!CurrentScanRateRange.ContainsValue(rate)) throw new ArgumentOutOfRangeException("rate");
 
             if (Connection == null) throw new MemberAccessException("Missing Connection.");
             if (IsAcquiring) throw new InvalidOperationException("Invalid device state.");
