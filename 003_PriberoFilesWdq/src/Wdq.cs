@@ -345,7 +345,8 @@ namespace Pribero.Files.Wdq
             DateTime Jan1st1970 = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             // Whole seconds since 1970-01-01 UTC, with fractions truncated. For example,
             // 00:01:30.9 gives 90. A local time is converted to UTC first; an unspecified one is
-            // taken as UTC. checked throws OverflowException before 1970 or past UInt32.MaxValue seconds.
+            // taken as UTC. checked throws OverflowException before 1970 or past UInt32.MaxValue
+            // seconds.
             internalMark.Timestamp = checked((UInt32)((mark.Timestamp.Kind == DateTimeKind.Local ? mark.Timestamp.ToUniversalTime() : mark.Timestamp) - Jan1st1970).TotalSeconds);
             if (mark.Comment != null)
             {
