@@ -74,8 +74,8 @@ namespace Pribero.Devices.DI2008
                 for (int i = 0; i < Devices.Count; i++)
                 {
                     // Taken only after a read reported a SynchronizationException. The resync is
-                    // always sent in this case, and the flag is cleared once it was set, so the next
-                    // initialization takes the normal path.
+                    // always sent in this case, and the flag is cleared once that set succeeded, so
+                    // the next initialization takes the normal path.
                     ConfiguredResult[i] = ((Device)Devices[i]).Protocol.SyncGetAsync(Protocols.Enums.SyncGetDetail1.ForcedResync, cancellationToken).ConfigureAwait(false);
                 }
                 for (int i = 0; i < Devices.Count; i++)
